@@ -229,7 +229,7 @@ internal sealed class FormPrincipale : Form
             false);
         gloelencodispositivi.Resize += (s, e) => ridimensionacolonnecontenutofnz();
         // Tema visivo disattivato sull'elenco, poi ricalcolo delle colonne a handle creato.
-        gloelencodispositivi.HandleCreated += (s, e) => { SetWindowTheme(gloelencodispositivi.Handle, "", ""); gloelencodispositivi.BeginInvoke(new Action(ridimensionacolonnecontenutofnz)); };
+        gloelencodispositivi.HandleCreated += (s, e) => { try { SetWindowTheme(gloelencodispositivi.Handle, "", ""); } catch (Exception errore) { LogDiagnostico.Scrivifnz("Interfaccia", "tema elenco dispositivi", "ERRORE", errore.Message); } gloelencodispositivi.BeginInvoke(new Action(ridimensionacolonnecontenutofnz)); };
         Shown += (s, e) => ridimensionacolonnecontenutofnz();
         pannelloelenco.Controls.Add(gloelencodispositivi);
 
@@ -1313,7 +1313,7 @@ internal sealed class FormPrincipale : Form
         gloetichettaprogressofile = new Label { Dock = DockStyle.Top, Height = 20, AutoEllipsis = true, TextAlign = ContentAlignment.MiddleLeft, ForeColor = Colori.glotestoinput, Text = "" };
         globarraprogresso = new ProgressBar { Dock = DockStyle.Fill, Minimum = 0, Maximum = 1000, Style = ProgressBarStyle.Continuous };
         // Stile visivo di Windows disattivato, che interporrebbe un effetto animato tra un valore e il successivo.
-        globarraprogresso.HandleCreated += (s, e) => SetWindowTheme(globarraprogresso.Handle, "", "");
+        globarraprogresso.HandleCreated += (s, e) => { try { SetWindowTheme(globarraprogresso.Handle, "", ""); } catch (Exception errore) { LogDiagnostico.Scrivifnz("Interfaccia", "tema barra avanzamento", "ERRORE", errore.Message); } };
         gloetichettaprogresso = new Label { Dock = DockStyle.Right, AutoSize = false, TextAlign = ContentAlignment.MiddleRight, ForeColor = Colori.glowarning, Text = "" };
         // Larghezza adattata al testo piu' lungo previsto, cosi' la scritta non viene troncata.
         gloetichettaprogresso.Width = TextRenderer.MeasureText("100% - 9999,9 MB / 9999,9 MB - tempo residuo 99:59 (totale)", gloetichettaprogresso.Font).Width + 6;
@@ -2180,7 +2180,7 @@ internal sealed class FormPrincipale : Form
         {
             return;
         }
-        long adesso = Environment.TickCount64;
+        long adesso = System.Diagnostics.Stopwatch.GetTimestamp() * 1000 / System.Diagnostics.Stopwatch.Frequency;
         if (adesso - gloultimaricercaistante < glointervallominimoricercamillisecondi)
         {
             return;

@@ -26,7 +26,7 @@ internal static class RetiBloccateSchermata
         };
         elencoReti.Columns.Add("Rete", 268);
         elencoReti.Columns.Add("Blocco", 120);
-        Comuni.ApplicaTemaScuroIntestazionefnz(elencoReti, casella: false);
+        Comuni.ApplicaTemaScuroIntestazionefnz(elencoReti, righenative: false);
         finestra.Controls.Add(elencoReti);
         y += 178;
 

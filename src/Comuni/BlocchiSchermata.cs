@@ -43,7 +43,7 @@ internal static class BlocchiSchermata
                 .Where(d => !rete.DispositiviBloccati.Contains(d.Id)).ToList();
             if (candidati.Count == 0)
             {
-                Messaggio.Info(finestra, "Nessun dispositivo disponibile da bloccare (nessuno ancora visto su questa rete, o gia' tutti bloccati).");
+                Messaggio.Info(finestra, "Nessun dispositivo disponibile da bloccare (nessuno ancora visto su questa rete, o gia' tutti bloccati).", "BriroTia");
                 return;
             }
             string? id = ReteDialoghiScelta.CreaDialogoScegliDispositivofnz(finestra, candidati);

@@ -47,7 +47,7 @@ internal static class Programma
                 argomenti.SetObserved();
             };
 
-            ApplicationConfiguration.Initialize();
+            System.Windows.Forms.Application.EnableVisualStyles(); System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
             LogDiagnostico.Inizializzafnz();
             LogDiagnostico.Scrivifnz("Programma", "avvio applicazione", "OK", "versione " + Identita.LeggiVersioneAppfnz());
             // Avvio ridotto nel tray solo al primo avvio dopo il boot, se richiesto

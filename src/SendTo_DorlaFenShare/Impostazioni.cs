@@ -110,7 +110,7 @@ namespace BriroTia
                 finestra.ClientSize = new Size(larghezza_finestra_effettiva, serve_scroll ? altezza_schermo : altezza_contenuto);
                 finestra.Controls.Add(Comuni.CreaPiedipaginafnz());
 
-                finestra.Shown += (s, e) => ShowScrollBar(finestra.Handle, glosbhorz, false);
+                finestra.Shown += (s, e) => { try { ShowScrollBar(finestra.Handle, glosbhorz, false); } catch (Exception eccezione) { LogDiagnostico.Scrivifnz("Impostazioni", "barra di scorrimento orizzontale", "ERRORE", eccezione.Message); } };
 
                 pulsantesalva.Click += (s, e) =>
                 {

@@ -102,8 +102,8 @@ namespace BriroTia
                 // non perdere il file.
                 return ScelteConflittoFile.Rinomina;
             }
-            (ScelteConflittoFile azione, bool sempre) = controllosincronizzazione.Invoke(() =>
-                ComuniDialoghi.CreaDialogoConflittofilefnz(Path.GetFileName(percorsofinale)));
+            (ScelteConflittoFile azione, bool sempre) = ((ScelteConflittoFile, bool))controllosincronizzazione.Invoke(new Func<(ScelteConflittoFile, bool)>(() =>
+                ComuniDialoghi.CreaDialogoConflittofilefnz(Path.GetFileName(percorsofinale))));
             if (sempre)
             {
                 sessione.SceltaFissa = azione;

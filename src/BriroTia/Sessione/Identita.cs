@@ -169,7 +169,7 @@ internal static class Identita
     {
         caricaidentitacfgfnz();
         DateTime istanteavvio = IstanteAvvioSessionefnz()
-                                ?? (DateTime.UtcNow - TimeSpan.FromMilliseconds(Environment.TickCount64));
+                                ?? (DateTime.UtcNow - TimeSpan.FromSeconds((double)Stopwatch.GetTimestamp() / Stopwatch.Frequency));
 
         bool primoavviodopoboot = true;
         if (DateTime.TryParse(gloidentitacfg!.UltimoBootVisto, CultureInfo.InvariantCulture,

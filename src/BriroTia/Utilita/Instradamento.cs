@@ -1,5 +1,6 @@
 using System.Net.Sockets;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace BriroTia;
 
@@ -507,4 +508,22 @@ internal static class Instradamento
     {
         return Path.Combine(Comuni.CartellaDatifnz(), "cfg", "cfg_serverinoti_BriroTia.json");
     }
+}
+
+// Un server noto di una rete, salvato in cfg_serverinoti_BriroTia.json. Classe semplice:
+// e' chiave di dizionario e si confronta per riferimento.
+internal sealed class ServerNoto
+{
+    [JsonPropertyName("nomerete")]
+    public string NomeRete { get; set; } = "";
+    [JsonPropertyName("iddispositivo")]
+    public string IdDispositivo { get; set; } = "";
+    [JsonPropertyName("nomedispositivo")]
+    public string NomeDispositivo { get; set; } = "";
+    [JsonPropertyName("indirizzolocale")]
+    public string IndirizzoLocale { get; set; } = "";
+    [JsonPropertyName("indirizzoddns")]
+    public string? IndirizzoDdns { get; set; }
+    [JsonPropertyName("tentativifalliticonsecutivi")]
+    public int TentativiFalliticConsecutivi { get; set; }
 }

@@ -199,7 +199,7 @@ namespace BriroTia
                 var risultato = ReteDialoghi.CreaDialogoEntraRetescopertafnz(finestra!, scoperta.NomeVisualizzato, scoperta.RichiedePasswordIngresso);
                 if (!risultato.HasValue) return;
                 Rete? nuovaRete = Reti.EntraInReteRemotafnz(scoperta.IpServer, scoperta.Id, scoperta.Nome,
-                    scoperta.RichiedePasswordIngresso, risultato.Value.password, risultato.Value.modalitaTemporanea);
+                    scoperta.RichiedePasswordIngresso, risultato.Value.password, risultato.Value.usasempre);
                 if (nuovaRete == null)
                 { Messaggio.Avviso(null, "Impossibile aderire alla rete: dispositivo server non raggiungibile o password errata.", "BriroTia"); return; }
                 reteattiva = nuovaRete;
@@ -216,10 +216,10 @@ namespace BriroTia
             {
                 var risultato = ReteDialoghi.CreaDialogoNuovaretefnz(finestra!);
                 if (!risultato.HasValue) return;
-                Rete? nuova = Reti.CreaRetefnz(risultato.Value.nome, risultato.Value.richiedePasswordIngresso, risultato.Value.descrizione,
-                    risultato.Value.modalitaTemporanea);
-                if (risultato.Value.richiedePasswordTrasferimento) Reti.ImpostaRichiedePasswordTrasferimentofnz(nuova!, true);
-                if (risultato.Value.policy != PolicyOrigineFileRete.Globale)
+                Rete? nuova = Reti.CreaRetefnz(risultato.Value.nome, risultato.Value.richiedepasswordingresso, risultato.Value.password,
+                    risultato.Value.predefinita);
+                if (risultato.Value.richiedepasswordtrasferimento) Reti.ImpostaRichiedePasswordTrasferimentofnz(nuova!, true);
+                if (risultato.Value.policy != PolicyOrigineFileRete.Eredita)
                     Reti.ImpostaPolicyOrigineFilefnz(nuova!, risultato.Value.policy);
                 if (!RuoloServer.AttivaServerfnz(nuova!.Nome))
                 {
@@ -288,7 +288,7 @@ namespace BriroTia
                 if (r == null) return;
                 var risultato = ReteDialoghi.CreaDialogoCambiapasswordfnz(finestra!, r.Nome, r.RichiedePasswordIngresso);
                 if (!risultato.HasValue) return;
-                Reti.CambiaPasswordIngressofnz(r, risultato.Value.richiedePasswordIngresso, risultato.Value.nuovaPassword);
+                Reti.CambiaPasswordIngressofnz(r, risultato.Value.richiedepassword, risultato.Value.password);
                 RicaricaElenco();
             }
 
@@ -475,7 +475,7 @@ namespace BriroTia
             foreach (var strada in Strade.ElencoAttivefnz())
             {
                 var item = new ListViewItem(Strade.Etichettafnz(strada.Tipo)) { Tag = strada };
-                string velocita = strada.Tipo == TipoStrada.Usb || strada.Tipo == TipoStrada.Lan ? "veloce" : (strada.Tipo == TipoStrada.Vpn ? "media" : "lenta");
+                string velocita = strada.Tipo == TipoStrada.Wifi || strada.Tipo == TipoStrada.Cavo ? "veloce" : (strada.Tipo == TipoStrada.Vpn ? "media" : "lenta");
                 item.SubItems.Add(velocita);
                 item.ForeColor = Strade.Colorefnz(strada.Tipo);
                 elencostrade.Items.Add(item);

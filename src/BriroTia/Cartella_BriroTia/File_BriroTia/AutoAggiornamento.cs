@@ -442,3 +442,31 @@ internal static class AutoAggiornamento
         else { Thread t = new(() => azione()) { IsBackground = true }; t.SetApartmentState(ApartmentState.STA); t.Start(); }
     }
 }
+
+// Il manifest pubblicato dal sito degli aggiornamenti.
+internal sealed class ManifestAggiornamento
+{
+    [System.Text.Json.Serialization.JsonPropertyName("versione")]
+    public string Versione { get; set; } = "";
+    [System.Text.Json.Serialization.JsonPropertyName("versioneminima")]
+    public string VersioneMinima { get; set; } = "";
+    [System.Text.Json.Serialization.JsonPropertyName("sha256installer")]
+    public string Sha256Installer { get; set; } = "";
+    [System.Text.Json.Serialization.JsonPropertyName("urlinstaller")]
+    public string UrlInstaller { get; set; } = "";
+}
+
+// cfg/cfg_autoaggiornamento_BriroTia.json
+internal sealed class ContenutoAutoAggiornamentoCfg
+{
+    [System.Text.Json.Serialization.JsonPropertyName("attivo")]
+    public bool Attivo { get; set; } = true;
+    [System.Text.Json.Serialization.JsonPropertyName("intervallocontrollore")]
+    public int IntervalloControlloOre { get; set; } = 24;
+    [System.Text.Json.Serialization.JsonPropertyName("urlmanifest")]
+    public string UrlManifest { get; set; } = "https://aggiornamenti.example/brirotia/manifest.json";
+    [System.Text.Json.Serialization.JsonPropertyName("portaaggiornamento")]
+    public int PortaAggiornamento { get; set; } = 47901;
+    [System.Text.Json.Serialization.JsonPropertyName("dimensionemassimamb")]
+    public int DimensioneMassimaMb { get; set; } = 200;
+}

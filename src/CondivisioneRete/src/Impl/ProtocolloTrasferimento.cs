@@ -195,7 +195,7 @@ internal static class ProtocolloTrasferimento
                     break;
                 }
 
-                byte[] parte = letti == buffer.Length ? buffer : buffer[..letti];
+                byte[] parte = letti == buffer.Length ? buffer : buffer.AsSpan(0, letti).ToArray();
                 scriviframefnz(flusso, Sicurezza.Cifrafnz(chiaveaes, parte));
                 restanti -= letti;
                 if (primo)
@@ -286,7 +286,7 @@ internal static class ProtocolloTrasferimento
             throw new ArgumentException("hash file non valido");
         }
 
-        ImpostazioniUtente impostazioni = Impostazioni.Correntifnz();
+        ContenutoImpostazioniCfg impostazioni = Impostazioni.Correntifnz();
         string cartellastaging = Path.Combine(impostazioni.CartellaDestinazione, "_staging");
         if (!Directory.Exists(cartellastaging))
         {
@@ -308,7 +308,7 @@ internal static class ProtocolloTrasferimento
     {
         try
         {
-            ImpostazioniUtente impostazioni = Impostazioni.Correntifnz();
+            ContenutoImpostazioniCfg impostazioni = Impostazioni.Correntifnz();
             string cartellaStaging = Path.Combine(impostazioni.CartellaDestinazione, "_staging");
             if (Directory.Exists(cartellaStaging) && !Directory.EnumerateFileSystemEntries(cartellaStaging).Any())
             {
@@ -318,5 +318,17 @@ internal static class ProtocolloTrasferimento
         catch (Exception)
         {
         }
+    }
+}
+
+// Lanciata dalla valutazione della via durante l'invio: un indirizzo migliore del destinatario
+// risponde e l'invio riprende su quello con i file non ancora confermati.
+internal sealed class CambioViaRichiestoException : Exception
+{
+    internal string NuovoIp { get; }
+
+    internal CambioViaRichiestoException(string nuovoip) : base("cambio via verso " + nuovoip)
+    {
+        NuovoIp = nuovoip;
     }
 }

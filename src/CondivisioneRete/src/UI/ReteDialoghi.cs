@@ -8,7 +8,7 @@ internal static class ReteDialoghi
     // null se annullato
     internal static
     (string nome, bool richiedepasswordingresso, string password, bool richiedepasswordtrasferimento,
-        bool predefinita, PolicyOrigineFileRete)? CreaDialogoNuovaretefnz(IWin32Window proprietario)
+        bool predefinita, PolicyOrigineFileRete policy)? CreaDialogoNuovaretefnz(IWin32Window proprietario)
     {
         (string nome, bool richiedepasswordingresso, string password, bool richiedepasswordtrasferimento,
             bool predefinita, PolicyOrigineFileRete)? risultato = null;
@@ -53,7 +53,7 @@ internal static class ReteDialoghi
             16);
         y += 26;
 
-        CheckBox spuntapredefinita = Comuni.AggiungiCheckboxfnz(finestra, "Usa sempre questa rete (predefinita)", y);
+        CheckBox spuntapredefinita = Comuni.AggiungiCheckboxfnz(finestra, "Usa sempre questa rete (predefinita)", y, false);
         y += 30;
 
         Comuni.AggiungiEtichettafnz(finestra, "Dopo invio riuscito, il file di origine:", y, 16);
@@ -127,7 +127,7 @@ internal static class ReteDialoghi
             y += 32;
         }
 
-        CheckBox spuntausasempre = Comuni.AggiungiCheckboxfnz(finestra, "Usa sempre questa rete", y);
+        CheckBox spuntausasempre = Comuni.AggiungiCheckboxfnz(finestra, "Usa sempre questa rete", y, false);
         y += 34;
 
         Button ok = Comuni.CreaPulsanteDialogofnz("Entra", Colori.globottoneprimario, 172, y);
