@@ -16,6 +16,7 @@ internal static class Ambiente
         Environment.SetEnvironmentVariable("HOME", gloradice);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(gloradice, "dati"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(gloradice, "config"));
+        LogDiagnostico.Inizializzafnz();
     }
 
     internal static string CartellaNuovafnz(string nome)

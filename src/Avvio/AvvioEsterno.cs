@@ -34,6 +34,24 @@ internal static class AvvioEsterno
         return false;
     }
 
+    // Un'istanza attiva tiene aperto il tubo di ascolto: vale anche dove il mutex globale non e' condiviso tra processi (Mono).
+    internal static bool IstanzaInAscoltofnz()
+    {
+        try
+        {
+            using NamedPipeClientStream tubo = new(".", glonomepipe, PipeDirection.Out);
+            tubo.Connect(200);
+            tubo.Dispose();
+            // L'istanza attiva riapre il tubo dopo questa prova: l'inoltro che segue aspetta che sia pronto.
+            Thread.Sleep(300);
+            return true;
+        }
+        catch
+        {
+            return false;
+        }
+    }
+
     internal static void InoltraAIstanzaAttivafnz(string[] percorsi)
     {
         try

@@ -7,6 +7,7 @@ internal static class Programma
     {
         string nomemutex = "Global\\BriroTia";
         using System.Threading.Mutex istanza = new System.Threading.Mutex(true, nomemutex, out bool primaistanza);
+        primaistanza = primaistanza && !AvvioEsterno.IstanzaInAscoltofnz();
         bool esci = args.Length == 1 && args[0] == "--esci";
         if (!primaistanza)
         {

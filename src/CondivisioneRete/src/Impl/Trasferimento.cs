@@ -181,6 +181,8 @@ internal static partial class Trasferimento
     // Invio in background a ogni destinatario; al ritorno il conteggio degli attivi e' gia' aumentato.
     internal static void InviaAiDispositivifnz(List<DispositivoCatalogo> destinatari, string nomerete, List<VoceFileInvio> file)
     {
+        // Copia: il chiamante svuota il proprio elenco appena l'invio e' avviato.
+        file = new List<VoceFileInvio>(file);
         foreach (DispositivoCatalogo destinatario in destinatari)
         {
             cambiaattivifnz(+1);
@@ -607,6 +609,8 @@ internal static partial class Trasferimento
             Cronologia.Registrafnz("ricevuto", saluto.NomeMittente, rete.Nome, descrittore.Nome, pubblicato ? "OK" : "ERRORE");
             ProtocolloTrasferimento.scrivimessaggiocifratofnz(flusso, chiaveaes, new MessaggioEsitoFile { Nome = descrittore.Nome, Ricevuto = true, Pubblicato = pubblicato });
         }
+        // Passo di chiusura del mittente: la connessione si chiude dopo averlo letto.
+        try { ProtocolloTrasferimento.leggimessaggiocifratofnz<MessaggioPasso>(flusso, chiaveaes); } catch (Exception) { }
         ProtocolloTrasferimento.ripulisciStagingSeVuotafnz();
         notificafnz($"Ricevuti {pubblicati} di {metadati.File.Count} file da {saluto.NomeMittente}");
     }
