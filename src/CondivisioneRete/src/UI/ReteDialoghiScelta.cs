@@ -10,14 +10,14 @@ internal static class ReteDialoghiScelta
     internal static string? CreaDialogoScegliDispositivofnz(IWin32Window proprietario, List<DispositivoCatalogo> dispositivi)
     {
         List<(string Nome, string Id)> coppie = dispositivi.Select(d => (d.Nome, d.Id)).ToList();
-        int indice = scegliindicefnz(proprietario, "Blocca dispositivo", "Dispositivo da bloccare:",
+        int indice = scegliindicefnz(proprietario, "Blocca dispositivo", "Dispositivo da bloccare:", "Dispositivo",
             dispositivi.Select(d => Comuni.NomeConCodicefnz(d.Nome, d.Id, coppie)).ToList());
         return indice < 0 ? null : dispositivi[indice].Id;
     }
 
     internal static ReteScoperta? CreaDialogoScegliReteScopertafnz(IWin32Window proprietario, List<ReteScoperta> reti)
     {
-        int indice = scegliindicefnz(proprietario, "Blocca rete", "Rete da bloccare:", reti.Select(r => r.NomeVisualizzato).ToList());
+        int indice = scegliindicefnz(proprietario, "Blocca rete", "Rete da bloccare:", "Rete", reti.Select(r => r.NomeVisualizzato).ToList());
         return indice < 0 ? null : reti[indice];
     }
 
@@ -72,12 +72,12 @@ internal static class ReteDialoghiScelta
     }
 
     // Elenco scuro con una voce per riga: indice della voce scelta, -1 se annullato.
-    private static int scegliindicefnz(IWin32Window proprietario, string titolo, string etichetta, List<string> voci)
+    private static int scegliindicefnz(IWin32Window proprietario, string titolo, string etichetta, string colonna, List<string> voci)
     {
         int risultato = -1;
         using Form finestra = Comuni.CreaFinestraBasefnz(titolo, 360, 260);
         Comuni.AggiungiEtichettafnz(finestra, etichetta, 14, 16);
-        ListView elenco = creaelencofnz(34, 328, 170, titolo);
+        ListView elenco = creaelencofnz(34, 328, 170, colonna);
         foreach (string voce in voci)
         {
             elenco.Items.Add(new ListViewItem(voce));
