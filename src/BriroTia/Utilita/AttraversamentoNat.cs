@@ -187,7 +187,9 @@ internal static class AttraversamentoNat
             {
                 gloportamappata = servizio;
             }
-            LogDiagnostico.Scrivifnz("AttraversamentoNat", "UPnP apertura porta", "OK", $"TCP 47900 -> {iplocale}");
+            string risposta = await chiamasoapfnz(servizio.Value, "GetExternalIPAddress", "");
+            string esterno = Regex.Match(risposta, "<NewExternalIPAddress>([^<]*)</NewExternalIPAddress>").Groups[1].Value;
+            LogDiagnostico.Scrivifnz("AttraversamentoNat", "UPnP apertura porta", "OK", $"TCP 47900 -> {iplocale} (indirizzo esterno {esterno})");
         }
         catch (Exception eccezione)
         {
@@ -253,7 +255,8 @@ internal static class AttraversamentoNat
         return null;
     }
 
-    private static async Task chiamasoapfnz((string UrlControllo, string TipoServizio) servizio, string azione, string argomenti)
+    // Corpo della risposta SOAP dell'azione.
+    private static async Task<string> chiamasoapfnz((string UrlControllo, string TipoServizio) servizio, string azione, string argomenti)
     {
         string corpo = "<?xml version=\"1.0\"?><s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\" s:encodingStyle=\"http://schemas.xmlsoap.org/soap/encoding/\">"
             + $"<s:Body><u:{azione} xmlns:u=\"{servizio.TipoServizio}\">{argomenti}</u:{azione}></s:Body></s:Envelope>";
@@ -261,6 +264,7 @@ internal static class AttraversamentoNat
         richiesta.Headers.TryAddWithoutValidation("SOAPAction", $"\"{servizio.TipoServizio}#{azione}\"");
         using HttpResponseMessage risposta = await glohttp.SendAsync(richiesta);
         risposta.EnsureSuccessStatusCode();
+        return await risposta.Content.ReadAsStringAsync();
     }
 
     // Indirizzo di questo dispositivo sulla strada del router (stessa parte di rete), o il migliore.
