@@ -215,11 +215,17 @@ internal static class Discovery
             bool attivo = false;
             try
             {
-                string ip = RuoloServer.CatalogoRosterfnz(nomerete).FirstOrDefault(d => d.Id == id)?.Ip ?? "";
-                if (!string.IsNullOrEmpty(ip))
+                DispositivoCatalogo? dispositivo = RuoloServer.CatalogoRosterfnz(nomerete).FirstOrDefault(d => d.Id == id);
+                if (!string.IsNullOrEmpty(dispositivo?.Ip))
                 {
                     using TcpClient prova = new();
-                    attivo = prova.ConnectAsync(ip, 47900).Wait(glotimeoutverificamillisecondi) && prova.Connected;
+                    attivo = prova.ConnectAsync(dispositivo!.Ip, 47900).Wait(glotimeoutverificamillisecondi) && prova.Connected;
+                }
+                // Senza collegamento diretto risponde anche tramite il server della rete.
+                if (!attivo && dispositivo != null)
+                {
+                    using Socket? tramite = AttraversamentoNat.ConnettiTramiteRelayfnz(nomerete, dispositivo);
+                    attivo = tramite != null;
                 }
             }
             catch (Exception)
