@@ -38,6 +38,33 @@ internal static class Finestra
         return finestra.Invoke(new Func<object?>(() => info.Invoke(finestra, argomenti)));
     }
 
+    // Come l'utente: attende il messaggio che contiene il testo, ne preme il pulsante e restituisce il testo intero.
+    internal static string Rispondifnz(string contiene, string pulsante, int millisecondi = 15000)
+    {
+        FormPrincipale finestra = Principalefnz();
+        DateTime limite = DateTime.Now.AddMilliseconds(millisecondi);
+        while (DateTime.Now < limite)
+        {
+            string? trovato = (string?)finestra.Invoke(new Func<string?>(() =>
+            {
+                foreach (Form aperta in Application.OpenForms.Cast<Form>().ToList())
+                {
+                    Label? etichetta = aperta.Controls.OfType<Label>().FirstOrDefault(l => l.Text.Contains(contiene));
+                    Button? bottone = aperta.Controls.OfType<Button>().FirstOrDefault(b => b.Text == pulsante);
+                    if (etichetta != null && bottone != null)
+                    {
+                        bottone.PerformClick();
+                        return etichetta.Text;
+                    }
+                }
+                return null;
+            }));
+            if (trovato != null) return trovato;
+            Thread.Sleep(100);
+        }
+        throw new TimeoutException("nessun messaggio con: " + contiene);
+    }
+
     // La rete attiva, scelta come dalla schermata Reti.
     internal static void ReteAttivafnz(Rete rete) => Chiamafnz("aggiornareteattivafnz", rete);
 }

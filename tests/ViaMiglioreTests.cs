@@ -59,7 +59,6 @@ public class ViaMiglioreTests
         string[] ricevuti = Directory.GetFiles(Impostazioni.Correntifnz().CartellaDestinazione).Select(Path.GetFileName).OrderBy(n => n).ToArray()!;
         Assert.Equal(new[] { "grande.bin", "piccolo.txt" }, ricevuti);
         Assert.Equal(6 * 1024 * 1024, new FileInfo(Path.Combine(Impostazioni.Correntifnz().CartellaDestinazione, "grande.bin")).Length);
-        string percorsolog = Path.Combine(Comuni.CartellaDatifnz(), "log", "log_BriroTia.json");
-        Assert.True(SpinWait.SpinUntil(() => { try { return File.ReadAllText(percorsolog).Contains("Locale: 127.0.0.1 -\\u003E " + lan); } catch (IOException) { return false; } }, 5000));
+        Assert.Equal(lan, RuoloServer.CatalogoRetefnz(rete.Nome).Single(d => d.Id == destinatario.Id).Ip);
     }
 }

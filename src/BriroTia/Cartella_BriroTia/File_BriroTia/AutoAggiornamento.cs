@@ -70,6 +70,36 @@ internal static class AutoAggiornamento
     {
         if (string.IsNullOrEmpty(ip) || porta <= 0) return;
         lock (glolucchetto) glopeer[ip] = (versione ?? "", porta, DateTime.Now);
+        if (VersioneNonAggiornatafnz(versione ?? "")) offriaggiornamentofnz(ip);
+    }
+
+    private static readonly HashSet<string> glooffertefatte = new();
+
+    // Un peer con versione precedente riceve l'offerta dell'installer verificato gia' scaricato, una volta per versione.
+    private static void offriaggiornamentofnz(string ip)
+    {
+        string percorso = percorsocopiainstallerfnz();
+        string versione = gloversioneultimanota;
+        if (string.IsNullOrEmpty(versione) || !File.Exists(percorso)) return;
+        lock (glolucchetto)
+        {
+            if (!glooffertefatte.Add(ip + "|" + versione)) return;
+        }
+        _ = Task.Run(() =>
+        {
+            try
+            {
+                byte[] dati = File.ReadAllBytes(percorso);
+                using var client = new TcpClient();
+                if (!client.ConnectAsync(ip, 47900).Wait(5000)) return;
+                using NetworkStream flusso = client.GetStream();
+                ProtocolloTrasferimento.scrivijsonfnz(flusso, new OffertaAggiornamento { Versione = versione, Sha256 = sha256filefnz(percorso), HaiByte = true });
+                flusso.Write(BitConverter.GetBytes((long)dati.Length), 0, 8);
+                flusso.Write(dati, 0, dati.Length);
+                LogDiagnostico.Scrivifnz("AutoAggiornamento", "offerta aggiornamento a peer", "OK", ip + " versione " + versione);
+            }
+            catch (Exception ex) { LogDiagnostico.Scrivifnz("AutoAggiornamento", "offerta aggiornamento a peer " + ip, "ERRORE", ex.Message); }
+        });
     }
 
     // Confronto di versioni per segmenti: 1 se a>b, -1 se a<b, 0 se uguali.

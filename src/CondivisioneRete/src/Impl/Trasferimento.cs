@@ -301,6 +301,8 @@ internal static partial class Trasferimento
                 // Si riprende sul nuovo indirizzo con i soli file non ancora confermati.
                 LogDiagnostico.Scrivifnz("Trasferimento", "cambio via", "OK", $"{destinatario.Nome}: {ip} -> {cambio.NuovoIp}, {dainviare.Count} file da riprendere");
                 ip = cambio.NuovoIp;
+                // Il catalogo adotta la via migliore, cosi' anche l'elenco la mostra.
+                RuoloServer.AggiornaCatalogofnz(nomerete, new DispositivoCatalogo { Id = destinatario.Id, Nome = destinatario.Nome, Ip = ip, UltimoVisto = DateTime.Now });
             }
         }
         return noninviati;
