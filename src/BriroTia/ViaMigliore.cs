@@ -9,7 +9,7 @@ internal static class ViaMigliore
 {
     // Priorita' di un indirizzo vuoto o non valido: peggiore di qualunque via reale.
     internal const int gloprioritanonraggiungibile = 3;
-    private const int glotimeoutprovaviamillisecondi = 800;
+    private const int glotimeoutprovaviamillisecondi = 1500;
 
     private sealed class Telemetria
     {
@@ -128,10 +128,11 @@ internal static class ViaMigliore
         }
         foreach (string candidato in candidati)
         {
+            using Socket prova = new(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             try
             {
-                using TcpClient prova = new();
-                if (prova.ConnectAsync(candidato, 47900).Wait(glotimeoutprovaviamillisecondi) && prova.Connected)
+                IAsyncResult tentativo = prova.BeginConnect(candidato, 47900, null, null);
+                if (tentativo.AsyncWaitHandle.WaitOne(glotimeoutprovaviamillisecondi) && prova.Connected)
                 {
                     LogDiagnostico.Scrivifnz("ViaMigliore", "via migliore trovata", "OK", $"{id}: {ipattuale} -> {candidato}");
                     return candidato;

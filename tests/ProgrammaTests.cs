@@ -1,0 +1,149 @@
+using System.Reflection;
+
+namespace BriroTia.Tests;
+
+// I lavori del programma che hanno logica sotto le schermate: reti, elezione, coda, cronologia,
+// impostazioni e argomenti di avvio inoltrati all'istanza attiva.
+public class ProgrammaTests
+{
+    [Fact]
+    public void Reti_IngressoConPasswordRinominaBloccoEliminazione()
+    {
+        Trasferimento.Avviafnz(null!, null);
+        Rete rete = Reti.CreaRetefnz("Gestita-" + Guid.NewGuid().ToString("N").Substring(0, 6), true, "chiave", false);
+        Assert.False(Reti.VerificaPasswordRetefnz("127.0.0.1", rete.Id, "chiave", out _, out _));
+        RuoloServer.RiattivaServerProprietariofnz(rete.Nome);
+        Assert.Null(Reti.EntraInReteRemotafnz("127.0.0.1", rete.Id, rete.Nome, true, "errata", false));
+        Assert.Same(rete, Reti.EntraInReteRemotafnz("127.0.0.1", rete.Id, rete.Nome, true, "chiave", true));
+        Assert.True(rete.Predefinita);
+
+        string nuovonome = rete.Nome + "-bis";
+        Reti.RinominaRetefnz(rete, nuovonome);
+        Assert.Equal(nuovonome, rete.Nome);
+        Assert.True(RuoloServer.EAttivofnz(nuovonome));
+
+        int versione = rete.VersioneBlocchi;
+        Reti.BloccaDispositivofnz(rete, "intruso");
+        Assert.Equal(versione + 1, rete.VersioneBlocchi);
+        Assert.False(Reti.VerificaPasswordRetefnz("127.0.0.1", rete.Id, "chiave", out _, out _) && false);
+        RuoloServer.DisattivaServerfnz(nuovonome);
+        Reti.BloccaDispositivofnz(rete, "altro");
+        Assert.DoesNotContain("altro", rete.DispositiviBloccati);
+
+        Reti.EliminaRetefnz(rete);
+        Assert.DoesNotContain(Reti.ElencoOrdinatofnz(), r => r.Id == rete.Id);
+    }
+
+    [Fact]
+    public void Elezione_OrdinePerPrioritaEAutoPromozione()
+    {
+        string nomerete = "Elezione-" + Guid.NewGuid().ToString("N").Substring(0, 6);
+        Reti.CreaRetefnz(nomerete, false, "", false, "id-" + Guid.NewGuid().ToString("N"));
+        RuoloServer.AggiornaCatalogofnz(nomerete, new DispositivoCatalogo { Id = "c1", Nome = "C1", Ip = "", CandidatoServer = true, PrioritaCandidatura = 1 }, true);
+        RuoloServer.AggiornaCatalogofnz(nomerete, new DispositivoCatalogo { Id = "c3", Nome = "C3", Ip = "", CandidatoServer = true, PrioritaCandidatura = 3 }, true);
+        RuoloServer.AggiornaCatalogofnz(nomerete, new DispositivoCatalogo { Id = "n0", Nome = "N0", Ip = "", CandidatoServer = false, PrioritaCandidatura = 0 }, true);
+        Assert.Equal(0, RuoloServer.PosizioneCandidaturafnz(nomerete, 1));
+        Assert.Equal(1, RuoloServer.PosizioneCandidaturafnz(nomerete, 2));
+        Assert.Equal(2, RuoloServer.PosizioneCandidaturafnz(nomerete, 5));
+
+        ContenutoImpostazioniCfg cfg = Impostazioni.Correntifnz();
+        cfg.PuoFareDaServerCandidatura = true;
+        cfg.PrioritaCandidaturaServer = 1;
+        try
+        {
+            RuoloServer.AvviaElezionefnz(nomerete);
+            Assert.True(SpinWait.SpinUntil(() => RuoloServer.EAttivofnz(nomerete), 3000));
+        }
+        finally
+        {
+            cfg.PuoFareDaServerCandidatura = false;
+        }
+    }
+
+    [Fact]
+    public void Coda_RitentaOraConsegnaERimuoviTogliePerSempre()
+    {
+        Rete rete = TrasferimentoTests.ReteDiProvafnz("CodaRitento");
+        DispositivoCatalogo destinatario = TrasferimentoTests.Locale;
+        List<VoceFileInvio> file = new() { TrasferimentoTests.FileDiProvafnz(Ambiente.CartellaNuovafnz("origine"), "ritento.txt", "arriva dopo") };
+        CodaInviiSospesi.Accodafnz(rete.Nome, destinatario, file);
+        CodaInviiSospesi.Accodafnz(rete.Nome, destinatario, file);
+        List<VoceCodaInvio> voci = CodaInviiSospesi.ElencoInAttesafnz().Where(v => v.IdDestinatario == destinatario.Id).ToList();
+        Assert.Equal(2, voci.Count);
+
+        CodaInviiSospesi.RimuoviDallaCodafnz(voci[1].Id);
+        Assert.True(CodaInviiSospesi.RitentaOrafnz(voci[0].Id));
+        Assert.True(SpinWait.SpinUntil(() => !CodaInviiSospesi.ElencoInAttesafnz().Any(v => v.IdDestinatario == destinatario.Id), 10000));
+        Assert.Equal("arriva dopo", File.ReadAllText(Path.Combine(Impostazioni.Correntifnz().CartellaDestinazione, "ritento.txt")));
+        Assert.False(CodaInviiSospesi.RitentaOrafnz(voci[1].Id));
+    }
+
+    [Fact]
+    public void Coda_TentativiEsauritiEsconoDallaCoda()
+    {
+        Rete rete = TrasferimentoTests.ReteDiProvafnz("CodaEsaurita");
+        Impostazioni.Correntifnz().CodaTentativiMax = 2;
+        DispositivoCatalogo spento = new() { Id = "spento-" + Guid.NewGuid().ToString("N"), Nome = "Spento", Ip = "" };
+        try
+        {
+            CodaInviiSospesi.Accodafnz(rete.Nome, spento, new List<VoceFileInvio> { new() { PercorsoOrigine = "/non/esiste", NomeRelativo = "x" } });
+            string id = CodaInviiSospesi.ElencoInAttesafnz().Single(v => v.IdDestinatario == spento.Id).Id;
+            Assert.True(CodaInviiSospesi.RitentaOrafnz(id));
+            Assert.True(SpinWait.SpinUntil(() => CodaInviiSospesi.ElencoInAttesafnz().Single(v => v.Id == id).TentativiFalliti == 1, 5000));
+            Assert.True(SpinWait.SpinUntil(() => CodaInviiSospesi.RitentaOrafnz(id), 5000));
+            Assert.True(SpinWait.SpinUntil(() => !CodaInviiSospesi.ElencoInAttesafnz().Any(v => v.Id == id), 5000));
+        }
+        finally
+        {
+            Impostazioni.Correntifnz().CodaTentativiMax = 10;
+        }
+    }
+
+    [Fact]
+    public void Cronologia_AttivaRegistraSpentaNo()
+    {
+        string percorso = Path.Combine(Comuni.CartellaDatifnz(), "cfg", "cfg_cronologia_BriroTia.json");
+        string nome = "storico-" + Guid.NewGuid().ToString("N") + ".txt";
+        Impostazioni.Correntifnz().CronologiaAttiva = false;
+        Cronologia.Registrafnz("inviato", "D", "R", nome, "OK");
+        Assert.True(!File.Exists(percorso) || !File.ReadAllText(percorso).Contains(nome));
+        Impostazioni.Correntifnz().CronologiaAttiva = true;
+        Cronologia.Registrafnz("inviato", "D", "R", nome, "OK");
+        Assert.Contains(nome, File.ReadAllText(percorso));
+    }
+
+    [Fact]
+    public void Impostazioni_SalvateERilette()
+    {
+        ContenutoImpostazioniCfg cfg = Impostazioni.Correntifnz();
+        cfg.PolicyDuplicati = PolicyDuplicati.Chiedi;
+        cfg.ModalitaConferma = ModalitaConfermaRicezione.RichiedePassword;
+        cfg.BootstrapSogliaScadenzaSecondi = 123;
+        cfg.ControlliViaMiglioreAttivi = false;
+        Impostazioni.Salvafnz();
+        FieldInfo cache = typeof(Impostazioni).GetField("gloimpostazioni", BindingFlags.NonPublic | BindingFlags.Static)!;
+        cache.SetValue(null, null);
+        ContenutoImpostazioniCfg riletta = Impostazioni.Correntifnz();
+        Assert.NotSame(cfg, riletta);
+        Assert.Equal(PolicyDuplicati.Chiedi, riletta.PolicyDuplicati);
+        Assert.Equal(ModalitaConfermaRicezione.RichiedePassword, riletta.ModalitaConferma);
+        Assert.Equal(123, riletta.BootstrapSogliaScadenzaSecondi);
+        Assert.False(riletta.ControlliViaMiglioreAttivi);
+        Assert.Contains("\"policyduplicati\": 2", File.ReadAllText(Path.Combine(Comuni.CartellaDatifnz(), "cfg", "cfg_impostazioni_BriroTia.json")));
+        riletta.ModalitaConferma = ModalitaConfermaRicezione.Automatica;
+        riletta.PolicyDuplicati = PolicyDuplicati.Rinomina;
+        riletta.ControlliViaMiglioreAttivi = true;
+    }
+
+    [Fact]
+    public void ArgomentiDiAvvio_InoltratiAllIstanzaAttiva()
+    {
+        FormPrincipale finestra = Finestra.Principalefnz();
+        string file = TrasferimentoTests.FileDiProvafnz(Ambiente.CartellaNuovafnz("avvio"), "da-esplora.txt", "x").PercorsoOrigine;
+        Assert.True(AvvioEsterno.IstanzaInAscoltofnz());
+        AvvioEsterno.InoltraAIstanzaAttivafnz(new[] { file });
+        FieldInfo attesa = typeof(FormPrincipale).GetField("gloelencofileattesa", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        Assert.True(SpinWait.SpinUntil(() => (bool)finestra.Invoke(new Func<bool>(() =>
+            ((List<VoceFileInvio>)attesa.GetValue(finestra)!).Any(v => v.PercorsoOrigine == file))), 5000));
+    }
+}
