@@ -55,7 +55,8 @@ internal static class Messaggio
         etichetta.Left = glomarginebordo;
         etichetta.Top = glomarginebordo;
         etichetta.MaximumSize = new System.Drawing.Size(glolarghezzamassimatesto, 0);
-        etichetta.AutoSize = true;
+        // Dimensione misurata con l'a capo: l'AutoSize con MaximumSize di Mono non va a capo.
+        etichetta.Size = System.Windows.Forms.TextRenderer.MeasureText(testo, finestra.Font, new System.Drawing.Size(glolarghezzamassimatesto, 0), System.Windows.Forms.TextFormatFlags.WordBreak);
         etichetta.ForeColor = Colori.glotestoetichette;
         finestra.Controls.Add(etichetta);
         int larghezzapulsanti = pulsanti.Length * glolarghezzapulsante + (pulsanti.Length - 1) * glodistanzapulsanti;
