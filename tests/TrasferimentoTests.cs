@@ -206,6 +206,44 @@ public class TrasferimentoCasiTests
     }
 
     [Fact]
+    public void PausaEInterruzione_FileNonInviatiRestituiti()
+    {
+        Rete rete = TrasferimentoTests.ReteDiProvafnz("Interrotto");
+        List<VoceFileInvio> file = new() { TrasferimentoTests.FileDiProvafnz(Ambiente.CartellaNuovafnz("origine"), "lungo.bin", new string('l', 3 * 1024 * 1024)) };
+        List<VoceFileInvio> restituiti = new();
+        bool? senzaerrori = null;
+        using ManualResetEventSlim concluso = new();
+        Action<List<VoceFileInvio>> gestorefile = voci => { lock (restituiti) restituiti.AddRange(voci); };
+        Action<bool> gestorefine = esito => { senzaerrori = esito; concluso.Set(); };
+        Trasferimento.AlFileNonInviatifnz += gestorefile;
+        Trasferimento.AlTuttiTrasferimentiConclusifnz += gestorefine;
+        try
+        {
+            Trasferimento.AvviaBatchProgressofnz(file[0].Dimensione, 1, 1, "");
+            Assert.True(Trasferimento.TogglePausafnz());
+            Trasferimento.InviaAiDispositivifnz(new List<DispositivoCatalogo> { TrasferimentoTests.Locale }, rete.Nome, file);
+            Assert.True(Trasferimento.ConteggioAttivifnz() > 0);
+            Thread.Sleep(1000);
+            Assert.False(concluso.IsSet);
+            Trasferimento.Interrompifnz();
+            Assert.True(concluso.Wait(10000));
+        }
+        finally
+        {
+            Trasferimento.AlFileNonInviatifnz -= gestorefile;
+            Trasferimento.AlTuttiTrasferimentiConclusifnz -= gestorefine;
+            if (Trasferimento.ConteggioAttivifnz() > 0) Trasferimento.Interrompifnz();
+        }
+        Assert.False(senzaerrori);
+        Assert.Equal("lungo.bin", Assert.Single(restituiti).NomeRelativo);
+        Assert.Contains(Trasferimento.MotiviErroreUltimoBatchfnz(), m => m.Contains("interrotto"));
+        Assert.False(File.Exists(Path.Combine(Impostazioni.Correntifnz().CartellaDestinazione, "lungo.bin")));
+        // A lavoro concluso la pausa e' tolta: il prossimo interruttore la rimette.
+        Assert.True(Trasferimento.TogglePausafnz());
+        Assert.False(Trasferimento.TogglePausafnz());
+    }
+
+    [Fact]
     public void Sicurezza_AndataRitornoEManomissione()
     {
         byte[] chiave = new byte[32];
