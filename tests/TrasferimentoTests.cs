@@ -275,12 +275,14 @@ public class TrasferimentoCasiTests
         Assert.True(chiedifnz<RispostaListaBlocchi>(new RichiestaListaBlocchi { IdRete = protetta.Id })!.Autorevole);
         Assert.Empty(chiedifnz<RispostaCatalogo>(new RichiestaCatalogo { NomeRete = "nessuna" })!.Dispositivi);
 
+        int prima = ConsegneInAttesa.ContafnzInConsegna();
         ConsegneInAttesa.Aggiungifnz("ricevente", "R", "hash-smista", "/nessun/file", "f", false);
+        Assert.Equal(prima + 1, ConsegneInAttesa.ContafnzInConsegna());
         using (System.Net.Sockets.TcpClient cliente = new("127.0.0.1", 47900))
         {
             ProtocolloTrasferimento.scrivijsonfnz(cliente.GetStream(), new ConsegnaEsito { IdRicevente = "ricevente", Hash = "hash-smista", Esito = "pubblicato" });
         }
-        SpinWait.SpinUntil(() => ConsegneInAttesa.ContafnzInConsegna() == 0, 5000);
-        Assert.Equal(0, ConsegneInAttesa.ContafnzInConsegna());
+        SpinWait.SpinUntil(() => ConsegneInAttesa.ContafnzInConsegna() == prima, 5000);
+        Assert.Equal(prima, ConsegneInAttesa.ContafnzInConsegna());
     }
 }

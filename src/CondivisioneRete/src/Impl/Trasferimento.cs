@@ -37,6 +37,7 @@ internal static partial class Trasferimento
     private static bool glointerrotto;
     private static readonly ManualResetEventSlim glononinpausa = new(true);
     private static readonly List<string> glomotivibatch = new();
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, object> glolucchettistaging = new();
     // Avanzamento del lavoro in corso.
     private static long globytetotali;
     private static long globytefatti;
@@ -569,52 +570,68 @@ internal static partial class Trasferimento
         int pubblicati = 0;
         foreach (DescrittoreFile descrittore in metadati.File)
         {
-            string chiaveconsegna = metadati.IdBatch + ":" + descrittore.Hash;
-            iniziafilefnz(descrittore);
-            string staging = ProtocolloTrasferimento.percorsostagingfnz(descrittore.Hash);
-            RegistroConsegne.SegnaStagingfnz(chiaveconsegna);
-            if (!ProtocolloTrasferimento.ricevifilefnz(flusso, chiaveaes, descrittore))
+            // Lo staging e' per hash: dopo un cambio di via la sessione nuova aspetta che la vecchia lo lasci.
+            lock (glolucchettistaging.GetOrAdd(descrittore.Hash, _ => new object()))
             {
-                ProtocolloTrasferimento.eliminastagingfnz(staging);
-                RegistroConsegne.SegnaRifiutatofnz(chiaveconsegna);
-                Cronologia.Registrafnz("ricevuto", saluto.NomeMittente, rete.Nome, descrittore.Nome, "ERRORE");
-                break;
+                if (!ricevifilesessionefnz(flusso, chiaveaes, saluto, rete!, metadati.IdBatch, descrittore, sessione, ref pubblicati))
+                {
+                    break;
+                }
             }
-            lock (glolucchetto) { glofileconclusi++; }
-            bool pubblicato;
-            if (!string.Equals(ProtocolloTrasferimento.calcolahashfilefnz(staging), descrittore.Hash, StringComparison.OrdinalIgnoreCase))
-            {
-                LogDiagnostico.Scrivifnz("Trasferimento", "verifica hash", "ERRORE", descrittore.Nome + ": hash non corrispondente");
-                ProtocolloTrasferimento.eliminastagingfnz(staging);
-                pubblicato = false;
-            }
-            else if (RegistroConsegne.EGiaPubblicatofnz(chiaveconsegna))
-            {
-                // Ripresa dopo un cambio di via: il file e' gia' stato pubblicato in questo invio.
-                ProtocolloTrasferimento.eliminastagingfnz(staging);
-                ProtocolloTrasferimento.scrivimessaggiocifratofnz(flusso, chiaveaes, new MessaggioEsitoFile { Nome = descrittore.Nome, Ricevuto = true, Pubblicato = true });
-                continue;
-            }
-            else
-            {
-                pubblicato = Pubblicazionefile.PubblicaFilefnz(staging, descrittore.Nome, sessione, gloproprietario);
-            }
-            if (pubblicato)
-            {
-                RegistroConsegne.SegnaPubblicatofnz(chiaveconsegna);
-                pubblicati++;
-            }
-            else
-            {
-                RegistroConsegne.SegnaRifiutatofnz(chiaveconsegna);
-            }
-            Cronologia.Registrafnz("ricevuto", saluto.NomeMittente, rete.Nome, descrittore.Nome, pubblicato ? "OK" : "ERRORE");
-            ProtocolloTrasferimento.scrivimessaggiocifratofnz(flusso, chiaveaes, new MessaggioEsitoFile { Nome = descrittore.Nome, Ricevuto = true, Pubblicato = pubblicato });
         }
         // Passo di chiusura del mittente: la connessione si chiude dopo averlo letto.
         try { ProtocolloTrasferimento.leggimessaggiocifratofnz<MessaggioPasso>(flusso, chiaveaes); } catch (Exception) { }
         ProtocolloTrasferimento.ripulisciStagingSeVuotafnz();
         notificafnz($"Ricevuti {pubblicati} di {metadati.File.Count} file da {saluto.NomeMittente}");
+    }
+
+    // Un file della sessione: ricezione in staging, verifica dell'hash, pubblicazione ed esito al mittente.
+    // false quando il flusso non e' piu' utilizzabile.
+    private static bool ricevifilesessionefnz(NetworkStream flusso, byte[] chiaveaes, MessaggioSaluto saluto, Rete rete, string idbatch,
+        DescrittoreFile descrittore, SessionePubblicazione sessione, ref int pubblicati)
+    {
+        string chiaveconsegna = idbatch + ":" + descrittore.Hash;
+        iniziafilefnz(descrittore);
+        string staging = ProtocolloTrasferimento.percorsostagingfnz(descrittore.Hash);
+        RegistroConsegne.SegnaStagingfnz(chiaveconsegna);
+        if (!ProtocolloTrasferimento.ricevifilefnz(flusso, chiaveaes, descrittore))
+        {
+            ProtocolloTrasferimento.eliminastagingfnz(staging);
+            RegistroConsegne.SegnaRifiutatofnz(chiaveconsegna);
+            Cronologia.Registrafnz("ricevuto", saluto.NomeMittente, rete.Nome, descrittore.Nome, "ERRORE");
+            return false;
+        }
+        lock (glolucchetto) { glofileconclusi++; }
+        bool pubblicato;
+        if (!string.Equals(ProtocolloTrasferimento.calcolahashfilefnz(staging), descrittore.Hash, StringComparison.OrdinalIgnoreCase))
+        {
+            LogDiagnostico.Scrivifnz("Trasferimento", "verifica hash", "ERRORE", descrittore.Nome + ": hash non corrispondente");
+            ProtocolloTrasferimento.eliminastagingfnz(staging);
+            pubblicato = false;
+        }
+        else if (RegistroConsegne.EGiaPubblicatofnz(chiaveconsegna))
+        {
+            // Ripresa dopo un cambio di via: il file e' gia' stato pubblicato in questo invio.
+            ProtocolloTrasferimento.eliminastagingfnz(staging);
+            ProtocolloTrasferimento.scrivimessaggiocifratofnz(flusso, chiaveaes, new MessaggioEsitoFile { Nome = descrittore.Nome, Ricevuto = true, Pubblicato = true });
+            return true;
+        }
+        else
+        {
+            pubblicato = Pubblicazionefile.PubblicaFilefnz(staging, descrittore.Nome, sessione, gloproprietario);
+        }
+        if (pubblicato)
+        {
+            RegistroConsegne.SegnaPubblicatofnz(chiaveconsegna);
+            pubblicati++;
+        }
+        else
+        {
+            RegistroConsegne.SegnaRifiutatofnz(chiaveconsegna);
+        }
+        Cronologia.Registrafnz("ricevuto", saluto.NomeMittente, rete.Nome, descrittore.Nome, pubblicato ? "OK" : "ERRORE");
+        ProtocolloTrasferimento.scrivimessaggiocifratofnz(flusso, chiaveaes, new MessaggioEsitoFile { Nome = descrittore.Nome, Ricevuto = true, Pubblicato = pubblicato });
+        return true;
     }
 
     // Conferma secondo l'impostazione; la rete con password di trasferimento la chiede sempre.
