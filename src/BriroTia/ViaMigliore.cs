@@ -128,18 +128,11 @@ internal static class ViaMigliore
         }
         foreach (string candidato in candidati)
         {
-            using Socket prova = new(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            try
+            using Socket? prova = Trasferimento.Connettifnz(candidato, glotimeoutprovaviamillisecondi);
+            if (prova != null)
             {
-                IAsyncResult tentativo = prova.BeginConnect(candidato, 47900, null, null);
-                if (tentativo.AsyncWaitHandle.WaitOne(glotimeoutprovaviamillisecondi) && prova.Connected)
-                {
-                    LogDiagnostico.Scrivifnz("ViaMigliore", "via migliore trovata", "OK", $"{id}: {ipattuale} -> {candidato}");
-                    return candidato;
-                }
-            }
-            catch (Exception)
-            {
+                LogDiagnostico.Scrivifnz("ViaMigliore", "via migliore trovata", "OK", $"{id}: {ipattuale} -> {candidato}");
+                return candidato;
             }
         }
         return null;

@@ -216,10 +216,9 @@ internal static class Discovery
             try
             {
                 DispositivoCatalogo? dispositivo = RuoloServer.CatalogoRosterfnz(nomerete).FirstOrDefault(d => d.Id == id);
-                if (!string.IsNullOrEmpty(dispositivo?.Ip))
+                using (Socket? prova = Trasferimento.Connettifnz(dispositivo?.Ip ?? "", glotimeoutverificamillisecondi))
                 {
-                    using TcpClient prova = new();
-                    attivo = prova.ConnectAsync(dispositivo!.Ip, 47900).Wait(glotimeoutverificamillisecondi) && prova.Connected;
+                    attivo = prova != null;
                 }
                 // Senza collegamento diretto risponde anche tramite il server della rete.
                 if (!attivo && dispositivo != null)

@@ -52,32 +52,27 @@ internal static class AttraversamentoNat
         }
         foreach (string? indirizzo in new[] { server.IndirizzoLocale, server.IndirizzoDdns })
         {
-            if (string.IsNullOrEmpty(indirizzo))
+            Socket? socket = Trasferimento.Connettifnz(indirizzo ?? "", glotimeoutconnessionemillisecondi);
+            if (socket == null)
             {
                 continue;
             }
-            Socket socket = new(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             try
             {
-                IAsyncResult tentativo = socket.BeginConnect(indirizzo, 47900, null, null);
-                if (tentativo.AsyncWaitHandle.WaitOne(glotimeoutconnessionemillisecondi) && socket.Connected)
+                using NetworkStream flusso = new(socket, ownsSocket: false);
+                ProtocolloTrasferimento.scrivijsonfnz(flusso, new RichiestaRelay
                 {
-                    socket.EndConnect(tentativo);
-                    using NetworkStream flusso = new(socket, ownsSocket: false);
-                    ProtocolloTrasferimento.scrivijsonfnz(flusso, new RichiestaRelay
-                    {
-                        IdDestinatario = destinatario.Id,
-                        IdMittente = idlocale,
-                        NomeRete = nomerete,
-                        ProvaRelay = ProvaRelayfnz(rete, idlocale, destinatario.Id)
-                    });
-                    if (ProtocolloTrasferimento.leggijsonfnz<RispostaRelay>(flusso)?.Esito == true)
-                    {
-                        LogDiagnostico.Scrivifnz("AttraversamentoNat", "relay", "OK", $"{destinatario.Nome} tramite {server.NomeDispositivo}");
-                        return socket;
-                    }
-                    LogDiagnostico.Scrivifnz("AttraversamentoNat", "relay", "WARN", $"{destinatario.Nome}: relay rifiutato da {server.NomeDispositivo}");
+                    IdDestinatario = destinatario.Id,
+                    IdMittente = idlocale,
+                    NomeRete = nomerete,
+                    ProvaRelay = ProvaRelayfnz(rete, idlocale, destinatario.Id)
+                });
+                if (ProtocolloTrasferimento.leggijsonfnz<RispostaRelay>(flusso)?.Esito == true)
+                {
+                    LogDiagnostico.Scrivifnz("AttraversamentoNat", "relay", "OK", $"{destinatario.Nome} tramite {server.NomeDispositivo}");
+                    return socket;
                 }
+                LogDiagnostico.Scrivifnz("AttraversamentoNat", "relay", "WARN", $"{destinatario.Nome}: relay rifiutato da {server.NomeDispositivo}");
             }
             catch (Exception eccezione)
             {
@@ -99,24 +94,7 @@ internal static class AttraversamentoNat
             && RuoloServer.CatalogoRosterfnz(nomerete).Any(d => d.Id == richiesta.IdMittente)
             && richiesta.ProvaRelay == ProvaRelayfnz(rete, richiesta.IdMittente, richiesta.IdDestinatario);
         string ipdestinatario = membro ? RuoloServer.CatalogoRetefnz(nomerete).FirstOrDefault(d => d.Id == richiesta.IdDestinatario)?.Ip ?? "" : "";
-        TcpClient? destinazione = null;
-        if (ipdestinatario.Length > 0)
-        {
-            destinazione = new TcpClient();
-            try
-            {
-                if (!destinazione.ConnectAsync(ipdestinatario, 47900).Wait(glotimeoutconnessionemillisecondi) || !destinazione.Connected)
-                {
-                    destinazione.Dispose();
-                    destinazione = null;
-                }
-            }
-            catch (Exception)
-            {
-                destinazione.Dispose();
-                destinazione = null;
-            }
-        }
+        Socket? destinazione = Trasferimento.Connettifnz(ipdestinatario, glotimeoutconnessionemillisecondi);
         ProtocolloTrasferimento.scrivijsonfnz(flusso, new RispostaRelay { Esito = destinazione != null });
         if (destinazione == null)
         {
@@ -136,11 +114,11 @@ internal static class AttraversamentoNat
         LogDiagnostico.Scrivifnz("AttraversamentoNat", "relay avviato", "OK", $"{richiesta.IdMittente} -> {richiesta.IdDestinatario}");
         using (destinazione)
         {
-            NetworkStream flussodestinazione = destinazione.GetStream();
+            NetworkStream flussodestinazione = new(destinazione, ownsSocket: false);
             Task andata = flusso.CopyToAsync(flussodestinazione);
             Task ritorno = flussodestinazione.CopyToAsync(flusso);
             Task.WaitAny(andata, ritorno);
-            try { destinazione.Client.Shutdown(SocketShutdown.Both); } catch { }
+            try { destinazione.Shutdown(SocketShutdown.Both); } catch { }
             try { flusso.Close(); } catch { }
             try { Task.WaitAll(new[] { andata, ritorno }, 2000); } catch { }
         }

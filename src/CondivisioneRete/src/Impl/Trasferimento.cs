@@ -280,7 +280,7 @@ internal static partial class Trasferimento
         string ip = destinatario.Ip;
         while (dainviare.Count > 0)
         {
-            Socket? socket = connettifnz(ip) ?? AttraversamentoNat.ConnettiTramiteRelayfnz(nomerete, destinatario);
+            Socket? socket = Connettifnz(ip) ?? AttraversamentoNat.ConnettiTramiteRelayfnz(nomerete, destinatario);
             if (socket == null)
             {
                 LogDiagnostico.Scrivifnz("Trasferimento", "connessione destinatario", "WARN", $"{destinatario.Nome} ({ip}) non raggiungibile");
@@ -662,7 +662,8 @@ internal static partial class Trasferimento
 
     // ------------------------- connessione, avanzamento, eventi -------------------------
 
-    private static Socket? connettifnz(string ip)
+    // Connessione alla porta 47900 dell'indirizzo entro il tempo dato, o null.
+    internal static Socket? Connettifnz(string ip, int timeoutmillisecondi = glotimeoutconnessionemillisecondi)
     {
         if (string.IsNullOrWhiteSpace(ip))
         {
@@ -672,7 +673,7 @@ internal static partial class Trasferimento
         try
         {
             IAsyncResult tentativo = socket.BeginConnect(ip, gloportatrasferimento, null, null);
-            if (tentativo.AsyncWaitHandle.WaitOne(glotimeoutconnessionemillisecondi) && socket.Connected)
+            if (tentativo.AsyncWaitHandle.WaitOne(timeoutmillisecondi) && socket.Connected)
             {
                 socket.EndConnect(tentativo);
                 return socket;
