@@ -465,10 +465,12 @@ internal static class Discovery
         {
             reti.Insert(0, nomerete);
         }
-        foreach (string rete in reti.Where(r => Reti.ElencoOrdinatofnz().Any(x => x.Nome == r)))
+        HashSet<string> retilocali = new(Reti.ElencoOrdinatofnz().Select(r => r.Nome));
+        List<string> destinazioni = ip != null ? new List<string> { ip } : destinazionibroadcastfnz();
+        foreach (string rete in reti.Where(retilocali.Contains))
         {
             MessaggioAnnuncio annuncio = creaannunciofnz(rete);
-            foreach (string destinazione in ip != null ? new List<string> { ip } : destinazionibroadcastfnz())
+            foreach (string destinazione in destinazioni)
             {
                 inviafnz(annuncio, destinazione);
             }
