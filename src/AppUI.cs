@@ -2067,7 +2067,7 @@ internal sealed class FormPrincipale : Form
         esciapplicazionefnz();
     }
 
-    private void esciapplicazionefnz()
+    internal void esciapplicazionefnz()
     {
         gloesceapplicazione = true;
         rimuovisottoscrizionieventistaticifnz();
@@ -2083,8 +2083,14 @@ internal sealed class FormPrincipale : Form
             gloiconatray.Dispose();
         }
         LogDiagnostico.Scrivifnz("Interfaccia", "uscita da menu tray", "OK", "");
+        bool dialogoaperto = Application.OpenForms.Cast<Form>().Any(finestra => finestra.Modal);
         Close();
         Application.Exit();
+        // Sotto Mono Exit chiude solo il ciclo di messaggi del dialogo aperto, non quello principale: il processo termina qui.
+        if (dialogoaperto)
+        {
+            Environment.Exit(0);
+        }
     }
 
     /// <summary>

@@ -387,7 +387,7 @@ internal static class AutoAggiornamento
             return;
         }
         stato.Close();
-        Application.Exit();
+        (owner as FormPrincipale)?.esciapplicazionefnz();
     }
 
     // Gestione di un'offerta ricevuta da un peer aggiornato.
@@ -460,7 +460,7 @@ internal static class AutoAggiornamento
             try
             {
                 Process.Start(new ProcessStartInfo { FileName = percorsoinstaller, UseShellExecute = true });
-                Application.Exit();
+                (principale as FormPrincipale)?.esciapplicazionefnz();
             }
             catch (Exception ex)
             {
