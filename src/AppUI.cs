@@ -172,7 +172,6 @@ internal sealed class FormPrincipale : Form
             Thread.Sleep(gloattesaricercaprimoavviomillisecondi);
             LogDiagnostico.Scrivifnz("Discovery", "ricerca primo avvio", "OK",
                 $"reti scoperte: {RuoloServer.RetiScoperteElencofnz().Count} (attesa {gloattesaricercaprimoavviomillisecondi} ms)");
-            Discovery.Fermafnz();
             aggiornareteattivafnz(ReteSchermata.MostraSchermatafnz(this, null));
         }
         if (!Identita.LeggiNomeConfermatofnz())
@@ -2104,9 +2103,10 @@ internal sealed class FormPrincipale : Form
         Ddns.AggiornaPerReteAttivafnz(glorereteattiva?.Nome);
         Bootstrap.AggiornaPerReteAttivafnz(glorereteattiva?.Nome);
         AttraversamentoNat.AggiornaPerReteAttivafnz(glorereteattiva?.Nome);
+        // Anche senza rete attiva il dispositivo ascolta ricerche e inviti e annuncia la propria presenza.
+        Discovery.Avviafnz(glorereteattiva?.Nome ?? "");
         if (glorereteattiva != null)
         {
-            Discovery.Avviafnz(glorereteattiva.Nome);
             interrogaservernotofnz();
             risollecitamembrirosterfnz();
         }

@@ -129,16 +129,43 @@ public class DiscoveryTests
     }
 
     [Fact]
-    public void RicercaSuStrada_InvitaIDispositiviFuoriRete()
+    public void RicercaSuStrada_InvitaIDispositiviFuoriRete_NonIBloccati()
     {
         Rete rete = reteattivafnz();
+        RuoloServer.RiattivaServerProprietariofnz(rete.Nome);
         Rete altra = new() { Id = "altra-" + Guid.NewGuid().ToString("N"), Nome = "Altra" };
+        Strada strada = new() { Tipo = TipoStrada.Cavo, Prefisso = "127.0.0", IndirizzoLocale = "127.0.0.1" };
         using DispositivoPari pari = new();
-        Discovery.RicercaSuStradafnz(new Strada { Tipo = TipoStrada.Cavo, Prefisso = "127.0.0", IndirizzoLocale = "127.0.0.1" }, rete.Nome);
+        Reti.BloccaDispositivofnz(rete, pari.Id);
+        Discovery.RicercaSuStradafnz(strada, rete.Nome);
+        Assert.NotNull(pari.Ricevifnz("ricerca"));
+        pari.Inviafnz(pari.Annunciofnz(altra));
+        Assert.Null(pari.Ricevifnz("invito", 1500));
+
+        Reti.SbloccaDispositivofnz(rete, pari.Id);
+        Discovery.RicercaSuStradafnz(strada, rete.Nome);
         Assert.NotNull(pari.Ricevifnz("ricerca"));
         pari.Inviafnz(pari.Annunciofnz(altra));
         MessaggioAnnuncio? invito = JsonSerializer.Deserialize<MessaggioAnnuncio>(pari.Ricevifnz("invito") ?? "{}");
         Assert.Equal(rete.Id, invito!.IdRete);
+    }
+
+    [Fact]
+    public void SenzaReteAttiva_PresenzaAnnunciataEReteCheRispondeSentita()
+    {
+        Finestra.Principalefnz();
+        foreach (Rete r in Reti.ElencoOrdinatofnz()) Reti.EliminaRetefnz(r);
+        Finestra.Chiamafnz("aggiornareteattivafnz", new object?[] { null });
+        using DispositivoPari pari = new();
+        pari.Inviafnz(new MessaggioAnnuncio { Tipo = "ricerca", IdDispositivo = pari.Id });
+        MessaggioAnnuncio? presenza = JsonSerializer.Deserialize<MessaggioAnnuncio>(pari.Ricevifnz("annuncio") ?? "{}");
+        Assert.Equal(Identita.LeggiIdDispositivofnz(), presenza!.IdDispositivo);
+        Assert.Equal("", presenza.IdRete);
+
+        Rete vicina = new() { Id = "vicina-" + Guid.NewGuid().ToString("N"), Nome = "Vicina" };
+        Discovery.RicercaImmediatafnz("");
+        pari.Inviafnz(pari.Annunciofnz(vicina, true));
+        Assert.True(SpinWait.SpinUntil(() => RuoloServer.RetiScoperteElencofnz().Any(r => r.Id == vicina.Id), 5000));
     }
 
     [Fact]

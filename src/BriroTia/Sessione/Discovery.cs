@@ -430,7 +430,7 @@ internal static class Discovery
             nomerete = ricerca.NomeRete;
         }
         Rete? rete = Reti.ElencoOrdinatofnz().FirstOrDefault(r => r.Nome == nomerete);
-        if (rete == null || annuncio.IdRete == rete.Id)
+        if (rete == null || annuncio.IdRete == rete.Id || rete.DispositiviBloccati.Contains(annuncio.IdDispositivo))
         {
             return;
         }
@@ -467,7 +467,13 @@ internal static class Discovery
         }
         HashSet<string> retilocali = new(Reti.ElencoOrdinatofnz().Select(r => r.Nome));
         List<string> destinazioni = ip != null ? new List<string> { ip } : destinazionibroadcastfnz();
-        foreach (string rete in reti.Where(retilocali.Contains))
+        List<string> daannunciare = reti.Where(retilocali.Contains).ToList();
+        // Senza reti: la sola presenza, cosi' il dispositivo puo' essere trovato e invitato.
+        if (daannunciare.Count == 0)
+        {
+            daannunciare.Add("");
+        }
+        foreach (string rete in daannunciare)
         {
             MessaggioAnnuncio annuncio = creaannunciofnz(rete);
             foreach (string destinazione in destinazioni)

@@ -210,7 +210,18 @@ namespace BriroTia
             internal void ElencoSelezioneCambiata(object? s, EventArgs e) => AggiornaPulsanti();
 
             internal void CercaRetiClick(object? s, EventArgs e)
-            { RicaricaStrade(); Discovery.RicercaImmediatafnz(reteattiva?.Nome ?? ""); }
+            {
+                RicaricaStrade(); Discovery.RicercaImmediatafnz(reteattiva?.Nome ?? "");
+                // Le reti che rispondono entrano nell'elenco aperto, come nella schermata del primo avvio.
+                var attesarisposte = new System.Windows.Forms.Timer { Interval = gloattesarispostericercamillisecondi };
+                attesarisposte.Tick += (_, _) =>
+                {
+                    attesarisposte.Dispose();
+                    if (finestra!.IsDisposed) return;
+                    RicaricaElenco(); AggiornaPulsanti();
+                };
+                attesarisposte.Start();
+            }
 
             internal void NuovaReteClick(object? s, EventArgs e)
             {
@@ -346,6 +357,7 @@ namespace BriroTia
         }
 
         private const string glotestostatoattiva = "attiva", glotestostatotrovata = "trovata";
+        private const int gloattesarispostericercamillisecondi = 2000;
         private const int glorigheminimereti = 2, glorighemassimereti = 9, glorigheminimestrade = 2, glorighemassimestrade = 6;
         private const int glomargineriga = 4, glomargineheaderlista = 8,
             globordolista = 8, glodistanzadopolista = 8;
