@@ -7,7 +7,7 @@ internal static class AvvioWindows
     private const string glochiaverun = @"Software\Microsoft\Windows\CurrentVersion\Run";
 
     private static string percorsoexefnz()
-        => Environment.ProcessPath ?? Application.ExecutablePath ?? "";
+        => Application.ExecutablePath ?? "";
 
     private static string normalizzafnz(string percorso)
     {
