@@ -39,11 +39,18 @@ public class ViaMiglioreTests
     }
 
     [Fact]
-    public void InvioCambiaVia_AMetaEConsegnaOgniFileUnaVolta()
+    public void InvioCambiaVia_AMetaEConsegnaOgniFileUnaVolta_ConfermatoUnaVolta()
     {
         string lan = indirizzolanfnz()!;
         Rete rete = TrasferimentoTests.ReteDiProvafnz("CambioVia");
         Impostazioni.Correntifnz().ControlliViaMiglioreAttivi = true;
+        Impostazioni.Correntifnz().ModalitaConferma = ModalitaConfermaRicezione.Semplice;
+        var confermaoriginale = Trasferimento.gloconfermaricezionefnz;
+        int conferme = 0;
+        Trasferimento.gloconfermaricezionefnz = (mittente, elenco, password, verifica) => Interlocked.Increment(ref conferme) > 0;
+        List<string> esiti = new();
+        Action<string> suesito = testo => { lock (esiti) esiti.Add(testo); };
+        Trasferimento.EsitoNotificatofnz += suesito;
         DispositivoCatalogo destinatario = TrasferimentoTests.Locale;
         // Raggiunto su loopback (via peggiore), noto anche sulla LAN.
         ViaMigliore.ReimpostaIndirizzifnz(destinatario.Id, new[] { "127.0.0.1", lan });
@@ -53,7 +60,22 @@ public class ViaMiglioreTests
             TrasferimentoTests.FileDiProvafnz(origine, "grande.bin", new string('g', 6 * 1024 * 1024)),
             TrasferimentoTests.FileDiProvafnz(origine, "piccolo.txt", "p")
         };
-        Trasferimento.EseguiInviofnz(destinatario, rete.Nome, file, out List<VoceFileInvio> offline, out List<string> motivi);
+        string completato = "Ricevuti 2 di 2 file da " + Identita.LeggiNomeDispositivofnz();
+        List<VoceFileInvio> offline;
+        List<string> motivi;
+        try
+        {
+            Trasferimento.EseguiInviofnz(destinatario, rete.Nome, file, out offline, out motivi);
+            Assert.True(SpinWait.SpinUntil(() => { lock (esiti) return esiti.Contains(completato); }, 10000));
+        }
+        finally
+        {
+            Trasferimento.EsitoNotificatofnz -= suesito;
+            Trasferimento.gloconfermaricezionefnz = confermaoriginale;
+            Impostazioni.Correntifnz().ModalitaConferma = ModalitaConfermaRicezione.Automatica;
+        }
+        Assert.Equal(1, conferme);
+        Assert.Equal(new[] { completato }, esiti.Where(e => e.StartsWith("Ricevuti")));
         Assert.Empty(offline);
         Assert.Empty(motivi);
         string[] ricevuti = Directory.GetFiles(Impostazioni.Correntifnz().CartellaDestinazione).Select(Path.GetFileName).OrderBy(n => n).ToArray()!;

@@ -38,6 +38,8 @@ internal static partial class Trasferimento
     private static readonly ManualResetEventSlim glononinpausa = new(true);
     private static readonly List<string> glomotivibatch = new();
     private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, object> glolucchettistaging = new();
+    // Batch accettati in ricezione (mittente:batch) con la sessione che li sta ricevendo: la ripresa dopo un cambio di via non chiede di nuovo.
+    private static readonly Dictionary<string, string> globatchaccettati = new();
     // Avanzamento del lavoro in corso.
     private static long globytetotali;
     private static long globytefatti;
@@ -548,9 +550,13 @@ internal static partial class Trasferimento
         }
         metadati.File ??= new List<DescrittoreFile>();
         string cartella = Impostazioni.Correntifnz().CartellaDestinazione;
+        // Senza batch (mittente che non lo supporta) nessuna ripresa: la chiave e' della sola sessione.
+        string chiavebatch = saluto.IdMittente + ":" + (metadati.IdBatch.Length > 0 ? metadati.IdBatch : Guid.NewGuid().ToString("N"));
+        bool ripresa;
+        lock (glolucchetto) { ripresa = globatchaccettati.ContainsKey(chiavebatch); }
         string? motivo = !ControlliRicezione.MetadatiCoerentifnz(metadati.File) ? "metadati non validi"
             : !ControlliRicezione.SpazioSufficientefnz(cartella, ControlliRicezione.ByteRichiestifnz(metadati.File)) ? "spazio su disco insufficiente"
-            : !confermaricezionefnz(saluto.NomeMittente, rete!, metadati.File) ? "ricezione rifiutata dal destinatario"
+            : !ripresa && !confermaricezionefnz(saluto.NomeMittente, rete!, metadati.File) ? "ricezione rifiutata dal destinatario"
             : null;
         if (motivo != null)
         {
@@ -564,6 +570,7 @@ internal static partial class Trasferimento
             return;
         }
         ProtocolloTrasferimento.scrivimessaggiocifratofnz(flusso, chiaveaes, new MessaggioConferma { Conferma = "accettato" });
+        lock (glolucchetto) { globatchaccettati[chiavebatch] = metadati.IdSessione; }
         AlAutoSwitchReteRichiestafnz?.Invoke(rete!.Id);
         avviaricezioneprogressofnz(metadati.File);
         SessionePubblicazione sessione = new();
@@ -580,8 +587,22 @@ internal static partial class Trasferimento
             }
         }
         // Passo di chiusura del mittente: la connessione si chiude dopo averlo letto.
-        try { ProtocolloTrasferimento.leggimessaggiocifratofnz<MessaggioPasso>(flusso, chiaveaes); } catch (Exception) { }
+        MessaggioPasso? chiusura = null;
+        try { chiusura = ProtocolloTrasferimento.leggimessaggiocifratofnz<MessaggioPasso>(flusso, chiaveaes); } catch (Exception) { }
         ProtocolloTrasferimento.ripulisciStagingSeVuotafnz();
+        lock (glolucchetto)
+        {
+            // Senza chiusura il mittente puo' riprendere il batch su una via migliore: la sessione abbandonata tace, l'esito e' della ripresa.
+            DateTime limite = DateTime.Now.AddMilliseconds(glotimeoutconnessionemillisecondi);
+            globatchaccettati.TryGetValue(chiavebatch, out string? sessioneattuale);
+            while (chiusura == null && sessioneattuale == metadati.IdSessione && DateTime.Now < limite)
+            {
+                Monitor.Wait(glolucchetto, 100);
+                globatchaccettati.TryGetValue(chiavebatch, out sessioneattuale);
+            }
+            if (sessioneattuale != metadati.IdSessione) return;
+            globatchaccettati.Remove(chiavebatch);
+        }
         notificafnz($"Ricevuti {pubblicati} di {metadati.File.Count} file da {saluto.NomeMittente}");
     }
 
