@@ -467,13 +467,8 @@ internal static class Discovery
         }
         HashSet<string> retilocali = new(Reti.ElencoOrdinatofnz().Select(r => r.Nome));
         List<string> destinazioni = ip != null ? new List<string> { ip } : destinazionibroadcastfnz();
-        List<string> daannunciare = reti.Where(retilocali.Contains).ToList();
         // Senza reti: la sola presenza, cosi' il dispositivo puo' essere trovato e invitato.
-        if (daannunciare.Count == 0)
-        {
-            daannunciare.Add("");
-        }
-        foreach (string rete in daannunciare)
+        foreach (string rete in reti.Where(retilocali.Contains).DefaultIfEmpty(""))
         {
             MessaggioAnnuncio annuncio = creaannunciofnz(rete);
             foreach (string destinazione in destinazioni)
