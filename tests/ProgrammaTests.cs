@@ -130,6 +130,15 @@ public class ProgrammaTests
         Assert.Equal(123, riletta.BootstrapSogliaScadenzaSecondi);
         Assert.False(riletta.ControlliViaMiglioreAttivi);
         Assert.Contains("\"policyduplicati\": 2", File.ReadAllText(Path.Combine(Comuni.CartellaDatifnz(), "cfg", "cfg_impostazioni_BriroTia.json")));
+
+        // Un cfg con il solo letterale null da' le impostazioni predefinite, senza restare nel ciclo di lettura.
+        File.WriteAllText(Path.Combine(Comuni.CartellaDatifnz(), "cfg", "cfg_impostazioni_BriroTia.json"), "null");
+        cache.SetValue(null, null);
+        Task<ContenutoImpostazioniCfg> lettura = Task.Run(Impostazioni.Correntifnz);
+        Assert.True(lettura.Wait(5000));
+        Assert.Equal(PolicyDuplicati.Rinomina, lettura.Result.PolicyDuplicati);
+        cache.SetValue(null, riletta);
+        Impostazioni.Salvafnz();
         riletta.ModalitaConferma = ModalitaConfermaRicezione.Automatica;
         riletta.PolicyDuplicati = PolicyDuplicati.Rinomina;
         riletta.ControlliViaMiglioreAttivi = true;
