@@ -27,7 +27,7 @@ internal static class Cronologia
         {
             lock (glolucchetto)
             {
-                List<VoceCronologia> voci = leggifilefnz();
+                List<VoceCronologia> voci = leggifilefnz(true);
                 voci.Add(new VoceCronologia
                 {
                     DataOra = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss"),
@@ -131,7 +131,7 @@ internal static class Cronologia
         return Path.Combine(cartella, "cfg_cronologia_BriroTia.json");
     }
 
-    private static List<VoceCronologia> leggifilefnz()
+    private static List<VoceCronologia> leggifilefnz(bool perregistrare = false)
     {
         string percorso = percorsofilefnz();
         if (!File.Exists(percorso))
@@ -142,9 +142,9 @@ internal static class Cronologia
         {
             return JsonSerializer.Deserialize<List<VoceCronologia>>(File.ReadAllText(percorso)) ?? new List<VoceCronologia>();
         }
-        catch
+        catch (Exception) when (!perregistrare)
         {
-            // File illeggibile: si riparte da zero senza recuperarlo.
+            // File illeggibile: la schermata parte da zero; la registrazione non lo sovrascrive (l'errore la annulla).
             return new List<VoceCronologia>();
         }
     }

@@ -22,6 +22,8 @@ internal static class RuoloServer
     private static readonly Dictionary<string, List<DispositivoCatalogo>> glocatalogoperrete = new();
     // Vero dopo il primo caricamento del roster persistente, fatto una volta alla prima consultazione del catalogo.
     private static bool glorostercaricato;
+    // Vero se il roster su disco esiste ma non si e' potuto leggere: in questa sessione non viene sovrascritto.
+    private static bool glorosternonletto;
     // Reti annunciate su UDP e viste come spazio, per il riquadro "Reti vicine" senza rete condivisa.
     private static readonly Dictionary<string, ReteScoperta> gloretescoperte = new();
     private static readonly object glolucchetto = new();
@@ -29,6 +31,8 @@ internal static class RuoloServer
     private static readonly Dictionary<string, DispositivoFuoriRete> glodispositivifuorirete = new();
     // Cfg dei nomi visualizzati locali, caricato pigramente alla prima lettura dei nomi.
     private static ContenutoNomiVisualizzatiRetiCfg? glonomivisualizzaticfg;
+    // Vero se il cfg dei nomi visualizzati esiste ma non si e' potuto leggere: non viene sovrascritto.
+    private static bool glonomivisualizzatinonletti;
     private static readonly object glolucchettonomi = new();
     // Reti per le quali e' in corso un'elezione di fallback: evita candidature doppie nella stessa attesa.
     private static readonly HashSet<string> gloelezioneincorsoperrete = new();
@@ -386,11 +390,16 @@ internal static class RuoloServer
         catch (Exception eccezione)
         {
             LogDiagnostico.Scrivifnz("RuoloServer", "lettura roster", "ERRORE", eccezione.Message);
+            glorosternonletto = true;
         }
     }
 
     private static void salvarosterfnz()
     {
+        if (glorosternonletto)
+        {
+            return;
+        }
         try
         {
             ContenutoRosterCfg contenuto = new();
@@ -586,12 +595,17 @@ internal static class RuoloServer
         catch (Exception eccezione)
         {
             LogDiagnostico.Scrivifnz("RuoloServer", "lettura cfg nomi visualizzati reti scoperte", "ERRORE", eccezione.Message);
+            glonomivisualizzatinonletti = true;
         }
         glonomivisualizzaticfg ??= new ContenutoNomiVisualizzatiRetiCfg();
     }
 
     private static void salvanomivisualizzatifnz()
     {
+        if (glonomivisualizzatinonletti)
+        {
+            return;
+        }
         string percorso = percorsocfgnomivisualizzatifnz();
         try
         {

@@ -35,6 +35,32 @@ public class ProgrammaTests
     }
 
     [Fact]
+    public void Reti_CfgIlleggibileAlCaricamentoNonSovrascritto()
+    {
+        string nome = "Conservata-" + Guid.NewGuid().ToString("N").Substring(0, 6);
+        Reti.CreaRetefnz(nome, false, "", false);
+        string percorso = Path.Combine(Comuni.CartellaDatifnz(), "cfg", "cfg_reti_BriroTia.json");
+        string buono = File.ReadAllText(percorso);
+        FieldInfo cache = typeof(Reti).GetField("gloretecfg", BindingFlags.NonPublic | BindingFlags.Static)!;
+        try
+        {
+            // Illeggibile al caricamento, poi di nuovo leggibile: la rete creata dopo non cancella le altre.
+            File.WriteAllText(percorso, buono.Substring(0, buono.Length / 2));
+            cache.SetValue(null, null);
+            Assert.Empty(Reti.ElencoOrdinatofnz());
+            File.WriteAllText(percorso, buono);
+            Reti.CreaRetefnz("Altra-" + Guid.NewGuid().ToString("N").Substring(0, 6), false, "", false);
+            Assert.Contains("\"" + nome + "\"", File.ReadAllText(percorso));
+        }
+        finally
+        {
+            cache.SetValue(null, null);
+            typeof(Reti).GetField("glocfgnonletto", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
+        }
+        Assert.Contains(Reti.ElencoOrdinatofnz(), r => r.Nome == nome);
+    }
+
+    [Fact]
     public void Elezione_OrdinePerPrioritaEAutoPromozione()
     {
         string nomerete = "Elezione-" + Guid.NewGuid().ToString("N").Substring(0, 6);

@@ -21,6 +21,8 @@ static class Reti
 
     static readonly object glolucchetto = new object();
     static ContenutoRetiCfg gloretecfg = null;
+    // Vero se il cfg esiste ma non si e' potuto leggere: in questa sessione non viene sovrascritto.
+    static bool glocfgnonletto;
 
     // ── API utilizzata da ricerca_server e da rete_filebrowser ───────────────
     // Restituisce l'elenco reti nell'ordine pensato per l'auto-scelta: per
@@ -503,6 +505,7 @@ static class Reti
             catch (Exception ex)
             {
                 LogDiagnostico.Scrivifnz("Reti", "lettura cfg reti", "ERRORE", ex.Message);
+                glocfgnonletto = true;
             }
             if (lista == null)
             {
@@ -529,6 +532,11 @@ static class Reti
 
     static void salvafnz()
     {
+        if (glocfgnonletto)
+        {
+            LogDiagnostico.Scrivifnz("Reti", "salvataggio cfg reti", "ERRORE", "cfg illeggibile al caricamento: non sovrascritto");
+            return;
+        }
         string pathValidato = Path.Combine(
             Comuni.CartellaDatifnz(),
             "cfg",

@@ -31,7 +31,7 @@ internal static class AutoAggiornamento
             if (File.Exists(percorso)) glocfg = JsonSerializer.Deserialize<ContenutoAutoAggiornamentoCfg>(File.ReadAllText(percorso));
         }
         catch (Exception ex) { LogDiagnostico.Scrivifnz("AutoAggiornamento", "lettura cfg", "ERRORE", ex.Message); }
-        if (glocfg == null) { glocfg = new ContenutoAutoAggiornamentoCfg(); salvacfgfnz(); }
+        if (glocfg == null) { glocfg = new ContenutoAutoAggiornamentoCfg(); if (!File.Exists(percorso)) salvacfgfnz(); }
         return glocfg;
     }
 
