@@ -98,6 +98,7 @@ internal static class RuoloServer
     {
         lock (glolucchetto)
         {
+            caricarosterfnz();
             if (gloattivoperrete.Remove(vecchionome, out bool eraAttivo))
             {
                 gloattivoperrete[nuovonome] = eraAttivo;
@@ -105,6 +106,7 @@ internal static class RuoloServer
             if (glocatalogoperrete.Remove(vecchionome, out List<DispositivoCatalogo>? catalogo))
             {
                 glocatalogoperrete[nuovonome] = catalogo;
+                salvarosterfnz();
             }
         }
     }

@@ -18,9 +18,13 @@ public class ProgrammaTests
         Assert.True(rete.Predefinita);
 
         string nuovonome = rete.Nome + "-bis";
+        RuoloServer.AggiornaCatalogofnz(rete.Nome, new DispositivoCatalogo { Id = "membro-" + rete.Id, Nome = "Membro", Ip = "" });
         Reti.RinominaRetefnz(rete, nuovonome);
         Assert.Equal(nuovonome, rete.Nome);
         Assert.True(RuoloServer.EAttivofnz(nuovonome));
+        // Il roster su disco segue la rinomina: riavviato, il membro resta nella rete col nome nuovo.
+        ContenutoRosterCfg roster = System.Text.Json.JsonSerializer.Deserialize<ContenutoRosterCfg>(File.ReadAllText(Path.Combine(Comuni.CartellaDatifnz(), "cfg", "cfg_roster_BriroTia.json")))!;
+        Assert.Contains(roster.Elenco, v => v.Id == "membro-" + rete.Id && v.NomeRete == nuovonome);
 
         int versione = rete.VersioneBlocchi;
         Reti.BloccaDispositivofnz(rete, "intruso");
