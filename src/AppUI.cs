@@ -2310,7 +2310,7 @@ internal sealed class FormPrincipale : Form
     {
         List<VoceFileInvio> voci = new List<VoceFileInvio>();
         string nomecartella = Path.GetFileName(cartellaradice.TrimEnd(Path.DirectorySeparatorChar));
-        foreach (string percorsofile in Directory.EnumerateFiles(cartellaradice, "*", SearchOption.AllDirectories))
+        foreach (string percorsofile in Directory.EnumerateFiles(cartellaradice, "*", new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = 0 }))
         {
             string relativo = Path.GetRelativePath(cartellaradice, percorsofile).Replace('\\', '/');
             voci.Add(new VoceFileInvio

@@ -175,6 +175,18 @@ public class ProgrammaTests
     }
 
     [Fact]
+    public void Cartella_SottocartellaIlleggibileSaltata()
+    {
+        string cartella = Ambiente.CartellaNuovafnz("cartella");
+        string leggibile = TrasferimentoTests.FileDiProvafnz(cartella, "aperta/uno.txt", "uno").PercorsoOrigine;
+        string chiusa = Path.GetDirectoryName(TrasferimentoTests.FileDiProvafnz(cartella, "chiusa/due.txt", "due").PercorsoOrigine)!;
+        System.Diagnostics.Process.Start("chmod", "000 " + chiusa)!.WaitForExit();
+        MethodInfo elenca = typeof(FormPrincipale).GetMethod("elencafilecartellafnz", BindingFlags.NonPublic | BindingFlags.Static)!;
+        List<VoceFileInvio> voci = (List<VoceFileInvio>)elenca.Invoke(null, new object[] { cartella })!;
+        Assert.Contains(voci, v => v.PercorsoOrigine == leggibile);
+    }
+
+    [Fact]
     public void ArgomentiDiAvvio_InoltratiAllIstanzaAttiva()
     {
         FormPrincipale finestra = Finestra.Principalefnz();
