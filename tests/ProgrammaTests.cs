@@ -187,6 +187,27 @@ public class ProgrammaTests
     }
 
     [Fact]
+    public void Manuale_CardCliccataDopoLoScorrimento_ElencoAlSuoPosto()
+    {
+        FormPrincipale finestra = Finestra.Principalefnz();
+        finestra.BeginInvoke(new Action(() => Manuale.MostraSchermatafnz(finestra)));
+        Panel? area = null;
+        Assert.True(SpinWait.SpinUntil(() => (area = (Panel?)finestra.Invoke(new Func<Panel?>(() => Application.OpenForms.Cast<Form>()
+            .FirstOrDefault(f => f.Text == "Manuale")?.Controls.OfType<Panel>().FirstOrDefault(p => p.AutoScroll)))) != null, 5000));
+        int prima = (int)finestra.Invoke(new Func<int>(() =>
+        {
+            // Scorre di 75 px e apre la card "Aggiornamenti" come un clic sulla sua intestazione.
+            area!.AutoScrollPosition = new System.Drawing.Point(0, 75);
+            typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(area.Controls[8].Controls[0], new object[] { EventArgs.Empty });
+            // La prima card resta in cima al contenuto, senza il vuoto dello scorrimento.
+            int posizione = area.Controls[0].Top - area.AutoScrollPosition.Y;
+            area.FindForm()!.Close();
+            return posizione;
+        }));
+        Assert.Equal(8, prima);
+    }
+
+    [Fact]
     public void ArgomentiDiAvvio_InoltratiAllIstanzaAttiva()
     {
         FormPrincipale finestra = Finestra.Principalefnz();

@@ -75,7 +75,8 @@ namespace BriroTia
                         areascorrevole.Controls.RemoveAt(0);
                         controllo.Dispose();
                     }
-                    int posizioney = 8;
+                    // Posizioni relative alla vista scorsa: senza lo scostamento le card si sposterebbero dello scorrimento.
+                    int posizioney = 8 + areascorrevole.AutoScrollPosition.Y;
                     for (int indice = 0; indice < glosezioni.Length; indice++)
                     {
                         int indicecorrente = indice;
