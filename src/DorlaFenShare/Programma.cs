@@ -40,7 +40,8 @@ internal static class Programma
         {
             // Eccezioni non gestite da qualunque thread: log diagnostico e messaggio leggibile.
             System.Windows.Forms.Application.SetUnhandledExceptionMode(System.Windows.Forms.UnhandledExceptionMode.CatchException);
-            System.Windows.Forms.Application.ThreadException += (mittente, argomenti) => gestiscieccezionefatalefnz(argomenti.Exception, "thread interfaccia");
+            // Come dice il messaggio, dopo l'errore l'applicazione si chiude.
+            System.Windows.Forms.Application.ThreadException += (mittente, argomenti) => { gestiscieccezionefatalefnz(argomenti.Exception, "thread interfaccia"); System.Environment.Exit(1); };
             System.AppDomain.CurrentDomain.UnhandledException += (mittente, argomenti) => gestiscieccezionefatalefnz(argomenti.ExceptionObject as System.Exception, "thread sottofondo");
             System.Threading.Tasks.TaskScheduler.UnobservedTaskException += (mittente, argomenti) =>
             {
