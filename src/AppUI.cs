@@ -1572,7 +1572,7 @@ internal sealed class FormPrincipale : Form
     /// </summary>
     private bool mostrafinestrafallimentofnz(List<string> motivi)
     {
-        Form finestra = Comuni.CreaFinestraBasefnz("Trasferimento non riuscito", 420, 236);
+        using Form finestra = Comuni.CreaFinestraBasefnz("Trasferimento non riuscito", 420, 236);
         Label etichettaintro = new Label { Text = "Il trasferimento si e' concluso con errori:", Location = new Point(12, 10), Size = new Size(396, gloelencolarghezzaspunta), ForeColor = Colori.glotestoetichette };
         TextBox testomotivi = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BorderStyle = BorderStyle.FixedSingle, BackColor = Colori.glosfondoinput, ForeColor = Colori.glotestoinput, Text = string.Join("\r\n", motivi), Location = new Point(12, 36), Size = new Size(396, 148) };
         bool riprova = false;

@@ -48,7 +48,7 @@ internal static class Messaggio
         finestra.ShowInTaskbar = false;
         finestra.BackColor = Colori.glosfondoprincipale;
         finestra.ForeColor = Colori.glotestoetichette;
-        finestra.Font = new System.Drawing.Font("Segoe UI", 9f);
+        finestra.Font = glofontdialogo;
         Comuni.ApplicaTitlebarScurafnz(finestra);
         System.Windows.Forms.Label etichetta = new System.Windows.Forms.Label();
         etichetta.Text = testo;
@@ -113,6 +113,7 @@ internal static class Messaggio
         return risultato;
     }
 
+    private static readonly System.Drawing.Font glofontdialogo = new System.Drawing.Font("Segoe UI", 9f);
     private static readonly int glolarghezzamassimatesto = 444;
     private static readonly int glolarghezzafinestraminima = 480;
     private static readonly int glomarginebordo = 18;
