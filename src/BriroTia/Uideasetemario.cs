@@ -191,7 +191,8 @@ namespace BriroTia
                     var esternoraggio = lato * 0.46f;
                     var interno = esternoraggio * 0.72f;
                     var foforaggio = esternoraggio * 0.34f;
-                    using (var percorsoingranaggio = new GraphicsPath())
+                    // Riempimento Winding: i denti che si sovrappongono al cerchio interno non lasciano spicchi vuoti.
+                    using (var percorsoingranaggio = new GraphicsPath(FillMode.Winding))
                     {
                         percorsoingranaggio.AddEllipse(centro - interno, centro - interno, interno * 2f, interno * 2f);
                         for (var dente = 0; dente < gloingranaggionumerodenti; dente++)
