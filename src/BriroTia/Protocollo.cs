@@ -224,6 +224,7 @@ internal static class PonteCreaLinkSchermata
             var incorso = false;
             var timerpolling = new System.Windows.Forms.Timer { Interval = 1000 };
             int indicecorrente = 0;
+            int consegneinizio = 0;
 
             void AggiornaStatoInizio()
             {
@@ -251,7 +252,8 @@ internal static class PonteCreaLinkSchermata
                 indicecorrente = indice;
                 if (indice >= percorsifile.Count)
                 {
-                    etichettaavanzamento.Text = $"Tutti i file inviati ({percorsifile.Count} di {percorsifile.Count}).";
+                    int consegnati = Trasferimento.gloconsegneponte - consegneinizio;
+                    etichettaavanzamento.Text = consegnati == percorsifile.Count ? $"Tutti i file inviati ({consegnati} di {percorsifile.Count})." : $"File inviati: {consegnati} di {percorsifile.Count}.";
                     FinisceSequenza();
                     return;
                 }
@@ -342,6 +344,7 @@ internal static class PonteCreaLinkSchermata
                 pulsanteseleziona.Enabled = false;
                 pulsanteinizia.Enabled = false;
                 pulsanteannulla.Enabled = true;
+                consegneinizio = Trasferimento.gloconsegneponte;
                 InviaFilefnz(0);
             };
 

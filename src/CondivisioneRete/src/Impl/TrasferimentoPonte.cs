@@ -25,6 +25,8 @@ internal static partial class Trasferimento
     }
 
     private static SessionePonte? glosessioneponte;
+    // File consegnati al telefono dall'avvio: la schermata conta quelli della propria sequenza.
+    internal static int gloconsegneponte;
 
     // Registra la sessione del file e restituisce il codice monouso per il QR; sostituisce quella in attesa.
     internal static string RegistraSessionePontefnz(string percorsofile, string pacchetto, string token)
@@ -157,6 +159,7 @@ internal static partial class Trasferimento
         {
             lock (glolucchetto)
             {
+                if (consegnato) gloconsegneponte++;
                 if (glosessioneponte == sessione) glosessioneponte = null;
             }
         }
