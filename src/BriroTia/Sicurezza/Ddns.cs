@@ -35,6 +35,8 @@ internal static class Ddns
     private static readonly HttpClient glohttpclient = new() { Timeout = TimeSpan.FromSeconds(glotimeoutsecondi) };
     private static ContenutoDdnsCfg? glocfg;
     private static System.Threading.Timer? glotimer;
+    // Il salvataggio arriva sia dall'interfaccia sia dal timer: uno alla volta.
+    private static readonly object glolucchettosalvataggio = new();
 
     /// <summary>Sentinella per la password invariata: ricevuta in ingresso, mantiene la password salvata.</summary>
     internal const string glosentinellapassworddnsinvariata = "«password invariata»";
@@ -56,6 +58,8 @@ internal static class Ddns
     {
         caricafnz();
         glocfg!.Abilitato = abilitato;
+        // Un hostname nuovo non e' ancora stato aggiornato: non va condiviso come raggiungibile.
+        if (glocfg.Hostname != hostname.Trim()) glocfg.UltimoAggiornamentoRiuscito = false;
         glocfg.Hostname = hostname.Trim();
         glocfg.NomeUtente = nomeutente.Trim();
         glocfg.ServerPersonalizzato = serverpersonalizzato.Trim();
@@ -321,8 +325,11 @@ internal static class Ddns
                 Directory.CreateDirectory(cartella);
             }
 
-            string testo = JsonSerializer.Serialize(glocfg, new JsonSerializerOptions { WriteIndented = true });
-            File.WriteAllText(percorsocfgddns, testo, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
+            lock (glolucchettosalvataggio)
+            {
+                string testo = JsonSerializer.Serialize(glocfg, new JsonSerializerOptions { WriteIndented = true });
+                File.WriteAllText(percorsocfgddns, testo, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
+            }
         }
         catch (Exception eccezione)
         {
