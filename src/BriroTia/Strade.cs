@@ -36,6 +36,8 @@ internal static class Strade
     private static List<Strada>? glostradeCache;
     private static DateTime gloScadenzaStradeCache = DateTime.MinValue;
     private static readonly int gloMillisecondiValiditaStrade = 8000;
+    // Cresce a ogni invalidazione: un giro di interfacce iniziato prima non va messo in cache.
+    private static int gloGenerazioneStrade;
 
     static Strade()
     {
@@ -53,14 +55,17 @@ internal static class Strade
         lock (glolucchettoStrade)
         {
             glostradeCache = null;
+            gloGenerazioneStrade++;
         }
     }
 
     /// Tutte le strade attualmente attive, con cache breve (vedi sopra).
     internal static List<Strada> ElencoAttivefnz()
     {
+        int generazione;
         lock (glolucchettoStrade)
         {
+            generazione = gloGenerazioneStrade;
             if (glostradeCache is not null && DateTime.Now < gloScadenzaStradeCache)
             {
                 return glostradeCache;
@@ -69,8 +74,11 @@ internal static class Strade
         var risultato = enumeraStradefnz();
         lock (glolucchettoStrade)
         {
-            glostradeCache = risultato;
-            gloScadenzaStradeCache = DateTime.Now.AddMilliseconds(gloMillisecondiValiditaStrade);
+            if (generazione == gloGenerazioneStrade)
+            {
+                glostradeCache = risultato;
+                gloScadenzaStradeCache = DateTime.Now.AddMilliseconds(gloMillisecondiValiditaStrade);
+            }
         }
         return risultato;
     }
