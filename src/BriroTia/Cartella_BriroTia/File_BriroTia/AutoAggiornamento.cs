@@ -414,6 +414,8 @@ internal static class AutoAggiornamento
             }
             string destinazione = percorsocopiainstallerfnz();
             Directory.CreateDirectory(Path.GetDirectoryName(destinazione)!);
+            // Installer gia' verificato sul posto: si propone quello, senza sovrascriverlo con i byte dell'offerta.
+            if (File.Exists(destinazione) && hashcombaciafnz(destinazione, m.Sha256Installer)) { proponiinstallazionefnz(destinazione, m.Versione, versionepropria); return; }
             long massimo = cfgfnz().DimensioneMassimaMb * 1024L * 1024L;
             if (offerta.HaiByte)
             {
