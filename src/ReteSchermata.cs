@@ -57,7 +57,7 @@ namespace BriroTia
                     Comuni.DisegnanomeconcodiceFnz(e.Graphics!, e.Bounds, nome, codice, elenco!.Font,
                         Colori.glotestoinput, Colori.gloaccentoinfo);
 
-                    // Riga 3: il dispositivo possessore, solo per le reti di altri.
+                    // Dopo nome e codice: il dispositivo possessore, solo per le reti di altri.
                     var dispositivo = DispositivoPossessore(e.Item.Tag);
                     if (dispositivo.Length > 0)
                     {
@@ -502,8 +502,8 @@ namespace BriroTia
             _ => ("", ""),
         };
 
-        // Dispositivo possessore per la riga-3 della lista: locale per le reti proprietarie/condivise di me,
-        // altrimenti il nome del server fisico su cui insistono. Vuoto se non disponibile (niente riga 3).
+        // Dispositivo possessore mostrato dopo il nome nella lista: locale per le reti proprietarie/condivise di me,
+        // altrimenti il nome del server fisico su cui insistono. Vuoto se non disponibile (non si mostra).
         internal static string DispositivoPossessore(object? tag)
         {
             string nome = NomeEId(tag).nome;

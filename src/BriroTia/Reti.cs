@@ -6,7 +6,7 @@ using System.Text;
 namespace BriroTia;
 
 // ─────────────────────────────────────────────────────────────────────────────
-// RETI M10 — gestione delle reti (nome, password d'ingresso, contatori) su
+// RETI — gestione delle reti (nome, password d'ingresso, contatori) su
 // cfg\cfg_reti_BriroTia.json, e verifica password d'ingresso.
 // ─────────────────────────────────────────────────────────────────────────────
 static class Reti
@@ -24,7 +24,7 @@ static class Reti
     // Vero se il cfg esiste ma non si e' potuto leggere: in questa sessione non viene sovrascritto.
     static bool glocfgnonletto;
 
-    // ── API utilizzata da ricerca_server e da rete_filebrowser ───────────────
+    // ── API delle reti locali ────────────────────────────────────────────────
     // Restituisce l'elenco reti nell'ordine pensato per l'auto-scelta: per
     // prima la predefinita, poi per ContatoreUso decrescente, in parità la più
     // recente per UltimoUso.
@@ -41,7 +41,7 @@ static class Reti
         }
     }
 
-    // Crea una nuova rete locale (M10 fase 05). Se predefinita, azzera il flag
+    // Crea una nuova rete locale. Se predefinita, azzera il flag
     // sulle altre. Se idesistente è valorizzato la rete riusa quell'Id e non
     // è proprietaria; altrimenti riceve un Id nuovo ed è proprietaria.
     internal static Rete CreaRetefnz(string nome, bool richiedepasswordingresso, string passwordingresso, bool predefinita, string idesistente = null)
@@ -556,7 +556,7 @@ static class Reti
         }
     }
 
-    // ── Ingresso REMOTO (M10 fase 05 e M12) ──────────────────────────────────
+    // ── Ingresso REMOTO ──────────────────────────────────────────────────────
     // Interroga la porta 47900 (server_rete) dell'host indicato inviando Id
     // rete, password e Id dispositivo. True se il server consente l'ingresso;
     // restituisce inoltre la policy origine annunciata dal server.
@@ -627,7 +627,7 @@ static class Reti
             richiesta.IdRete + ": " + (esito ? "consentito" : "negato"));
     }
 
-    // ── Ricerca reti condivise in LAN (M11 fase 07) ──────────────────────────
+    // ── Ricerca reti condivise in LAN ────────────────────────────────────────
     // Interroga .infocondivisione (porta 47900) di UN host: il nome della rete
     // si legge anche senza password. Ritorna null se l'host non risponde entro
     // il timeout o non espone alcuna rete.
@@ -692,7 +692,7 @@ static class Reti
         LogDiagnostico.Scrivifnz("Reti", "risposta info rete", "OK", rete != null ? rete.Nome : "nessuna rete condivisa come server");
     }
 
-    // ── Lista nera via porta 47900 (M11 fase 15, step 3) ─────────────────────
+    // ── Lista nera via porta 47900 ───────────────────────────────────────────
     // Interroga .listablocchi di UN altro host. Null se non risponde o se la
     // risposta non è autorevole: in quel caso il chiamante non sostituisce il
     // proprio stato locale.

@@ -382,7 +382,7 @@ internal static class Instradamento
                 {
                     // Il server attivo non va mai rimosso dall'elenco, anche oltre la soglia di falliti
                     // consecutivi: resta in elenco e viene ritentato ad ogni ciclo
-                    LogDiagnostico.Scrivifnz("Instradamento", "controllo server noti", "WARN", $"server attivo '{server.NomeDispositivo}' (rete '{server.NomeRete}') oltre soglia fallimenti, mantenuto in elenco (punto 10)");
+                    LogDiagnostico.Scrivifnz("Instradamento", "controllo server noti", "WARN", $"server attivo '{server.NomeDispositivo}' (rete '{server.NomeRete}') oltre soglia fallimenti, mantenuto in elenco");
                 }
                 else
                 {
