@@ -91,7 +91,7 @@ internal static class AutoAggiornamento
             {
                 byte[] dati = File.ReadAllBytes(percorso);
                 using var client = new TcpClient();
-                if (!client.ConnectAsync(ip, 47900).Wait(5000)) return;
+                if (!client.ConnectAsync(ip, Trasferimento.gloportatrasferimento).Wait(5000)) return;
                 using NetworkStream flusso = client.GetStream();
                 ProtocolloTrasferimento.scrivijsonfnz(flusso, new OffertaAggiornamento { Versione = versione, Sha256 = sha256filefnz(percorso), HaiByte = true });
                 flusso.Write(BitConverter.GetBytes((long)dati.Length), 0, 8);

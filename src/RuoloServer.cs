@@ -494,7 +494,7 @@ internal static class RuoloServer
         lock (glolucchetto)
         {
             foreach (string chiave in glodispositivifuorirete.Values
-                .Where(d => (DateTime.Now - d.UltimoVisto).TotalSeconds > 20)
+                .Where(d => (DateTime.Now - d.UltimoVisto).TotalSeconds > glosecondiscadenzadispositivo)
                 .Select(d => d.Id)
                 .ToList())
             {

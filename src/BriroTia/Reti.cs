@@ -569,7 +569,7 @@ static class Reti
         using var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
         try
         {
-            var gloAttesa = socket.BeginConnect(ipserver, 47900, null, null);
+            var gloAttesa = socket.BeginConnect(ipserver, Trasferimento.gloportatrasferimento, null, null);
             if (!gloAttesa.AsyncWaitHandle.WaitOne(glotimeoutconnessionemillisecondi) || !socket.Connected)
             {
                 return false;
@@ -636,7 +636,7 @@ static class Reti
         using var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
         try
         {
-            var connattesa = socket.BeginConnect(ipserver, 47900, null, null);
+            var connattesa = socket.BeginConnect(ipserver, Trasferimento.gloportatrasferimento, null, null);
             if (!connattesa.AsyncWaitHandle.WaitOne(glotimeoutconnessionemillisecondi) || !socket.Connected)
             {
                 return null;
@@ -701,7 +701,7 @@ static class Reti
         using var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
         try
         {
-            var connattesa = socket.BeginConnect(ipserver, 47900, null, null);
+            var connattesa = socket.BeginConnect(ipserver, Trasferimento.gloportatrasferimento, null, null);
             if (!connattesa.AsyncWaitHandle.WaitOne(glotimeoutconnessionemillisecondi) || !socket.Connected)
             {
                 return null;

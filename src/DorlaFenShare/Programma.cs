@@ -86,8 +86,8 @@ internal static class Programma
                 return;
             }
             string comando =
-                $"netsh advfirewall firewall add rule name=\"BriroTia discovery\" dir=in action=allow protocol=UDP localport={47800} program=\"{percorsoexe}\" " +
-                $"& netsh advfirewall firewall add rule name=\"BriroTia trasferimento\" dir=in action=allow protocol=TCP localport={47900} program=\"{percorsoexe}\"";
+                $"netsh advfirewall firewall add rule name=\"BriroTia discovery\" dir=in action=allow protocol=UDP localport={Discovery.gloportadiscovery} program=\"{percorsoexe}\" " +
+                $"& netsh advfirewall firewall add rule name=\"BriroTia trasferimento\" dir=in action=allow protocol=TCP localport={Trasferimento.gloportatrasferimento} program=\"{percorsoexe}\"";
             System.Diagnostics.ProcessStartInfo psi = new System.Diagnostics.ProcessStartInfo();
             psi.FileName = "cmd.exe";
             psi.Arguments = "/c \"" + comando + "\"";

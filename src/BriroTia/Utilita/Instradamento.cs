@@ -189,7 +189,7 @@ internal static class Instradamento
             Socket socket = new(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             try
             {
-                IAsyncResult tentativo = socket.BeginConnect(indirizzo, 47900, null, null);
+                IAsyncResult tentativo = socket.BeginConnect(indirizzo, Trasferimento.gloportatrasferimento, null, null);
                 if (tentativo.AsyncWaitHandle.WaitOne(glotimeoutconnessionemillisecondi) && socket.Connected)
                 {
                     socket.EndConnect(tentativo);
@@ -455,7 +455,7 @@ internal static class Instradamento
             using Socket socket = new(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             try
             {
-                IAsyncResult tentativo = socket.BeginConnect(indirizzo, 47900, null, null);
+                IAsyncResult tentativo = socket.BeginConnect(indirizzo, Trasferimento.gloportatrasferimento, null, null);
                 if (tentativo.AsyncWaitHandle.WaitOne(glotimeoutconnessionemillisecondi) && socket.Connected)
                 {
                     socket.EndConnect(tentativo);
