@@ -65,7 +65,7 @@ internal sealed class FormPrincipale : Form
     Button? glopulsanteinvita;
     Button? glopulsanteponte;
     bool gloesceapplicazione;
-    Rete? glorereteattiva;
+    Rete? gloreteattiva;
     const int gloattesaricercaprimoavviomillisecondi = 5000;
     bool glonascondiprimamostra;
     bool gloavviosistemifatto;
@@ -165,7 +165,7 @@ internal sealed class FormPrincipale : Form
             RuoloServer.RiattivaServerProprietariofnz(reteproprietaria.Nome);
         }
         aggiornareteattivafnz(null);
-        if (glorereteattiva == null)
+        if (gloreteattiva == null)
         {
             // Nessuna rete configurata: breve ricerca delle reti presenti prima di mostrare la schermata delle reti.
             Discovery.AvviaRicercafnz();
@@ -269,7 +269,7 @@ internal sealed class FormPrincipale : Form
         pannellopulsanti.Controls.Add(glopulsanteponte);
         pannellopulsanti.Controls.Add(pulsanteinvita);
         pannellopulsanti.Controls.Add(pulsanteesci);
-        glopulsantereti.Click += (s, e) => aggiornareteattivafnz(ReteSchermata.MostraSchermatafnz(this, glorereteattiva));
+        glopulsantereti.Click += (s, e) => aggiornareteattivafnz(ReteSchermata.MostraSchermatafnz(this, gloreteattiva));
         glopulsantecoda.Click += (s, e) =>
         {
             DialogoCodaInvii.MostraSchermatafnz(this);
@@ -278,7 +278,7 @@ internal sealed class FormPrincipale : Form
         glopulsanteponte.Click += (s, e) => PonteCreaLinkSchermata.MostraSchermatafnz(this);
         pulsanteesci.Click += (s, e) => confermaeesciapplicazionefnz();
         gloelencodispositivi.SelectedIndexChanged += (s, e) =>
-            pulsanteinvita.Enabled = glorereteattiva != null && gloelencodispositivi.SelectedItems.Count == 1
+            pulsanteinvita.Enabled = gloreteattiva != null && gloelencodispositivi.SelectedItems.Count == 1
                 && gloelencodispositivi.SelectedItems[0].Tag is DispositivoFuoriRete;
         // Al mouse-down si memorizza il dispositivo premuto; la scelta tra spunta e clic sul codice
         // del nome si decide al mouse-up, dopo aver controllato dove si e' cliccato.
@@ -299,13 +299,13 @@ internal sealed class FormPrincipale : Form
                 string codiceomonimiacliccato = Comuni.CodiceOmonimiafnz(
                     nomedispositivovisibile, iddispositivocliccato, tuttidispositivivisibilifnz());
                 // Stessa area usata per disegnare il nome, cosi' riconoscimento del clic e disegno coincidono.
-                Rectangle arearomizzata = new Rectangle(
+                Rectangle areanome = new Rectangle(
                     gloelencolarghezzaspunta,
                     hit.Item.Bounds.Top,
                     gloelencodispositivi.Columns[0].Width - gloelencolarghezzaspunta,
                     hit.Item.Bounds.Height);
-                if (Comuni.GestisciclicCodicefnz(
-                    arearomizzata,
+                if (Comuni.GestisciClicCodicefnz(
+                    areanome,
                     nomedispositivovisibile,
                     codiceomonimiacliccato,
                     iddispositivocliccato,
@@ -335,13 +335,13 @@ internal sealed class FormPrincipale : Form
                 gloselezionatidispositiviids.Add(iddispositivopremuto);
             }
             // Verifica attiva al momento della selezione: la raggiungibilita' si aggiorna subito, non solo alla prossima ricerca.
-            if (aggiunto && glorereteattiva != null)
+            if (aggiunto && gloreteattiva != null)
             {
                 string nomedeviceverifica = nomedispositivoperidfnz(iddispositivopremuto);
                 gloverificadeviceincorso = true;
                 string idverifica = iddispositivopremuto;
                 mostramessaggioverificafnz("Verifico se " + nomedeviceverifica + " e' attivo...");
-                Discovery.VerificaDispositivofnz(idverifica, glorereteattiva.Nome, attivo =>
+                Discovery.VerificaDispositivofnz(idverifica, gloreteattiva.Nome, attivo =>
                 {
                     if (!IsHandleCreated)
                     {
@@ -368,12 +368,12 @@ internal sealed class FormPrincipale : Form
         // Invito esplicito a un dispositivo fuori rete verso la rete attiva.
         pulsanteinvita.Click += (s, e) =>
         {
-            if (glorereteattiva == null || gloelencodispositivi.SelectedItems.Count != 1 || gloelencodispositivi.SelectedItems[0].Tag is not DispositivoFuoriRete destinatarioinvito)
+            if (gloreteattiva == null || gloelencodispositivi.SelectedItems.Count != 1 || gloelencodispositivi.SelectedItems[0].Tag is not DispositivoFuoriRete destinatarioinvito)
             {
                 return;
             }
-            Discovery.RinnovaInvitofnz(destinatarioinvito.Ip, glorereteattiva.Nome);
-            Messaggio.Info(this, $"Invito inviato a \"{destinatarioinvito.Nome}\" per la rete \"{glorereteattiva.Nome}\".", "BriroTia");
+            Discovery.RinnovaInvitofnz(destinatarioinvito.Ip, gloreteattiva.Nome);
+            Messaggio.Info(this, $"Invito inviato a \"{destinatarioinvito.Nome}\" per la rete \"{gloreteattiva.Nome}\".", "BriroTia");
         };
         Image immagineingranaggio = Comuni.CreaImmagineIngranaggiofnz(18);
         Button pulsanteimpostazioni = new Button
@@ -387,7 +387,7 @@ internal sealed class FormPrincipale : Form
             Cursor = Cursors.Hand
         };
         pulsanteimpostazioni.FlatAppearance.BorderSize = 0;
-        pulsanteimpostazioni.Click += (s, e) => Impostazioni.MostraSchermatafnz(this, glorereteattiva?.Nome);
+        pulsanteimpostazioni.Click += (s, e) => Impostazioni.MostraSchermatafnz(this, gloreteattiva?.Nome);
         glopulsanteimpostazioni = pulsanteimpostazioni;
         // Manuale d'uso: pulsante accanto all'ingranaggio.
         Button pulsantemanuale = new Button
@@ -403,7 +403,7 @@ internal sealed class FormPrincipale : Form
         pulsantemanuale.FlatAppearance.BorderSize = 0;
         pulsantemanuale.Click += (s, e) => Manuale.MostraSchermatafnz(this);
         // Ricerca manuale: pulsante testuale accanto a manuale e ingranaggio.
-        Button pulsantericercaimpostazioni = new Button
+        Button pulsantericerca = new Button
         {
             Text = "ping",
             Font = new Font("Segoe UI", 9F, FontStyle.Bold),
@@ -416,8 +416,8 @@ internal sealed class FormPrincipale : Form
             Height = 28,
             Cursor = Cursors.Hand
         };
-        pulsantericercaimpostazioni.FlatAppearance.BorderSize = 0;
-        pulsantericercaimpostazioni.Click += (s, e) => ricercamanualefnz();
+        pulsantericerca.FlatAppearance.BorderSize = 0;
+        pulsantericerca.Click += (s, e) => ricercamanualefnz();
         glopulsanteinviafile.Click += (s, e) =>
         {
             using OpenFileDialog dialogofile = new OpenFileDialog { Multiselect = true, Title = "Seleziona file da inviare" };
@@ -454,7 +454,7 @@ internal sealed class FormPrincipale : Form
         Controls.Add(costruiscibarraprogressofnz());
         Controls.Add(costruiscibarrafileattesafnz());
         Controls.Add(costruiscepannellostatofnz());
-        Controls.Add(Comuni.CreaPannelloIntestazionefnz(new Control[] { pulsantericercaimpostazioni, pulsanteimpostazioni, pulsantemanuale }));
+        Controls.Add(Comuni.CreaPannelloIntestazionefnz(new Control[] { pulsantericerca, pulsanteimpostazioni, pulsantemanuale }));
         DragEnter += (s, e) =>
         {
             if (e.Data != null && e.Data.GetDataPresent(DataFormats.FileDrop))
@@ -498,7 +498,7 @@ internal sealed class FormPrincipale : Form
     /// </summary>
     private DragDropEffects effettotrascinamentofnz()
     {
-        return Impostazioni.PolicyOrigineEffettivafnz(glorereteattiva?.Nome ?? "") == PolicyOrigineFile.Taglia
+        return Impostazioni.PolicyOrigineEffettivafnz(gloreteattiva?.Nome ?? "") == PolicyOrigineFile.Taglia
             ? DragDropEffects.Move
             : DragDropEffects.Copy;
     }
@@ -528,11 +528,11 @@ internal sealed class FormPrincipale : Form
     /// </summary>
     private void interrogaservernotofnz()
     {
-        if (glorereteattiva == null)
+        if (gloreteattiva == null)
         {
             return;
         }
-        string nomerete = glorereteattiva.Nome;
+        string nomerete = gloreteattiva.Nome;
         _ = Task.Run(async () =>
         {
             ServerNoto? server = await Instradamento.TrovaServerRaggiungibilefnz(nomerete);
@@ -613,9 +613,9 @@ internal sealed class FormPrincipale : Form
         Discovery.FondiRetiFisicheScanditefnz(messaggio.RetiFisicheScandite);
         Rete? retelocale = Reti.ElencoOrdinatofnz().FirstOrDefault(r => r.Nome == messaggio.NomeRete);
         // L'id si confronta solo quando l'annuncio lo dichiara: annunci di versioni precedenti non lo contengono.
-        bool appartienealla = retelocale != null
+        bool appartienealarete = retelocale != null
             && (string.IsNullOrEmpty(messaggio.IdRete) || messaggio.IdRete == retelocale.Id);
-        if (appartienealla)
+        if (appartienealarete)
         {
             RuoloServer.AggiornaCatalogofnz(messaggio.NomeRete, new DispositivoCatalogo
             {
@@ -646,7 +646,7 @@ internal sealed class FormPrincipale : Form
         }
         if (messaggio.ServerAttivo)
         {
-            if (appartienealla)
+            if (appartienealarete)
             {
                 Instradamento.Notofnz(messaggio.NomeRete, messaggio.IdDispositivo, messaggio.NomeDispositivo, ip, null);
                 // Senza Server attivo noto, il server annunciato diventa il riferimento locale.
@@ -678,11 +678,11 @@ internal sealed class FormPrincipale : Form
     /// </summary>
     private void discovery_PromozioneServerRicevuta(AnnuncioPromozioneServer annuncio, string ip)
     {
-        if (glorereteattiva == null || glorereteattiva.Nome != annuncio.NomeRete)
+        if (gloreteattiva == null || gloreteattiva.Nome != annuncio.NomeRete)
         {
             return;
         }
-        if (!string.IsNullOrEmpty(annuncio.IdRete) && annuncio.IdRete != glorereteattiva.Id)
+        if (!string.IsNullOrEmpty(annuncio.IdRete) && annuncio.IdRete != gloreteattiva.Id)
         {
             return;
         }
@@ -737,7 +737,7 @@ internal sealed class FormPrincipale : Form
         {
             return;
         }
-        bool inuso = glorereteattiva != null && glorereteattiva.Id == retelocale.Id;
+        bool inuso = gloreteattiva != null && gloreteattiva.Id == retelocale.Id;
         Reti.EliminaRetefnz(retelocale);
         LogDiagnostico.Scrivifnz("Discovery", "rete eliminata dal proprietario", "OK", "'" + retelocale.Nome + "' id=" + retelocale.Id);
         if (inuso)
@@ -766,11 +766,11 @@ internal sealed class FormPrincipale : Form
         // Spazio per la barra di scorrimento verticale.
         int barrascroll = SystemInformation.VerticalScrollBarWidth + 4;
         larghezzaserver += barrascroll;
-        int largheelencorichiesta = larghezzadispositivo + larghezzarete
+        int larghezzaelencorichiesta = larghezzadispositivo + larghezzarete
             + larghezzastato + larghezzaserver;
         // Ampiezza della cornice, ricavata per differenza tra finestra e area cliente.
         Size cornice = Size - ClientSize;
-        int larghezzadesiderata = largheelencorichiesta + cornice.Width;
+        int larghezzadesiderata = larghezzaelencorichiesta + cornice.Width;
         // Il minimo della finestra e' allineato alla larghezza naturale delle colonne.
         if (larghezzadesiderata > MinimumSize.Width)
         {
@@ -848,9 +848,9 @@ internal sealed class FormPrincipale : Form
     private void disegnacontenutosottovocedispositivofnz(DrawListViewSubItemEventArgs e)
     {
         bool fuorirete = e.Item.Tag is DispositivoFuoriRete;
-        bool indicavecchiodispositivofnz = !fuorirete && e.Item.Tag is DispositivoCatalogo catalogovecchio
+        bool indicavecchiodispositivo = !fuorirete && e.Item.Tag is DispositivoCatalogo catalogovecchio
             && catalogovecchio.VersioneProtocollo < 2;
-        if (indicavecchiodispositivofnz)
+        if (indicavecchiodispositivo)
         {
             using SolidBrush pennello = new SolidBrush(Color.FromArgb(60, Colori.glowarning));
             e.Graphics.FillRectangle(pennello, e.Bounds);
@@ -880,7 +880,7 @@ internal sealed class FormPrincipale : Form
                 puntospunta,
                 selezionato ? System.Windows.Forms.VisualStyles.CheckBoxState.CheckedNormal : System.Windows.Forms.VisualStyles.CheckBoxState.UncheckedNormal);
             // Il nome occupa la cella a destra della spunta.
-            Rectangle arearomizzata = new Rectangle(
+            Rectangle areanome = new Rectangle(
                 e.Bounds.Left + gloelencolarghezzaspunta,
                 e.Bounds.Top,
                 e.Bounds.Width - gloelencolarghezzaspunta,
@@ -891,8 +891,8 @@ internal sealed class FormPrincipale : Form
             string iddispositivoriga = e.Item.Tag is DispositivoCatalogo catalogocodice ? catalogocodice.Id
                 : e.Item.Tag is DispositivoFuoriRete esternocodice ? esternocodice.Id : "";
             string codiceriga = Comuni.CodiceOmonimiafnz(nomevisualizzato, iddispositivoriga, tuttidispositivivisibilifnz());
-            Comuni.DisegnanomeconcodiceFnz(
-                e.Graphics, arearomizzata, nomevisualizzato, codiceriga, gloelencodispositivi.Font, colorenome, Colori.gloaccentoinfo);
+            Comuni.DisegnaNomeConCodicefnz(
+                e.Graphics, areanome, nomevisualizzato, codiceriga, gloelencodispositivi.Font, colorenome, Colori.gloaccentoinfo);
             return;
         }
         if (fuorirete)
@@ -919,40 +919,40 @@ internal sealed class FormPrincipale : Form
     private void aggiornaelencodispositivifnz()
     {
         aggiornaetichettestatofnz();
-        if (gloelencodispositivi == null || glorereteattiva == null)
+        if (gloelencodispositivi == null || gloreteattiva == null)
         {
             return;
         }
         // Ordine stabile tra un aggiornamento e l'altro.
-        List<DispositivoCatalogo> catalogorete = RuoloServer.CatalogoRetefnz(glorereteattiva.Nome)
+        List<DispositivoCatalogo> catalogorete = RuoloServer.CatalogoRetefnz(gloreteattiva.Nome)
             .OrderBy(dispositivo => dispositivo.Id, StringComparer.Ordinal)
             .ThenBy(dispositivo => dispositivo.Nome, StringComparer.Ordinal)
             .ToList();
-        List<DispositivoFuoriRete> dispositivifrete = RuoloServer.DispositiviFuoriReteElencofnz()
+        List<DispositivoFuoriRete> dispositivifuorirete = RuoloServer.DispositiviFuoriReteElencofnz()
             .OrderBy(dispositivo => dispositivo.Id, StringComparer.Ordinal)
             .ThenBy(dispositivo => dispositivo.Nome, StringComparer.Ordinal)
             .ToList();
         // Coppie nome-id per il codice di omonimia del server.
-        List<(string Nome, string Id)> coppienomereteid = new List<(string, string)>
+        List<(string Nome, string Id)> coppienomeid = new List<(string, string)>
         {
             (Identita.LeggiNomeDispositivofnz(), Identita.LeggiIdDispositivofnz())
         };
-        coppienomereteid.AddRange(catalogorete.Select(d => (d.Nome, d.Id)));
-        coppienomereteid.AddRange(dispositivifrete.Select(d => (d.Nome, d.Id)));
+        coppienomeid.AddRange(catalogorete.Select(d => (d.Nome, d.Id)));
+        coppienomeid.AddRange(dispositivifuorirete.Select(d => (d.Nome, d.Id)));
         string nomeservervisibile;
-        if (RuoloServer.EAttivofnz(glorereteattiva.Nome))
+        if (RuoloServer.EAttivofnz(gloreteattiva.Nome))
         {
-            nomeservervisibile = Comuni.NomeConCodicefnz(Identita.LeggiNomeDispositivofnz(), Identita.LeggiIdDispositivofnz(), coppienomereteid);
+            nomeservervisibile = Comuni.NomeConCodicefnz(Identita.LeggiNomeDispositivofnz(), Identita.LeggiIdDispositivofnz(), coppienomeid);
         }
         else
         {
-            ServerNoto? serveratteso = Instradamento.ServerAttivofnz(glorereteattiva.Nome);
-            nomeservervisibile = serveratteso != null ? Comuni.NomeConCodicefnz(serveratteso.NomeDispositivo, serveratteso.IdDispositivo, coppienomereteid) : "nessuno";
+            ServerNoto? serveratteso = Instradamento.ServerAttivofnz(gloreteattiva.Nome);
+            nomeservervisibile = serveratteso != null ? Comuni.NomeConCodicefnz(serveratteso.NomeDispositivo, serveratteso.IdDispositivo, coppienomeid) : "nessuno";
         }
         // Firma del contenuto: se identica all'elenco gia' mostrato, la ricostruzione viene saltata.
         string chiavecatalogo = nomeservervisibile + "|" + AutoAggiornamento.VersioneRiferimentofnz() + "|" + string.Join(";", catalogorete.Select(dispositivo =>
             $"{dispositivo.Id}\\{dispositivo.Nome}\\{ViaMigliore.ViaVisualizzatafnz(dispositivo.Id, dispositivo.Ip).Item1}\\{ViaMigliore.ViaVisualizzatafnz(dispositivo.Id, dispositivo.Ip).Item2}\\{dispositivo.VersioneApp}\\{dispositivo.VersioneProtocollo}"
-        )) + "|" + string.Join(";", dispositivifrete.Select(dispositivo =>
+        )) + "|" + string.Join(";", dispositivifuorirete.Select(dispositivo =>
             $"{dispositivo.Id}\\{dispositivo.Nome}\\{dispositivo.Ip}\\{dispositivo.NomeVisualizzatoRete}"));
         if (chiavecatalogo == glofirmaelencodispositivi)
         {
@@ -961,9 +961,9 @@ internal sealed class FormPrincipale : Form
         glofirmaelencodispositivi = chiavecatalogo;
         // Un dispositivo non piu' presente in nessuno dei due elenchi viene tolto dalla selezione.
         HashSet<string> iddispositividisponibili = new HashSet<string>(catalogorete.Select(d => d.Id));
-        foreach (DispositivoFuoriRete dispositivofrete in dispositivifrete)
+        foreach (DispositivoFuoriRete dispositivofuorirete in dispositivifuorirete)
         {
-            iddispositividisponibili.Add(dispositivofrete.Id);
+            iddispositividisponibili.Add(dispositivofuorirete.Id);
         }
         gloselezionatidispositiviids.IntersectWith(iddispositividisponibili);
         // Aggiornamento in-place delle righe esistenti, senza svuotare l'elenco a ogni refresh.
@@ -973,12 +973,12 @@ internal sealed class FormPrincipale : Form
             (string, int) via = ViaMigliore.ViaVisualizzatafnz(dispositivo.Id, dispositivo.Ip);
             string etichettavia = via.Item1;
             string prioritaetichetta = ViaMigliore.EtichettaPrioritafnz(via.Item2);
-            datirighe.Add((dispositivo, dispositivo.Nome, glorereteattiva.Nome, $"raggiungibile ({etichettavia}) - {prioritaetichetta}", nomeservervisibile, dispositivo.Id));
+            datirighe.Add((dispositivo, dispositivo.Nome, gloreteattiva.Nome, $"raggiungibile ({etichettavia}) - {prioritaetichetta}", nomeservervisibile, dispositivo.Id));
         }
         // I dispositivi fuori rete vengono dopo quelli della rete attiva.
-        foreach (DispositivoFuoriRete dispositivofrete in dispositivifrete)
+        foreach (DispositivoFuoriRete dispositivofuorirete in dispositivifuorirete)
         {
-            datirighe.Add((dispositivofrete, dispositivofrete.Nome, dispositivofrete.NomeVisualizzatoRete, "fuori rete", "-", dispositivofrete.Id));
+            datirighe.Add((dispositivofuorirete, dispositivofuorirete.Nome, dispositivofuorirete.NomeVisualizzatoRete, "fuori rete", "-", dispositivofuorirete.Id));
         }
         gloelencodispositivi.BeginUpdate();
         try
@@ -1237,12 +1237,12 @@ internal sealed class FormPrincipale : Form
     /// </summary>
     private void verificaraggiungibilitaselezionatifnz(System.Action? altermine = null)
     {
-        if (gloelencodispositivi == null || glorereteattiva == null)
+        if (gloelencodispositivi == null || gloreteattiva == null)
         {
             altermine?.Invoke();
             return;
         }
-        string nomerete = glorereteattiva.Nome;
+        string nomerete = gloreteattiva.Nome;
         // Solo i dispositivi del catalogo della rete attiva prendono parte al conto.
         List<string> iddispositividariverificare = gloelencodispositivi.Items.Cast<ListViewItem>().Select(voce => voce.Tag as DispositivoCatalogo).OfType<DispositivoCatalogo>().Where(d => gloselezionatidispositiviids.Contains(d.Id)).Select(d => d.Id).ToList();
         if (iddispositividariverificare.Count == 0)
@@ -1558,7 +1558,7 @@ internal sealed class FormPrincipale : Form
         impostaaspettoinviaattesafnz();
         if (glopulsanteinvita != null)
         {
-            glopulsanteinvita.Enabled = !attivo && glorereteattiva != null && gloelencodispositivi != null && gloelencodispositivi.SelectedItems.Count == 1 && gloelencodispositivi.SelectedItems[0].Tag is DispositivoFuoriRete;
+            glopulsanteinvita.Enabled = !attivo && gloreteattiva != null && gloelencodispositivi != null && gloelencodispositivi.SelectedItems.Count == 1 && gloelencodispositivi.SelectedItems[0].Tag is DispositivoFuoriRete;
         }
         if (glopulsanteponte != null)
         {
@@ -1573,7 +1573,7 @@ internal sealed class FormPrincipale : Form
     private bool mostrafinestrafallimentofnz(List<string> motivi)
     {
         using Form finestra = Comuni.CreaFinestraBasefnz("Trasferimento non riuscito", 420, 236);
-        Label etichettaintro = new Label { Text = "Il trasferimento si e' concluso con errori:", Location = new Point(12, 10), Size = new Size(396, gloelencolarghezzaspunta), ForeColor = Colori.glotestoetichette };
+        Label etichettaintro = new Label { Text = "Il trasferimento si e' concluso con errori:", Location = new Point(12, 10), Size = new Size(396, 22), ForeColor = Colori.glotestoetichette };
         TextBox testomotivi = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BorderStyle = BorderStyle.FixedSingle, BackColor = Colori.glosfondoinput, ForeColor = Colori.glotestoinput, Text = string.Join("\r\n", motivi), Location = new Point(12, 36), Size = new Size(396, 148) };
         bool riprova = false;
         Button pulsanteriprova = Comuni.CreaPulsanteDialogofnz("Riprova", Colori.globottoneprimario, 236, 196);
@@ -1626,7 +1626,7 @@ internal sealed class FormPrincipale : Form
         }
         Discovery.InviaEsitoInvitofnz(invito.IpMittente, invito.IdRete, invito.NomeRete, "accettato");
         // Senza rete attiva, la rete appena raggiunta diventa quella in uso.
-        if (glorereteattiva == null)
+        if (gloreteattiva == null)
         {
             aggiornareteattivafnz(rete);
         }
@@ -1673,7 +1673,7 @@ internal sealed class FormPrincipale : Form
 
     private void aggiornaetichettestatofnz()
     {
-        Rete? rete = glorereteattiva;
+        Rete? rete = gloreteattiva;
         if (rete == null)
         {
             if (glolabelrete != null)
@@ -1703,21 +1703,21 @@ internal sealed class FormPrincipale : Form
         if (glolabelserver != null)
         {
             // Stessa convenzione della colonna Dispositivo: il nome del server porta il codice di omonimia quando serve.
-            List<(string Nome, string Id)> coppienomereteid = new List<(string, string)>
+            List<(string Nome, string Id)> coppienomeid = new List<(string, string)>
             {
                 (Identita.LeggiNomeDispositivofnz(), Identita.LeggiIdDispositivofnz())
             };
-            coppienomereteid.AddRange(RuoloServer.CatalogoRetefnz(rete.Nome).Select(d => (d.Nome, d.Id)));
-            coppienomereteid.AddRange(RuoloServer.DispositiviFuoriReteElencofnz().Select(d => (d.Nome, d.Id)));
+            coppienomeid.AddRange(RuoloServer.CatalogoRetefnz(rete.Nome).Select(d => (d.Nome, d.Id)));
+            coppienomeid.AddRange(RuoloServer.DispositiviFuoriReteElencofnz().Select(d => (d.Nome, d.Id)));
             string serverlabel;
             if (eraproprietario)
             {
-                serverlabel = Comuni.NomeConCodicefnz(Identita.LeggiNomeDispositivofnz(), Identita.LeggiIdDispositivofnz(), coppienomereteid);
+                serverlabel = Comuni.NomeConCodicefnz(Identita.LeggiNomeDispositivofnz(), Identita.LeggiIdDispositivofnz(), coppienomeid);
             }
             else
             {
                 ServerNoto? server = Instradamento.ServerAttivofnz(rete.Nome);
-                serverlabel = server != null ? Comuni.NomeConCodicefnz(server.NomeDispositivo, server.IdDispositivo, coppienomereteid) : "nessuno";
+                serverlabel = server != null ? Comuni.NomeConCodicefnz(server.NomeDispositivo, server.IdDispositivo, coppienomeid) : "nessuno";
             }
             glolabelserver.Text = "Server: " + serverlabel;
         }
@@ -1847,9 +1847,9 @@ internal sealed class FormPrincipale : Form
     /// </summary>
     private string nomedispositivoperidfnz(string iddispositivo)
     {
-        if (glorereteattiva != null)
+        if (gloreteattiva != null)
         {
-            DispositivoCatalogo? dispositivo = RuoloServer.CatalogoRetefnz(glorereteattiva.Nome)
+            DispositivoCatalogo? dispositivo = RuoloServer.CatalogoRetefnz(gloreteattiva.Nome)
                 .FirstOrDefault(d => d.Id == iddispositivo);
             if (dispositivo != null)
             {
@@ -1884,7 +1884,7 @@ internal sealed class FormPrincipale : Form
         voceupnptray.CheckedChanged += (s, e) =>
         {
             Identita.ImpostaUpnpAttivofnz(voceupnptray.Checked);
-            AttraversamentoNat.AggiornaPerReteAttivafnz(glorereteattiva?.Nome);
+            AttraversamentoNat.AggiornaPerReteAttivafnz(gloreteattiva?.Nome);
         };
         glomenutray.Items.Add(voceupnptray);
         // Verifica manuale dei nuovi aggiornamenti, su richiesta anche a finestra nascosta.
@@ -1929,14 +1929,14 @@ internal sealed class FormPrincipale : Form
                         float fattorebanda = (float)glomenutray.Padding.Left / menu.Logo.Width;
                         int altezzanecessaria = (int)Math.Ceiling(menu.Logo.Height * fattorebanda);
                         int altezzainterna = glomenutray.Height - spaziatorelogo.Height;
-                        int larghezzaspunta = altezzanecessaria - altezzainterna;
-                        if (larghezzaspunta < 1)
+                        int altezzaspaziatore = altezzanecessaria - altezzainterna;
+                        if (altezzaspaziatore < 1)
                         {
-                            larghezzaspunta = 1;
+                            altezzaspaziatore = 1;
                         }
-                        if (spaziatorelogo.Height != larghezzaspunta)
+                        if (spaziatorelogo.Height != altezzaspaziatore)
                         {
-                            spaziatorelogo.Size = new Size(1, larghezzaspunta);
+                            spaziatorelogo.Size = new Size(1, altezzaspaziatore);
                             glomenutray.PerformLayout();
                         }
                     }
@@ -1947,7 +1947,7 @@ internal sealed class FormPrincipale : Form
                 LogDiagnostico.Scrivifnz("Interfaccia", "ricalcolo spaziatore logo menu tray", "ERRORE", eccezione.Message);
             }
         };
-        Icon icogonatray = SystemIcons.Application;
+        Icon iconatray = SystemIcons.Application;
         try
         {
             string percorsoico = Path.Combine(AppContext.BaseDirectory, "media", "icon.png");
@@ -1958,7 +1958,7 @@ internal sealed class FormPrincipale : Form
                 try
                 {
                     using Icon iconaorig = Icon.FromHandle(hicon);
-                    icogonatray = (Icon)iconaorig.Clone();
+                    iconatray = (Icon)iconaorig.Clone();
                 }
                 finally
                 {
@@ -1970,7 +1970,7 @@ internal sealed class FormPrincipale : Form
         {
             LogDiagnostico.Scrivifnz("Interfaccia", "caricamento icona tray", "ERRORE", eccezione.Message);
         }
-        gloiconatray = new NotifyIcon { Icon = icogonatray, Text = Identita.LeggiNomeAppfnz() + " v" + Identita.LeggiVersioneAppfnz(), ContextMenuStrip = glomenutray, Visible = true };
+        gloiconatray = new NotifyIcon { Icon = iconatray, Text = Identita.LeggiNomeAppfnz() + " v" + Identita.LeggiVersioneAppfnz(), ContextMenuStrip = glomenutray, Visible = true };
         gloiconatray.MouseClick += (s, e) => { if (e.Button == MouseButtons.Left) { riportainprimopianofnz(); } };
     }
 
@@ -1979,13 +1979,13 @@ internal sealed class FormPrincipale : Form
     /// </summary>
     private void avviatimerstatofnz()
     {
-        glotimerstato = new System.Windows.Forms.Timer { Interval = gloattesaricercaprimoavviomillisecondi };
+        glotimerstato = new System.Windows.Forms.Timer { Interval = 5000 };
         glotimerstato.Tick += (s, e) =>
         {
             aggiornastatotrayfnz();
             aggiornaelencodispositivifnz();
             aggiornapulsantecodafnz();
-            if (glorereteattiva != null && !RuoloServer.EAttivofnz(glorereteattiva.Nome) && Instradamento.ServerAttivoRaggiungibilefnz(glorereteattiva.Nome))
+            if (gloreteattiva != null && !RuoloServer.EAttivofnz(gloreteattiva.Nome) && Instradamento.ServerAttivoRaggiungibilefnz(gloreteattiva.Nome))
             {
                 // In modalita' passiva il catalogo del server viene richiesto ogni tre giri.
                 glocontatoretickpassivo++;
@@ -2009,14 +2009,14 @@ internal sealed class FormPrincipale : Form
     {
         if (glovocestatotray != null)
         {
-            if (glorereteattiva == null)
+            if (gloreteattiva == null)
             {
                 glovocestatotray.Text = "Stato: nessuna rete configurata";
             }
             else
             {
-                string modalita = RuoloServer.EAttivofnz(glorereteattiva.Nome) || Instradamento.ServerAttivoRaggiungibilefnz(glorereteattiva.Nome) ? "passiva" : "attiva";
-                glovocestatotray.Text = $"Rete: {glorereteattiva.Nome} ({modalita}) - {RuoloServer.CatalogoRetefnz(glorereteattiva.Nome).Count} dispositivi";
+                string modalita = RuoloServer.EAttivofnz(gloreteattiva.Nome) || Instradamento.ServerAttivoRaggiungibilefnz(gloreteattiva.Nome) ? "passiva" : "attiva";
+                glovocestatotray.Text = $"Rete: {gloreteattiva.Nome} ({modalita}) - {RuoloServer.CatalogoRetefnz(gloreteattiva.Nome).Count} dispositivi";
             }
         }
         if (gloiconatray != null)
@@ -2042,7 +2042,7 @@ internal sealed class FormPrincipale : Form
     {
         int inattesa = CodaInviiSospesi.ConteggioInAttesafnz();
         int attivi = Trasferimento.ConteggioAttivifnz();
-        int intaglia = ConsegneInAttesa.ContafnzInConsegnaTaglia();
+        int intaglia = ConsegneInAttesa.ContaInConsegnaTagliafnz();
         if (inattesa > 0 || attivi > 0 || intaglia > 0)
         {
             List<string> pendenze = new List<string>();
@@ -2098,14 +2098,14 @@ internal sealed class FormPrincipale : Form
     private void aggiornareteattivafnz(Rete? retespecifica = null)
     {
         Discovery.Fermafnz();
-        glorereteattiva = retespecifica ?? Reti.ElencoOrdinatofnz().FirstOrDefault();
+        gloreteattiva = retespecifica ?? Reti.ElencoOrdinatofnz().FirstOrDefault();
         glofirmaelencodispositivi = null;
-        Ddns.AggiornaPerReteAttivafnz(glorereteattiva?.Nome);
-        Bootstrap.AggiornaPerReteAttivafnz(glorereteattiva?.Nome);
-        AttraversamentoNat.AggiornaPerReteAttivafnz(glorereteattiva?.Nome);
+        Ddns.AggiornaPerReteAttivafnz(gloreteattiva?.Nome);
+        Bootstrap.AggiornaPerReteAttivafnz(gloreteattiva?.Nome);
+        AttraversamentoNat.AggiornaPerReteAttivafnz(gloreteattiva?.Nome);
         // Anche senza rete attiva il dispositivo ascolta ricerche e inviti e annuncia la propria presenza.
-        Discovery.Avviafnz(glorereteattiva?.Nome ?? "");
-        if (glorereteattiva != null)
+        Discovery.Avviafnz(gloreteattiva?.Nome ?? "");
+        if (gloreteattiva != null)
         {
             interrogaservernotofnz();
             risollecitamembrirosterfnz();
@@ -2119,11 +2119,11 @@ internal sealed class FormPrincipale : Form
     /// </summary>
     private void risollecitamembrirosterfnz()
     {
-        if (glorereteattiva == null)
+        if (gloreteattiva == null)
         {
             return;
         }
-        string nomerete = glorereteattiva.Nome;
+        string nomerete = gloreteattiva.Nome;
         string idlocale = Identita.LeggiIdDispositivofnz();
         foreach (DispositivoCatalogo membro in RuoloServer.CatalogoRosterfnz(nomerete))
         {
@@ -2137,12 +2137,12 @@ internal sealed class FormPrincipale : Form
 
     private void eseguiricercafnz(System.Action? altermine = null)
     {
-        if (glorereteattiva == null)
+        if (gloreteattiva == null)
         {
             altermine?.Invoke();
             return;
         }
-        string nomerete = glorereteattiva.Nome;
+        string nomerete = gloreteattiva.Nome;
         risollecitamembrirosterfnz();
         _ = Task.Run(() =>
         {
@@ -2168,7 +2168,7 @@ internal sealed class FormPrincipale : Form
 
     private void ricercamanualefnz()
     {
-        if (glorereteattiva == null)
+        if (gloreteattiva == null)
         {
             mostraesitoverificaeripristinafnz("Nessuna rete attiva");
             return;
@@ -2182,7 +2182,7 @@ internal sealed class FormPrincipale : Form
     /// </summary>
     private void ricercasilenziosafnz()
     {
-        if (glorereteattiva == null)
+        if (gloreteattiva == null)
         {
             return;
         }
@@ -2205,7 +2205,7 @@ internal sealed class FormPrincipale : Form
             BeginInvoke(new Action(() => autoswitchretefnz(idRete)));
             return;
         }
-        if (string.IsNullOrEmpty(idRete) || glorereteattiva?.Id == idRete)
+        if (string.IsNullOrEmpty(idRete) || gloreteattiva?.Id == idRete)
         {
             return;
         }
@@ -2229,7 +2229,7 @@ internal sealed class FormPrincipale : Form
         }
         gloautoswitchfatto = false;
         Rete? retepredefinita = Reti.ElencoOrdinatofnz().FirstOrDefault(r => r.Predefinita);
-        if (retepredefinita != null && glorereteattiva?.Id != retepredefinita.Id)
+        if (retepredefinita != null && gloreteattiva?.Id != retepredefinita.Id)
         {
             aggiornareteattivafnz(retepredefinita);
         }
@@ -2241,7 +2241,7 @@ internal sealed class FormPrincipale : Form
         {
             return false;
         }
-        if (glorereteattiva == null)
+        if (gloreteattiva == null)
         {
             Messaggio.Avviso(this, "Nessuna rete attiva: configurare una rete prima di inviare.", "BriroTia");
             return false;
@@ -2257,7 +2257,7 @@ internal sealed class FormPrincipale : Form
         gloultimobatchdestinatariids = destinatari.Select(d => d.Id).ToList();
         gloattendoesitoforeground = true;
         gloerariprovaultimobatch = false;
-        Trasferimento.InviaAiDispositivifnz(destinatari, glorereteattiva.Nome, file);
+        Trasferimento.InviaAiDispositivifnz(destinatari, gloreteattiva.Nome, file);
         LogDiagnostico.Scrivifnz("Interfaccia", "avvio invio", "OK", $"{file.Count} file verso {destinatari.Count} dispositivi");
         return true;
     }
@@ -2273,7 +2273,7 @@ internal sealed class FormPrincipale : Form
 
     private void riprovaultimobatchfnz()
     {
-        if (gloultimobatchfile.Count == 0 || glorereteattiva == null || gloelencodispositivi == null)
+        if (gloultimobatchfile.Count == 0 || gloreteattiva == null || gloelencodispositivi == null)
         {
             return;
         }
@@ -2287,7 +2287,7 @@ internal sealed class FormPrincipale : Form
         Trasferimento.AvviaBatchProgressofnz(file.Sum(f => f.Dimensione > 0 ? f.Dimensione : 0L) * destinatari.Count, destinatari.Count, file.Count, "");
         gloattendoesitoforeground = true;
         gloerariprovaultimobatch = true;
-        Trasferimento.InviaAiDispositivifnz(destinatari, glorereteattiva.Nome, file);
+        Trasferimento.InviaAiDispositivifnz(destinatari, gloreteattiva.Nome, file);
         LogDiagnostico.Scrivifnz("Interfaccia", "riprova invio", "OK", $"{file.Count} file verso {destinatari.Count} dispositivi");
     }
 

@@ -54,7 +54,7 @@ namespace BriroTia
                 if (e.ColumnIndex == 0)
                 {
                     var codice = Comuni.CodiceOmonimiafnz(nome, id, ElencoNomiId());
-                    Comuni.DisegnanomeconcodiceFnz(e.Graphics!, e.Bounds, nome, codice, elenco!.Font,
+                    Comuni.DisegnaNomeConCodicefnz(e.Graphics!, e.Bounds, nome, codice, elenco!.Font,
                         Colori.glotestoinput, Colori.gloaccentoinfo);
 
                     // Dopo nome e codice: il dispositivo possessore, solo per le reti di altri.
@@ -110,7 +110,7 @@ namespace BriroTia
                 var (nome, id) = NomeEId(hit.Item.Tag);
 
                 var codice = Comuni.CodiceOmonimiafnz(nome, id, ElencoNomiId());
-                Comuni.GestisciclicCodicefnz(new Rectangle(0, hit.Item.Bounds.Top, elenco.Columns[0].Width, hit.Item.Bounds.Height),
+                Comuni.GestisciClicCodicefnz(new Rectangle(0, hit.Item.Bounds.Top, elenco.Columns[0].Width, hit.Item.Bounds.Height),
                     nome, codice, id, elenco.Font, e.Location, finestra!);
             }
 

@@ -275,14 +275,14 @@ public class TrasferimentoCasiTests
         Assert.True(chiedifnz<RispostaListaBlocchi>(new RichiestaListaBlocchi { IdRete = protetta.Id })!.Autorevole);
         Assert.Empty(chiedifnz<RispostaCatalogo>(new RichiestaCatalogo { NomeRete = "nessuna" })!.Dispositivi);
 
-        int prima = ConsegneInAttesa.ContafnzInConsegna();
+        int prima = ConsegneInAttesa.ContaInConsegnafnz();
         ConsegneInAttesa.Aggiungifnz("ricevente", "R", "hash-smista", "/nessun/file", "f", false);
-        Assert.Equal(prima + 1, ConsegneInAttesa.ContafnzInConsegna());
+        Assert.Equal(prima + 1, ConsegneInAttesa.ContaInConsegnafnz());
         using (System.Net.Sockets.TcpClient cliente = new("127.0.0.1", 47900))
         {
             ProtocolloTrasferimento.scrivijsonfnz(cliente.GetStream(), new ConsegnaEsito { IdRicevente = "ricevente", Hash = "hash-smista", Esito = "pubblicato" });
         }
-        SpinWait.SpinUntil(() => ConsegneInAttesa.ContafnzInConsegna() == prima, 5000);
-        Assert.Equal(prima, ConsegneInAttesa.ContafnzInConsegna());
+        SpinWait.SpinUntil(() => ConsegneInAttesa.ContaInConsegnafnz() == prima, 5000);
+        Assert.Equal(prima, ConsegneInAttesa.ContaInConsegnafnz());
     }
 }

@@ -63,7 +63,7 @@ namespace BriroTia
             return new Rectangle(area.Left + sizenome.Width, area.Top, sizecodice.Width, area.Height);
         }
 
-        internal static void DisegnanomeconcodiceFnz(Graphics grafica, Rectangle area, string nome, string codice, Font font, Color colorenome, Color colorecodice)
+        internal static void DisegnaNomeConCodicefnz(Graphics grafica, Rectangle area, string nome, string codice, Font font, Color colorenome, Color colorecodice)
         {
             TextRenderer.DrawText(grafica, nome, font, area, colorenome, TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
             if (string.IsNullOrEmpty(codice)) { return; }
@@ -73,7 +73,7 @@ namespace BriroTia
 
         // L'area del codice abbraccia il frammento di testo; un clic lì mostra l'id
         // intero per copiarlo.
-        internal static bool GestisciclicCodicefnz(Rectangle cellabounds, string nome, string codice, string idcompleto, Font font, Point punto, IWin32Window proprietario)
+        internal static bool GestisciClicCodicefnz(Rectangle cellabounds, string nome, string codice, string idcompleto, Font font, Point punto, IWin32Window proprietario)
         {
             if (string.IsNullOrEmpty(codice) || string.IsNullOrEmpty(idcompleto)) { return false; }
             var area = AreaCodicefnz(cellabounds, nome, codice, font);

@@ -213,12 +213,12 @@ namespace BriroTia
         internal static event Action<string, string, string>? AlProblemaConsegnafnz;
         internal static event Action? AlCambiofnz;
 
-        internal static int ContafnzInConsegna()
+        internal static int ContaInConsegnafnz()
         {
             lock (glolucchetto) { return glovoci.Count; }
         }
 
-        internal static int ContafnzInConsegnaTaglia()
+        internal static int ContaInConsegnaTagliafnz()
         {
             lock (glolucchetto) { return glovoci.Count(v => v.Taglia); }
         }
