@@ -52,10 +52,10 @@ static class Reti
         string cifrata = "";
         if (richiedepasswordingresso)
         {
-            byte[] glisalt = RandomNumberGenerator.GetBytes(glodimensionesalt);
-            byte[] glihash = calcolahashfnz(passwordingresso, glisalt);
-            salt = Convert.ToBase64String(glisalt);
-            hash = Convert.ToBase64String(glihash);
+            byte[] bytesalt = RandomNumberGenerator.GetBytes(glodimensionesalt);
+            byte[] bytehash = calcolahashfnz(passwordingresso, bytesalt);
+            salt = Convert.ToBase64String(bytesalt);
+            hash = Convert.ToBase64String(bytehash);
             cifrata = cifrapasswordfnz(passwordingresso);
         }
 
@@ -77,9 +77,9 @@ static class Reti
             };
             if (predefinita)
             {
-                foreach (Rete existing in gloretecfg.Elenco)
+                foreach (Rete altra in gloretecfg.Elenco)
                 {
-                    existing.Predefinita = false;
+                    altra.Predefinita = false;
                 }
             }
             gloretecfg.Elenco.Add(rete);
@@ -424,15 +424,15 @@ static class Reti
         {
             return false;
         }
-        List<Rete> gliLocali = ElencoOrdinatofnz();
+        List<Rete> retilocali = ElencoOrdinatofnz();
         Rete rete = null;
         if (!string.IsNullOrEmpty(idrete))
         {
-            rete = gliLocali.FirstOrDefault(r => r.Id == idrete);
+            rete = retilocali.FirstOrDefault(r => r.Id == idrete);
         }
         if (rete == null && !string.IsNullOrEmpty(nomerete))
         {
-            rete = gliLocali.FirstOrDefault(r => r.Nome == nomerete);
+            rete = retilocali.FirstOrDefault(r => r.Nome == nomerete);
         }
         if (rete == null)
         {
@@ -488,7 +488,7 @@ static class Reti
             {
                 return;
             }
-            string pathValidato = Path.Combine(
+            string percorso = Path.Combine(
                 Comuni.CartellaDatifnz(),
                 "cfg",
                 "cfg_reti_BriroTia.json"
@@ -497,9 +497,9 @@ static class Reti
             ContenutoRetiCfg lista = null;
             try
             {
-                if (File.Exists(pathValidato))
+                if (File.Exists(percorso))
                 {
-                    lista = System.Text.Json.JsonSerializer.Deserialize<ContenutoRetiCfg>(File.ReadAllText(pathValidato));
+                    lista = System.Text.Json.JsonSerializer.Deserialize<ContenutoRetiCfg>(File.ReadAllText(percorso));
                 }
             }
             catch (Exception ex)
@@ -537,7 +537,7 @@ static class Reti
             LogDiagnostico.Scrivifnz("Reti", "salvataggio cfg reti", "ERRORE", "cfg illeggibile al caricamento: non sovrascritto");
             return;
         }
-        string pathValidato = Path.Combine(
+        string percorso = Path.Combine(
             Comuni.CartellaDatifnz(),
             "cfg",
             "cfg_reti_BriroTia.json"
@@ -548,7 +548,7 @@ static class Reti
                 gloretecfg,
                 new System.Text.Json.JsonSerializerOptions { WriteIndented = true }
             );
-            PersistenzaFile.ScriviTestoAtomicofnz(pathValidato, json);
+            PersistenzaFile.ScriviTestoAtomicofnz(percorso, json);
         }
         catch (Exception ex)
         {
@@ -569,12 +569,12 @@ static class Reti
         using var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
         try
         {
-            var gloAttesa = socket.BeginConnect(ipserver, Trasferimento.gloportatrasferimento, null, null);
-            if (!gloAttesa.AsyncWaitHandle.WaitOne(glotimeoutconnessionemillisecondi) || !socket.Connected)
+            var connattesa = socket.BeginConnect(ipserver, Trasferimento.gloportatrasferimento, null, null);
+            if (!connattesa.AsyncWaitHandle.WaitOne(glotimeoutconnessionemillisecondi) || !socket.Connected)
             {
                 return false;
             }
-            socket.EndConnect(gloAttesa);
+            socket.EndConnect(connattesa);
             using var flusso = new NetworkStream(socket, false);
             ProtocolloTrasferimento.scrivijsonfnz(flusso, new RichiestaIngressoRete
             {
