@@ -10,9 +10,9 @@ internal static class Instradamento
 {
     private const int glosecondiminimitrasyncserver = 30; // intervallo minimo tra due sync dirette con lo stesso server
     private const int glointervallocontrollosecondi = 10;       // intervallo della scansione periodica dei server noti
-    private const int glosogliafallimenticonsecutivi = 5;       // quante falliture consecutive prima di considerare un server non raggiungibile
-    private const int gloretriinternipertentativo = 5;          // quante volte ritestare un server prima di darlo per perso
-    private const int glopausaretriinternomillisecondi = 300;    // pausa tra un retro interno e il successivo
+    private const int glosogliafallimenticonsecutivi = 5;       // quanti fallimenti consecutivi prima di considerare un server non raggiungibile
+    private const int glotentativiinterni = 5;          // quante volte ritestare un server prima di darlo per perso
+    private const int glopausatentativiinternimillisecondi = 300;    // pausa tra un tentativo interno e il successivo
     private const int glotimeoutconnessionemillisecondi = 2000;  // timeout del test di connessione
 
     private static List<ServerNoto>? gloelenco;
@@ -37,18 +37,18 @@ internal static class Instradamento
             {
                 // Se siamo il server attivo della rete, insieme alla richiesta inviamo anche
                 // il nostro catalogo e i relay attivi
-                bool SonoServerAttivo = RuoloServer.EAttivofnz(nomerete);
-                Rete? reteEinfo = Reti.ElencoOrdinatofnz().FirstOrDefault(r => r.Nome == nomerete);
+                bool sonoserverattivo = RuoloServer.EAttivofnz(nomerete);
+                Rete? retelocale = Reti.ElencoOrdinatofnz().FirstOrDefault(r => r.Nome == nomerete);
                 ProtocolloTrasferimento.scrivijsonfnz(flusso, new RichiestaCatalogo
                 {
                     IdDispositivo = Identita.LeggiIdDispositivofnz(),
                     NomeDispositivo = Identita.LeggiNomeDispositivofnz(),
                     NomeRete = nomerete,
-                    IdRete = reteEinfo?.Id ?? "",
-                    CatalogoMittente = SonoServerAttivo
+                    IdRete = retelocale?.Id ?? "",
+                    CatalogoMittente = sonoserverattivo
                         ? RuoloServer.CatalogoRetefnz(nomerete).Select(d => new VoceCatalogoRemoto { Id = d.Id, Nome = d.Nome, Ip = d.Ip, ProtocolloVersione = d.VersioneProtocollo }).ToList()
                         : new List<VoceCatalogoRemoto>(),
-                    RelayAttiviMittente = SonoServerAttivo
+                    RelayAttiviMittente = sonoserverattivo
                         ? AttraversamentoNat.RelayAttivifnz(nomerete)
                         : new List<VoceRelayAttivo>()
                 });
@@ -75,9 +75,9 @@ internal static class Instradamento
     // attivo della rete indicata, accoglie anche il catalogo del richiedente
     internal static void GestisciRichiestaCatalogofnz(NetworkStream flusso, RichiestaCatalogo richiesta)
     {
-        Rete? reteEinfo = Reti.ElencoOrdinatofnz().FirstOrDefault(r => r.Nome == richiesta.NomeRete);
-        bool reteCompatibile = reteEinfo != null
-            && (string.IsNullOrEmpty(richiesta.IdRete) || richiesta.IdRete == reteEinfo.Id);
+        Rete? retelocale = Reti.ElencoOrdinatofnz().FirstOrDefault(r => r.Nome == richiesta.NomeRete);
+        bool reteCompatibile = retelocale != null
+            && (string.IsNullOrEmpty(richiesta.IdRete) || richiesta.IdRete == retelocale.Id);
         bool sonoServerAttivoPerRete = reteCompatibile && RuoloServer.EAttivofnz(richiesta.NomeRete);
         if (sonoServerAttivoPerRete && richiesta.CatalogoMittente.Count > 0)
         {
@@ -217,7 +217,7 @@ internal static class Instradamento
         lock (glolucchetto)
         {
             return gloserverattivoperrete.TryGetValue(nomerete, out ServerNoto? server)
-                && server.TentativiFalliticConsecutivi < glosogliafallimenticonsecutivi;
+                && server.TentativiFallitiConsecutivi < glosogliafallimenticonsecutivi;
         }
     }
 
@@ -370,12 +370,12 @@ internal static class Instradamento
         {
             if (raggiungibile)
             {
-                server.TentativiFalliticConsecutivi = 0;
+                server.TentativiFallitiConsecutivi = 0;
                 salvafnz();
                 return;
             }
-            server.TentativiFalliticConsecutivi++;
-            if (server.TentativiFalliticConsecutivi >= glosogliafallimenticonsecutivi)
+            server.TentativiFallitiConsecutivi++;
+            if (server.TentativiFallitiConsecutivi >= glosogliafallimenticonsecutivi)
             {
                 bool eServerAttivo = gloserverattivoperrete.TryGetValue(server.NomeRete, out ServerNoto? attivo) && ReferenceEquals(attivo, server);
                 if (eServerAttivo)
@@ -408,7 +408,7 @@ internal static class Instradamento
             string nomerete = kv.Key;
             ServerNoto attivo = kv.Value;
             if (!risultati.TryGetValue(attivo, out bool raggiungibile) || raggiungibile) { continue; }
-            if (attivo.TentativiFalliticConsecutivi < glosogliafallimenticonsecutivi) { continue; }
+            if (attivo.TentativiFallitiConsecutivi < glosogliafallimenticonsecutivi) { continue; }
             ServerNoto? candidato = risultati
                 .Where(kv => kv.Key.NomeRete == nomerete && !ReferenceEquals(kv.Key, attivo) && kv.Value)
                 .Select(kv => kv.Key)
@@ -432,7 +432,7 @@ internal static class Instradamento
     // Un server noto viene provato sull'indirizzo locale e, in alternativa, sul DDNS
     private static async Task<bool> testaservernotofnz(ServerNoto server)
     {
-        for (int retro = 0; retro < gloretriinternipertentativo; retro++)
+        for (int tentativo = 0; tentativo < glotentativiinterni; tentativo++)
         {
             if (!string.IsNullOrEmpty(server.IndirizzoLocale) && await testaindirizzofnz(server.IndirizzoLocale))
             {
@@ -442,7 +442,7 @@ internal static class Instradamento
             {
                 return true;
             }
-            if (retro < gloretriinternipertentativo - 1) { await Task.Delay(glopausaretriinternomillisecondi); }
+            if (tentativo < glotentativiinterni - 1) { await Task.Delay(glopausatentativiinternimillisecondi); }
         }
         return false;
     }
@@ -525,5 +525,5 @@ internal sealed class ServerNoto
     [JsonPropertyName("indirizzoddns")]
     public string? IndirizzoDdns { get; set; }
     [JsonPropertyName("tentativifalliticonsecutivi")]
-    public int TentativiFalliticConsecutivi { get; set; }
+    public int TentativiFallitiConsecutivi { get; set; }
 }
