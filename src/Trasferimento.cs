@@ -49,7 +49,7 @@ internal static partial class Trasferimento
     private static string glonomefilecorrente = "";
     private static long glodimensionefilecorrente;
     private static long globytefilecorrente;
-    private static DateTime gloinziofilecorrente = DateTime.Now;
+    private static DateTime gloiniziofilecorrente = DateTime.Now;
     private static DateTime gloultimoprogresso = DateTime.MinValue;
 
     internal static void Avviafnz(Control proprietario, NotifyIcon? iconatray)
@@ -151,7 +151,7 @@ internal static partial class Trasferimento
             fattifile = globytefilecorrente; dimensionefile = glodimensionefilecorrente;
             nomefile = glonomefilecorrente; conclusi = glofileconclusi; filetotali = glofiletotali;
             restante = tempoprevistofnz(gloinizio, fatti, totali);
-            restantefile = tempoprevistofnz(gloinziofilecorrente, fattifile, dimensionefile);
+            restantefile = tempoprevistofnz(gloiniziofilecorrente, fattifile, dimensionefile);
         }
         sulthreadinterfacciafnz(() =>
         {
@@ -228,15 +228,15 @@ internal static partial class Trasferimento
         }
     }
 
-    // Un destinatario, in modo sincrono: irrimediabilmenteoffline tiene solo i file non consegnati perche' il
+    // Un destinatario, in modo sincrono: offline tiene solo i file non consegnati perche' il
     // dispositivo non era raggiungibile, che la coda ritenta.
     internal static void EseguiInviofnz(DispositivoCatalogo destinatario, string nomerete, List<VoceFileInvio> file,
-        out List<VoceFileInvio> irrimediabilmenteoffline, out List<string> motivi)
+        out List<VoceFileInvio> offline, out List<string> motivi)
     {
         cambiaattivifnz(+1);
         try
         {
-            eseguiinviointernofnz(destinatario, nomerete, file, out irrimediabilmenteoffline, out motivi);
+            eseguiinviointernofnz(destinatario, nomerete, file, out offline, out motivi);
         }
         finally
         {
@@ -487,7 +487,7 @@ internal static partial class Trasferimento
                 if (ProtocolloTrasferimento.decodificarigafnz<RichiestaRelay>(riga) is { } relay) AttraversamentoNat.GestisciRichiestaRelayfnz(flusso, relay, ipremoto);
                 return;
             case "ponteSalve":
-                if (ProtocolloTrasferimento.decodificarigafnz<MessaggioPonteSalve>(riga) is { } salve) gestisciponte(flusso, salve);
+                if (ProtocolloTrasferimento.decodificarigafnz<MessaggioPonteSalve>(riga) is { } salve) gestiscipontefnz(flusso, salve);
                 return;
             case "":
                 if (ProtocolloTrasferimento.decodificarigafnz<MessaggioSaluto>(riga) is { } saluto && !string.IsNullOrEmpty(saluto.IdMittente))
@@ -738,7 +738,7 @@ internal static partial class Trasferimento
             glonomefilecorrente = descrittore.Nome;
             glodimensionefilecorrente = descrittore.Dimensione;
             globytefilecorrente = 0;
-            gloinziofilecorrente = DateTime.Now;
+            gloiniziofilecorrente = DateTime.Now;
         }
     }
 

@@ -64,7 +64,7 @@ internal static partial class Trasferimento
     }
 
     // Vero dalla registrazione finche' il file non e' consegnato, fallito, scaduto o annullato.
-    internal static bool SessionePonteInCorsoFnz()
+    internal static bool SessionePonteInCorsofnz()
     {
         lock (glolucchetto)
         {
@@ -91,7 +91,7 @@ internal static partial class Trasferimento
             Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes("ponteConferma"))));
     }
 
-    private static void gestisciponte(NetworkStream flusso, MessaggioPonteSalve salve)
+    private static void gestiscipontefnz(NetworkStream flusso, MessaggioPonteSalve salve)
     {
         SessionePonte? sessione;
         lock (glolucchetto)

@@ -56,12 +56,12 @@ public class PonteTests
     {
         string percorso = filefnz();
         string codice = Trasferimento.RegistraSessionePontefnz(percorso, "PAC", "TOK");
-        Assert.True(Trasferimento.SessionePonteInCorsoFnz());
+        Assert.True(Trasferimento.SessionePonteInCorsofnz());
         EsitoTelefono esito = telefonofnz(codice);
         Assert.Equal("PAC", esito.Biglietto!.Pacchetto);
         Assert.Equal("TOK", esito.Biglietto.Token);
         Assert.Equal(File.ReadAllBytes(percorso), esito.Contenuto);
-        Assert.True(SpinWait.SpinUntil(() => !Trasferimento.SessionePonteInCorsoFnz(), 3000));
+        Assert.True(SpinWait.SpinUntil(() => !Trasferimento.SessionePonteInCorsofnz(), 3000));
         Assert.False(telefonofnz(codice).Benvenuto);
     }
 
@@ -72,7 +72,7 @@ public class PonteTests
         EsitoTelefono esito = telefonofnz(codice + "0");
         Assert.True(esito.Benvenuto);
         Assert.Null(esito.Biglietto);
-        Assert.True(Trasferimento.SessionePonteInCorsoFnz());
+        Assert.True(Trasferimento.SessionePonteInCorsofnz());
         Assert.NotNull(telefonofnz(codice).Contenuto);
     }
 
@@ -85,7 +85,7 @@ public class PonteTests
         Assert.Null(telefonofnz(primo).Biglietto);
         Trasferimento.AnnullaSessionePontefnz();
         Trasferimento.AnnullaSessionePontefnz();
-        Assert.False(Trasferimento.SessionePonteInCorsoFnz());
+        Assert.False(Trasferimento.SessionePonteInCorsofnz());
         Assert.False(telefonofnz(secondo).Benvenuto);
     }
 }

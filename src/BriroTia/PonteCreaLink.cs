@@ -268,8 +268,8 @@ internal static class PonteCreaLinkSchermata
 
                 var codice = Trasferimento.RegistraSessionePontefnz(percorso, biglietto!.Pacchetto, biglietto.Token);
                 var testoqr = $"nspt:1:{Discovery.IndirizzoIpLocalefnz() ?? ""}:47900:{codice}";
-                var immaginequr = GeneratoreQr.GeneraQrfnz(testoqr, 260);
-                if (immaginequr == null)
+                var immaginecodice = GeneratoreQr.GeneraQrfnz(testoqr, 260);
+                if (immaginecodice == null)
                 {
                     Trasferimento.AnnullaSessionePontefnz();
                     Messaggio.Errore(finestra, "Il contenuto del QR (indirizzo PC) e' troppo lungo per essere generato.", "Ponte CreaLink");
@@ -278,7 +278,7 @@ internal static class PonteCreaLinkSchermata
                 }
 
                 immagineqr.Image?.Dispose();
-                immagineqr.Image = immaginequr;
+                immagineqr.Image = immaginecodice;
                 etichettaavanzamento.Text = $"File {indice + 1} di {percorsifile.Count}: {Path.GetFileName(percorso)} - inquadra il QR col telefono.";
                 timerpolling.Start();
             }
@@ -287,7 +287,7 @@ internal static class PonteCreaLinkSchermata
             //  in corso: quando non lo e' piu' (consegna o scadenza), si passa al file successivo.
             void ControllaConcluso(object? mitt, EventArgs ee)
             {
-                if (!Trasferimento.SessionePonteInCorsoFnz())
+                if (!Trasferimento.SessionePonteInCorsofnz())
                 {
                     timerpolling.Stop();
                     InviaFilefnz(indicecorrente + 1);
@@ -325,7 +325,7 @@ internal static class PonteCreaLinkSchermata
                 listafile.Items.Clear();
                 foreach (var p in percorsifile)
                 {
-                    listafile.Items.Add($"{Path.GetFileName(p)} ({ComuniDialoghi.formattadimensionefnz(LeggiDimensioneFileFnz(p))})");
+                    listafile.Items.Add($"{Path.GetFileName(p)} ({ComuniDialoghi.formattadimensionefnz(LeggiDimensioneFilefnz(p))})");
                 }
 
                 AggiornaStatoInizio();
@@ -372,7 +372,7 @@ internal static class PonteCreaLinkSchermata
     }
 
     //  La dimensione del file, se ancora leggibile; -1 in caso di errore.
-    private static long LeggiDimensioneFileFnz(string percorso)
+    private static long LeggiDimensioneFilefnz(string percorso)
     {
         try
         {

@@ -222,8 +222,8 @@ internal static class CodaInviiSospesi
         }
         DispositivoCatalogo destinatario = new DispositivoCatalogo { Id = voce.IdDestinatario, Nome = voce.NomeDestinatario, Ip = ip };
         System.Collections.Generic.List<VoceFileInvio> daspedire = voce.File.Select(f => new VoceFileInvio { PercorsoOrigine = f.PercorsoOrigine, NomeRelativo = f.NomeRelativo }).ToList();
-        Trasferimento.EseguiInviofnz(destinatario, voce.NomeRete, daspedire, out System.Collections.Generic.List<VoceFileInvio> irrimediabilmenteoffline, out _);
-        if (irrimediabilmenteoffline.Count == 0)
+        Trasferimento.EseguiInviofnz(destinatario, voce.NomeRete, daspedire, out System.Collections.Generic.List<VoceFileInvio> offline, out _);
+        if (offline.Count == 0)
         {
             // Invio riuscito: la voce esce dalla coda.
             lock (glolucchetto)
@@ -235,7 +235,7 @@ internal static class CodaInviiSospesi
             return;
         }
         // Ancora non tutto partito: aggiorno la coda ai soli file rimasti.
-        voce.File = irrimediabilmenteoffline.Select(f => new VoceFileCoda { PercorsoOrigine = f.PercorsoOrigine, NomeRelativo = f.NomeRelativo }).ToList();
+        voce.File = offline.Select(f => new VoceFileCoda { PercorsoOrigine = f.PercorsoOrigine, NomeRelativo = f.NomeRelativo }).ToList();
         voce.UltimoIpNoto = ip;
         riprogrammafnz(voce);
     }

@@ -6,11 +6,11 @@ namespace BriroTia;
 // Finestra degli inviti alla rete per i dispositivi scoperti sulla strada e non ancora membri
 internal static class InvitoSchermata
 {
-    private const int gloatesarinnovosecondi = 10; // attesa minima tra un rinnovo invito e il successivo
+    private const int gloattesarinnovosecondi = 10; // attesa minima tra un rinnovo invito e il successivo
 
     // Finestra di monitoraggio degli inviti: l'elenco si aggiorna non appena arriva un esito
     // (EsitoInvitoRicevuto); il pulsante per rinnovare la richiesta di accesso a una riga e' attivo
-    // solo se l'invito non e' concluso e sono passati almeno gloatesarinnovosecondi dall'ultimo
+    // solo se l'invito non e' concluso e sono passati almeno gloattesarinnovosecondi dall'ultimo
     // stato "in attesa" o dall'ultimo rinnovo.
     internal static void MostraFinestrafnz(IWin32Window proprietario, Strada strada, Rete reteattiva)
     {
@@ -49,16 +49,16 @@ internal static class InvitoSchermata
         timerabilitazione.Tick += (_, _) => aggiornaabilitazionepulsantefnz();
         timerabilitazione.Start();
         elencoinviti.SelectedIndexChanged += (_, _) => aggiornaabilitazionepulsantefnz();
-        Discovery.EsitoInvitoRicevuto += osservatorebgesito;
+        Discovery.EsitoInvitoRicevuto += osservatoreesito;
 
         void aggiornaabilitazionepulsantefnz()
         {
             RigaInvito? riga = elencoinviti.SelectedItems.Count > 0 ? (RigaInvito?)elencoinviti.SelectedItems[0].Tag : null;
-            pulsanterinnova.Enabled = riga != null && !riga.Concluso && (DateTime.Now - riga.UltimoInAttesa).TotalSeconds >= gloatesarinnovosecondi;
+            pulsanterinnova.Enabled = riga != null && !riga.Concluso && (DateTime.Now - riga.UltimoInAttesa).TotalSeconds >= gloattesarinnovosecondi;
         }
 
         // L'evento arriva dal thread del listener: marshaling sul thread UI
-        void osservatorebgesito(EsitoInvitoRete esito, string ip)
+        void osservatoreesito(EsitoInvitoRete esito, string ip)
         {
             if (string.IsNullOrEmpty(esito.IdRete) || string.IsNullOrEmpty(reteattiva.Id)
                 ? esito.NomeRete != reteattiva.Nome
@@ -68,7 +68,7 @@ internal static class InvitoSchermata
             }
             if (finestra.InvokeRequired)
             {
-                finestra.BeginInvoke(() => osservatorebgesito(esito, ip));
+                finestra.BeginInvoke(() => osservatoreesito(esito, ip));
                 return;
             }
             if (finestra.IsDisposed) { return; }
@@ -110,7 +110,7 @@ internal static class InvitoSchermata
         {
             timerabilitazione.Stop();
             timerabilitazione.Dispose();
-            Discovery.EsitoInvitoRicevuto -= osservatorebgesito;
+            Discovery.EsitoInvitoRicevuto -= osservatoreesito;
             finestra.Dispose();
         };
         finestra.Show(proprietario);
