@@ -19,7 +19,7 @@ internal static class RegistroConsegne
         internal DateTime Aggiornato;
     }
 
-    private static void prunafnz()
+    private static void potafnz()
     {
         DateTime limite = DateTime.Now.AddHours(-gloscadenzaoreconsegne);
         var datapotare = new List<string>();
@@ -46,7 +46,7 @@ internal static class RegistroConsegne
 
         lock (glolucchetto)
         {
-            prunafnz();
+            potafnz();
             if (!gloregistro.TryGetValue(hash, out Voce? voce))
             {
                 voce = new Voce();
@@ -82,7 +82,7 @@ internal static class RegistroConsegne
 
         lock (glolucchetto)
         {
-            prunafnz();
+            potafnz();
             return gloregistro.TryGetValue(hash, out Voce? voce) && voce.Stato == StatoConsegna.Pubblicato;
         }
     }

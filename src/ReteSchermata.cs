@@ -19,7 +19,7 @@ namespace BriroTia
             public Button? pulsanterinomina;
             public Button? pulsantepassword;
             public Button? pulsantepredefinita;
-            public Button? pulsanteesci;
+            public Button? pulsanteelimina;
             public Button? pulsanteblocchi;
             public Button? pulsanteretibloccate;
             public Button? pulsanteoriginefile;
@@ -128,7 +128,7 @@ namespace BriroTia
                 elenco.Height = AltezzaListaAdattivafnz(elenco, glorigheminimereti, glorighemassimereti);
                 y += elenco.Height + 8;
                 pulsanterinomina!.Top = y; pulsantepassword!.Top = y; pulsantepredefinita!.Top = y;
-                pulsanteesci!.Top = y;
+                pulsanteelimina!.Top = y;
                 y += 36;
                 pulsanteblocchi!.Top = y;
                 pulsanteretibloccate!.Top = y;
@@ -187,8 +187,8 @@ namespace BriroTia
                 pulsanterinomina!.Enabled = selEAttivo || tag is ReteScoperta;
                 pulsantepassword!.Enabled = selEAttivo;   // solo rete attiva di questo dispositivo
                 pulsantepredefinita!.Enabled = rete != null && !rete.Predefinita;
-                pulsanteesci!.Enabled = rete != null;
-                pulsanteesci!.Text = "Elimina";  // voce unificata: con rimozione definitiva se proprietaria, rimozione dalla tua lista se no
+                pulsanteelimina!.Enabled = rete != null;
+                pulsanteelimina!.Text = "Elimina";  // voce unificata: con rimozione definitiva se proprietaria, rimozione dalla tua lista se no
                 pulsanteoriginefile!.Enabled = rete != null;  // override per-rete
                 pulsanteentra!.Enabled = tag is ReteScoperta || (rete != null && (reteattiva == null || rete.Nome != reteattiva.Nome));
                 pulsanteblocchi!.Enabled = selEAttivo;    // solo rete che il dispositivo gestisce
@@ -382,7 +382,7 @@ namespace BriroTia
                 stato.elenco.Columns.Add("Nome", 205);
                 stato.elenco.Columns.Add("Ingresso", 90);
                 stato.elenco.Columns.Add("Stato", 105);
-                // Owner-draw per il codice omonimia colorato: l'intestazione resta disegnata norm, le righe passano
+                // Owner-draw per il codice omonimia colorato: l'intestazione resta disegnata normalmente, le righe passano
                 // per il disegno personalizzato del nome con codice.
                 Comuni.ApplicaTemaScuroIntestazionefnz(stato.elenco, false, stato.DisegnaSottovoce);
                 stato.elenco.MouseUp += stato.ClicElenco;
@@ -392,9 +392,9 @@ namespace BriroTia
                 stato.pulsanterinomina = Comuni.CreaPulsanteDialogofnz("Rinomina", Colori.globottoneneutro, 16, y);
                 stato.pulsantepassword = Comuni.CreaPulsanteDialogofnz("Password...", Colori.globottoneneutro, 104, y); stato.pulsantepassword.Width = 96;
                 stato.pulsantepredefinita = Comuni.CreaPulsanteDialogofnz("Predefinita", Colori.globottoneneutro, 192, y);
-                stato.pulsanteesci = Comuni.CreaPulsanteDialogofnz("Esci", Colori.glostatoerrore, 280, y);
+                stato.pulsanteelimina = Comuni.CreaPulsanteDialogofnz("Esci", Colori.glostatoerrore, 280, y);
                 stato.finestra.Controls.Add(stato.pulsanterinomina); stato.finestra.Controls.Add(stato.pulsantepassword);
-                stato.finestra.Controls.Add(stato.pulsantepredefinita); stato.finestra.Controls.Add(stato.pulsanteesci);
+                stato.finestra.Controls.Add(stato.pulsantepredefinita); stato.finestra.Controls.Add(stato.pulsanteelimina);
                 y += 36;
                 // Seconda fila: verso ogni dispositivo (accesso filtrato ai clienti) e policy origine file per-rete (default globale ereditato).
                 stato.pulsanteblocchi = Comuni.CreaPulsanteDialogofnz("Blocchi...", Colori.globottoneneutro, 16, y);
@@ -433,7 +433,7 @@ namespace BriroTia
                 stato.pulsantepassword.Click += stato.PasswordClick;
                 stato.pulsanteoriginefile.Click += stato.OrigineFileClick;
                 stato.pulsantepredefinita.Click += stato.PredefinitaClick;
-                stato.pulsanteesci.Click += stato.EliminaClick;
+                stato.pulsanteelimina.Click += stato.EliminaClick;
                 stato.pulsanteblocchi.Click += stato.BlocchiClick;
                 stato.pulsanteretibloccate.Click += stato.RetiBloccateClick;
                 stato.pulsantechiudi.Click += stato.ChiudiClick;
@@ -458,7 +458,7 @@ namespace BriroTia
             return lista.Font.Height + glomargineheaderlista + righe * altezzariga + globordolista;
         }
 
-        internal static ListView CreaSezioneStradefnz(Form finestra, ref int posizioney, Func<Rete?> otteniretatattivafnz)
+        internal static ListView CreaSezioneStradefnz(Form finestra, ref int posizioney, Func<Rete?> ottienireteattivafnz)
         {
             posizioney = Comuni.AggiungiIntestazionesezionefnz(finestra, "Strade disponibili", posizioney);
             var elencostrade = new ListView { View = View.Details, FullRowSelect = true, MultiSelect = false,
@@ -470,11 +470,11 @@ namespace BriroTia
             finestra.Controls.Add(elencostrade);
             posizioney += 128;
 
-            // Doppio clic su una strada: apre la finestra del radar con quella strada preselezionata.
+            // Doppio clic su una strada: apre la finestra degli inviti con quella strada preselezionata.
             elencostrade.DoubleClick += (s, ev) =>
             {
                 if (elencostrade.SelectedItems.Count == 0 || !(elencostrade.SelectedItems[0].Tag is Strada strada)) return;
-                var retecorrente = otteniretatattivafnz();
+                var retecorrente = ottienireteattivafnz();
                 if (retecorrente == null) { Messaggio.Info(null, "Entrare prima in una rete per poter cercare dispositivi su una strada.", "BriroTia"); return; }
                 InvitoSchermata.MostraFinestrafnz(finestra, strada, retecorrente);
             };
@@ -507,7 +507,7 @@ namespace BriroTia
         internal static string DispositivoPossessore(object? tag)
         {
             string nome = NomeEId(tag).nome;
-            if (tag is Rete reteLoca && reteLoca.Proprietaria) return Identita.LeggiNomeDispositivofnz();
+            if (tag is Rete retelocale && retelocale.Proprietaria) return Identita.LeggiNomeDispositivofnz();
             if (!string.IsNullOrEmpty(nome) && RuoloServer.EAttivofnz(nome)) return Identita.LeggiNomeDispositivofnz();
             return Instradamento.ServerAttivofnz(nome)?.NomeDispositivo ?? "";
         }

@@ -118,8 +118,8 @@ internal static class RuoloServer
     {
         List<string> indirizzi = indirizzipropri is null ? new List<string>() : indirizzipropri
             .Where(a => !string.IsNullOrWhiteSpace(a)).Distinct().ToList();
-        bool graduriceventi = indirizzi.Count > 0;
-        if (graduriceventi)
+        bool graduatoriaricevuta = indirizzi.Count > 0;
+        if (graduatoriaricevuta)
         {
             dispositivo.Ip = indirizzi.OrderBy(a => ViaMigliore.ClassificaPrioritafnz(a)).First();
         }
@@ -151,7 +151,7 @@ internal static class RuoloServer
                 }
                 // Senza graduatoria conservata l'IP in catalogo e' quello di telemetria gia' misurato,
                 // e non va sovrascritto dal primo IP anonimo della risposta di roster.
-                if (!graduriceventi && !string.IsNullOrEmpty(esistente.Ip)
+                if (!graduatoriaricevuta && !string.IsNullOrEmpty(esistente.Ip)
                     && ViaMigliore.ClassificaPrioritafnz(esistente.Ip) < ViaMigliore.ClassificaPrioritafnz(dispositivo.Ip))
                 {
                     dispositivo.Ip = esistente.Ip;
@@ -173,7 +173,7 @@ internal static class RuoloServer
         }
         // La graduatoria completa con scoperta di tutti gli IP della scheda entra in telemetria;
         // senza annuncio (handshake o roster) resta il vecchio registro di un solo indirizzo.
-        if (graduriceventi)
+        if (graduatoriaricevuta)
         {
             ViaMigliore.ReimpostaIndirizzifnz(dispositivo.Id, indirizzi);
         }

@@ -48,8 +48,8 @@ namespace BriroTia
 
         internal static string CodiceOmonimiafnz(string nome, string id, System.Collections.Generic.IEnumerable<(string Nome, string Id)> tutti)
         {
-            var nechecoincidenoncostessonome = System.Linq.Enumerable.Any(tutti, voce => voce.Id != id && string.Equals(voce.Nome, nome, StringComparison.OrdinalIgnoreCase));
-            if (!nechecoincidenoncostessonome || string.IsNullOrEmpty(id)) { return ""; }
+            var altroconstessonome = System.Linq.Enumerable.Any(tutti, voce => voce.Id != id && string.Equals(voce.Nome, nome, StringComparison.OrdinalIgnoreCase));
+            if (!altroconstessonome || string.IsNullOrEmpty(id)) { return ""; }
             var frammento = id.Length <= glolunghezzacodicedispositivo ? id : id.Substring(id.Length - glolunghezzacodicedispositivo);
             return "(" + frammento + ")";
         }
@@ -188,9 +188,9 @@ namespace BriroTia
                     grafica.SmoothingMode = SmoothingMode.AntiAlias;
                     grafica.Clear(Color.Transparent);
                     var centro = lato / 2f;
-                    var esternoraggio = lato * 0.46f;
-                    var interno = esternoraggio * 0.72f;
-                    var foforaggio = esternoraggio * 0.34f;
+                    var raggioesterno = lato * 0.46f;
+                    var interno = raggioesterno * 0.72f;
+                    var raggioforo = raggioesterno * 0.34f;
                     // Riempimento Winding: i denti che si sovrappongono al cerchio interno non lasciano spicchi vuoti.
                     using (var percorsoingranaggio = new GraphicsPath(FillMode.Winding))
                     {
@@ -198,21 +198,21 @@ namespace BriroTia
                         for (var dente = 0; dente < gloingranaggionumerodenti; dente++)
                         {
                             var angoloradiale = dente * 360f / gloingranaggionumerodenti;
-                            PointF[] spiga = [
+                            PointF[] puntidente = [
                             PuntoPolareIngranaggiofnz(centro, angoloradiale - gloingranaggiomezzoangolodentegradi, interno),
-                            PuntoPolareIngranaggiofnz(centro, angoloradiale - gloingranaggiomezzoangolodentegradi, esternoraggio),
-                            PuntoPolareIngranaggiofnz(centro, angoloradiale + gloingranaggiomezzoangolodentegradi, esternoraggio),
+                            PuntoPolareIngranaggiofnz(centro, angoloradiale - gloingranaggiomezzoangolodentegradi, raggioesterno),
+                            PuntoPolareIngranaggiofnz(centro, angoloradiale + gloingranaggiomezzoangolodentegradi, raggioesterno),
                             PuntoPolareIngranaggiofnz(centro, angoloradiale + gloingranaggiomezzoangolodentegradi, interno)
                         ];
                             using (var dentepath = new GraphicsPath())
                             {
-                                dentepath.AddPolygon(spiga);
+                                dentepath.AddPolygon(puntidente);
                                 percorsoingranaggio.AddPath(dentepath, false);
                             }
                         }
                         using (var fororotondo = new GraphicsPath())
                         {
-                            fororotondo.AddEllipse(centro - foforaggio, centro - foforaggio, foforaggio * 2f, foforaggio * 2f);
+                            fororotondo.AddEllipse(centro - raggioforo, centro - raggioforo, raggioforo * 2f, raggioforo * 2f);
                             using (var regioneingranaggio = new Region(percorsoingranaggio))
                             {
                                 regioneingranaggio.Exclude(fororotondo);

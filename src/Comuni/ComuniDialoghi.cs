@@ -335,20 +335,20 @@ namespace BriroTia
             finestra.Controls.Add(etichettastato);
             finestra.Controls.Add(piede);
             finestra.Controls.Add(Comuni.CreaPiedipaginafnz());
-            var govoci = new List<VoceCodaInvio>();
+            var voci = new List<VoceCodaInvio>();
             void aggiornaelencofnz()
             {
                 var indiceselezionato = elenco.SelectedIndex;
-                govoci = CodaInviiSospesi.ElencoInAttesafnz();
+                voci = CodaInviiSospesi.ElencoInAttesafnz();
                 elenco.Items.Clear();
-                foreach (var voce in govoci)
+                foreach (var voce in voci)
                 {
                     var max = Impostazioni.Correntifnz().CodaTentativiMax;
                     elenco.Items.Add($"{voce.NomeDestinatario} - {voce.File.Count} file - " +
                         $"tentativo {voce.TentativiFalliti}/{max}");
                 }
-                etichettavuoto.Visible = govoci.Count == 0;
-                elenco.Visible = govoci.Count > 0;
+                etichettavuoto.Visible = voci.Count == 0;
+                elenco.Visible = voci.Count > 0;
                 if (indiceselezionato >= 0 && indiceselezionato < elenco.Items.Count) elenco.SelectedIndex = indiceselezionato;
             }
             void aggiornaabilitazionifnz()
@@ -360,15 +360,15 @@ namespace BriroTia
             elenco.SelectedIndexChanged += (s, e) => aggiornaabilitazionifnz();
             pulsanteritenta.Click += (s, e) =>
             {
-                if (elenco.SelectedIndex < 0 || elenco.SelectedIndex >= govoci.Count) return;
-                var nome = govoci[elenco.SelectedIndex].NomeDestinatario;
-                var avviato = CodaInviiSospesi.RitentaOrafnz(govoci[elenco.SelectedIndex].Id);
+                if (elenco.SelectedIndex < 0 || elenco.SelectedIndex >= voci.Count) return;
+                var nome = voci[elenco.SelectedIndex].NomeDestinatario;
+                var avviato = CodaInviiSospesi.RitentaOrafnz(voci[elenco.SelectedIndex].Id);
                 etichettastato.Text = avviato ? "Ritentativo avviato per " + nome + "..." : "Ritentativo gia' in corso per " + nome + "...";
             };
             pulsanterimuovi.Click += (s, e) =>
             {
-                if (elenco.SelectedIndex < 0 || elenco.SelectedIndex >= govoci.Count) return;
-                CodaInviiSospesi.RimuoviDallaCodafnz(govoci[elenco.SelectedIndex].Id);
+                if (elenco.SelectedIndex < 0 || elenco.SelectedIndex >= voci.Count) return;
+                CodaInviiSospesi.RimuoviDallaCodafnz(voci[elenco.SelectedIndex].Id);
                 aggiornaelencofnz();
                 aggiornaabilitazionifnz();
             };
