@@ -232,9 +232,9 @@ internal static class AutoAggiornamento
             if (await Task.WhenAny(connessione, Task.Delay(5000)) != connessione) return null;
             await connessione;
             using NetworkStream flusso = client.GetStream();
-            byte[]? lungheza = await leggiesattofnz(flusso, 8);
-            if (lungheza == null) return null;
-            long lunghezza = BitConverter.ToInt64(lungheza, 0);
+            byte[]? bytelunghezza = await leggiesattofnz(flusso, 8);
+            if (bytelunghezza == null) return null;
+            long lunghezza = BitConverter.ToInt64(bytelunghezza, 0);
             if (lunghezza <= 0 || lunghezza > massimo) return null;
             return await leggiesattofnz(flusso, (int)lunghezza);
         }
@@ -419,9 +419,9 @@ internal static class AutoAggiornamento
             long massimo = cfgfnz().DimensioneMassimaMb * 1024L * 1024L;
             if (offerta.HaiByte)
             {
-                byte[]? leng = await leggiesattofnz(flusso, 8);
-                if (leng == null) return;
-                long lunghezza = BitConverter.ToInt64(leng, 0);
+                byte[]? bytelunghezza = await leggiesattofnz(flusso, 8);
+                if (bytelunghezza == null) return;
+                long lunghezza = BitConverter.ToInt64(bytelunghezza, 0);
                 if (lunghezza <= 0 || lunghezza > massimo) return;
                 byte[]? dati = await leggiesattofnz(flusso, (int)lunghezza);
                 if (dati == null) return;

@@ -49,7 +49,7 @@ namespace BriroTia
 
             using (Form finestra = Comuni.CreaFinestraBasefnz("Impostazioni", larghezzafinestra, 700))
             {
-                int y = 14; int yydestra = 14;
+                int y = 14; int ydestra = 14;
 
                 //// Cartella destinazione
                 y = Comuni.AggiungiIntestazionesezionefnz(finestra, "Trasferimento file", y, xsinistra);
@@ -89,25 +89,25 @@ namespace BriroTia
                 y += 30;
 
                 //// Colonna destra: failover, bootstrap, ddns
-                ControlliAvanzati controlliavanzati = costruiscibloccobootstrapeddnsfnz(finestra, cfg, xdestra, larghezzacolonna, ref yydestra);
+                ControlliAvanzati controlliavanzati = costruiscibloccobootstrapeddnsfnz(finestra, cfg, xdestra, larghezzacolonna, ref ydestra);
 
                 //// Piu' alta tra le sezioni: la finestra deve poterle contenere entrambe senza sovrapposizioni
-                int yfinale = Math.Max(y, yydestra);
+                int yfinale = Math.Max(y, ydestra);
 
                 int xpulsanti = (larghezzafinestra - 168) / 2;
                 Button pulsantesalva = Comuni.CreaPulsanteDialogofnz("Salva", Colori.globottoneprimario, xpulsanti, yfinale);
-                Button pulsantean = Comuni.CreaPulsanteDialogofnz("Annulla", Colori.globottoneneutro, xpulsanti + 88, yfinale);
-                finestra.AcceptButton = pulsantesalva; finestra.CancelButton = pulsantean;
-                finestra.Controls.Add(pulsantesalva); finestra.Controls.Add(pulsantean);
+                Button pulsanteannulla = Comuni.CreaPulsanteDialogofnz("Annulla", Colori.globottoneneutro, xpulsanti + 88, yfinale);
+                finestra.AcceptButton = pulsantesalva; finestra.CancelButton = pulsanteannulla;
+                finestra.Controls.Add(pulsantesalva); finestra.Controls.Add(pulsanteannulla);
 
                 //// Se il contenuto sforerebbe lo schermo si attiva lo scroll automatico
-                int altezza_contenuto = yfinale + 22 + 42;
-                int altezza_schermo = Screen.FromPoint(Cursor.Position).WorkingArea.Height - 60;
-                bool serve_scroll = altezza_contenuto > altezza_schermo;
-                finestra.AutoScroll = serve_scroll;
-                if (serve_scroll) finestra.AutoScrollMinSize = new Size(0, altezza_contenuto);
-                int larghezza_finestra_effettiva = larghezzafinestra + (serve_scroll ? SystemInformation.VerticalScrollBarWidth : 0);
-                finestra.ClientSize = new Size(larghezza_finestra_effettiva, serve_scroll ? altezza_schermo : altezza_contenuto);
+                int altezzacontenuto = yfinale + Comuni.gloaltezzapiedipagina + 42;
+                int altezzaschermo = Screen.FromPoint(Cursor.Position).WorkingArea.Height - 60;
+                bool servescroll = altezzacontenuto > altezzaschermo;
+                finestra.AutoScroll = servescroll;
+                if (servescroll) finestra.AutoScrollMinSize = new Size(0, altezzacontenuto);
+                int larghezzafinestraeffettiva = larghezzafinestra + (servescroll ? SystemInformation.VerticalScrollBarWidth : 0);
+                finestra.ClientSize = new Size(larghezzafinestraeffettiva, servescroll ? altezzaschermo : altezzacontenuto);
                 finestra.Controls.Add(Comuni.CreaPiedipaginafnz());
 
                 finestra.Shown += (s, e) => { try { ShowScrollBar(finestra.Handle, glosbhorz, false); } catch (Exception eccezione) { LogDiagnostico.Scrivifnz("Impostazioni", "barra di scorrimento orizzontale", "ERRORE", eccezione.Message); } };
@@ -122,7 +122,7 @@ namespace BriroTia
                     cfg.BootstrapAbilitato = controlliavanzati.SpuntaBootstrap.Checked; cfg.BootstrapUrlEndpoint = controlliavanzati.CampoUrlBootstrap.Text.Trim(); cfg.BootstrapSogliaScadenzaSecondi = (int)controlliavanzati.NumeroSogliaBootstrap.Value;
                     Salvafnz(); Ddns.ImpostaCredenzialifnz(controlliavanzati.SpuntaDdns.Checked, controlliavanzati.CampoHostnameDdns.Text, controlliavanzati.CampoNomeUtenteDdns.Text, controlliavanzati.CampoPasswordDdns.Text, controlliavanzati.CampoServerPersonalizzatoDdns.Text); Ddns.AggiornaPerReteAttivafnz(nomereteattiva); Bootstrap.AggiornaPerReteAttivafnz(nomereteattiva); LogDiagnostico.Scrivifnz("Impostazioni", "salvataggio da schermata", "OK", ""); finestra.Close();
                 };
-                pulsantean.Click += (s, e) => finestra.Close();
+                pulsanteannulla.Click += (s, e) => finestra.Close();
                 finestra.ShowDialog(proprietario);
             }
         }

@@ -31,7 +31,7 @@ internal sealed class Strada
 internal static class Strade
 {
     // Cache a tempo di tutte le strade attive, per non fare tre giri completi delle interfacce di rete
-    // ad ogni richiesta (lenta e pro bloquante).
+    // ad ogni richiesta (lenta e bloccante).
     private static readonly object glolucchettoStrade = new();
     private static List<Strada>? glostradeCache;
     private static DateTime gloScadenzaStradeCache = DateTime.MinValue;

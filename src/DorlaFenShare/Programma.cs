@@ -54,8 +54,8 @@ internal static class Programma
             LogDiagnostico.Scrivifnz("Programma", "avvio applicazione", "OK", "versione " + Identita.LeggiVersioneAppfnz());
             // Avvio ridotto nel tray solo al primo avvio dopo il boot, se richiesto
             // nelle impostazioni.
-            bool lanciainminimize = Identita.PrimoAvvioDopoBootfnz() && Impostazioni.Correntifnz().AvviaRidottoTray;
-            System.Windows.Forms.Application.Run(new FormPrincipale(args, lanciainminimize));
+            bool avviaridotto = Identita.PrimoAvvioDopoBootfnz() && Impostazioni.Correntifnz().AvviaRidottoTray;
+            System.Windows.Forms.Application.Run(new FormPrincipale(args, avviaridotto));
             LogDiagnostico.Scrivifnz("Programma", "chiusura applicazione", "OK", "");
         }
         finally

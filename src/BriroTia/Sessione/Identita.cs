@@ -14,7 +14,7 @@ using System.Text.Json.Serialization;
 internal sealed class ContenutoAppJson
 {
     [JsonPropertyName("nome")]
-    public string App { get; set; } = "";
+    public string Nome { get; set; } = "";
 
     [JsonPropertyName("versione")]
     public string Versione { get; set; } = "";
@@ -99,7 +99,7 @@ internal static class Identita
     internal static string LeggiNomeAppfnz()
     {
         caricaappjsonfnz();
-        return gloappjson?.App ?? "BriroTia";
+        return gloappjson?.Nome ?? "BriroTia";
     }
 
     /// <summary>Identificativo persistente di questo dispositivo.</summary>
@@ -242,7 +242,7 @@ internal static class Identita
         }
         catch (Exception eccezione)
         {
-            gloappjson = new ContenutoAppJson { App = "BriroTia", Versione = "0.000" };
+            gloappjson = new ContenutoAppJson { Nome = "BriroTia", Versione = "0.000" };
             LogDiagnostico.Scrivifnz("Identita", "lettura app.json", "ERRORE", eccezione.Message);
         }
     }
