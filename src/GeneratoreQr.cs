@@ -153,9 +153,8 @@ internal static class GeneratoreQr
             for (int i = 0; i < dimensione; i++)
             {
                 int riga = direzione == -1 ? dimensione - 1 - i : i;
-                foreach (int colonnaDelta in new[] { coppia, coppia - 1 })
+                foreach (int colonna in new[] { coppia, coppia - 1 })
                 {
-                    int colonna = colonnaDelta;
                     if (riservato[riga, colonna]) continue;
                     int bitValore = indiceBit < bitTotali ? bitFinali[indiceBit] : 0;
                     indiceBit++;
@@ -268,8 +267,7 @@ internal static class GeneratoreQr
         int generatore = 0b10100110111;
         for (int i = 14; i >= 10; i--)
             if (((resto >> i) & 1) != 0) resto ^= (generatore << (i - 10));
-        int formato = ((dati << 10) | resto) ^ 0b101010000010010;
-        return formato;
+        return ((dati << 10) | resto) ^ 0b101010000010010;
     }
 
     // ========= Aritmetica GF(256) e Reed-Solomon =========

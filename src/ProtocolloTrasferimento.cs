@@ -26,7 +26,7 @@ internal static class ProtocolloTrasferimento
                 return null;
             }
 
-            if (b == (byte)'\n')
+            if (b == '\n')
             {
                 break;
             }

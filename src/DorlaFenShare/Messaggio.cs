@@ -64,7 +64,7 @@ internal static class Messaggio
         int altezza = etichetta.Top + etichetta.Height + glomarginebordo + gloaltezzapulsante + glomarginebordo;
         finestra.ClientSize = new System.Drawing.Size(larghezzacalcolata, altezza);
         int y = finestra.ClientSize.Height - glomarginebordo - gloaltezzapulsante;
-        System.Nullable<System.Drawing.Color> colorebarra;
+        System.Drawing.Color? colorebarra;
         switch (categoria)
         {
             case Categoria.Informazione: colorebarra = Colori.glostatook; break;

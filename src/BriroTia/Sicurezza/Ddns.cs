@@ -152,24 +152,21 @@ internal static class Ddns
         try
         {
             TipoProviderDdns provider = RilevaProviderfnz();
-            bool riuscitoricerca;
             switch (provider)
             {
                 case TipoProviderDdns.DuckDns:
-                    riuscitoricerca = await aggiornaduckdnsfnz();
+                    esitofinale = await aggiornaduckdnsfnz();
                     break;
                 case TipoProviderDdns.Dyndns2:
-                    riuscitoricerca = await aggiornadyndns2fnz("dynupdate.no-ip.com");
+                    esitofinale = await aggiornadyndns2fnz("dynupdate.no-ip.com");
                     break;
                 default:
                     // Provider non riconosciuto: dyndns2 verso il server personalizzato, se fornito.
-                    riuscitoricerca = string.IsNullOrWhiteSpace(glocfg.ServerPersonalizzato)
+                    esitofinale = string.IsNullOrWhiteSpace(glocfg.ServerPersonalizzato)
                         ? false
                         : await aggiornadyndns2fnz(glocfg.ServerPersonalizzato);
                     break;
             }
-
-            esitofinale = riuscitoricerca;
         }
         catch (Exception eccezione)
         {
