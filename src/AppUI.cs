@@ -1690,8 +1690,8 @@ internal sealed class FormPrincipale : Form
             }
             return;
         }
-        bool eraproprietario = RuoloServer.EAttivofnz(rete.Nome);
-        bool passivo = eraproprietario || Instradamento.ServerAttivoRaggiungibilefnz(rete.Nome);
+        bool eserverattivo = RuoloServer.EAttivofnz(rete.Nome);
+        bool passivo = eserverattivo || Instradamento.ServerAttivoRaggiungibilefnz(rete.Nome);
         if (glolabelrete != null)
         {
             glolabelrete.Text = "Rete: " + testoretestatofnz(rete);
@@ -1710,7 +1710,7 @@ internal sealed class FormPrincipale : Form
             coppienomeid.AddRange(RuoloServer.CatalogoRetefnz(rete.Nome).Select(d => (d.Nome, d.Id)));
             coppienomeid.AddRange(RuoloServer.DispositiviFuoriReteElencofnz().Select(d => (d.Nome, d.Id)));
             string serverlabel;
-            if (eraproprietario)
+            if (eserverattivo)
             {
                 serverlabel = Comuni.NomeConCodicefnz(Identita.LeggiNomeDispositivofnz(), Identita.LeggiIdDispositivofnz(), coppienomeid);
             }
