@@ -186,19 +186,11 @@ public class TrasferimentoCasiTests
         Impostazioni.Correntifnz().FallisceSeIrraggiungibile = false;
         DispositivoCatalogo spento = new() { Id = "spento-" + Guid.NewGuid().ToString("N"), Nome = "Spento", Ip = "" };
         List<VoceFileInvio> file = new() { TrasferimentoTests.FileDiProvafnz(Ambiente.CartellaNuovafnz("origine"), "c.txt", "c") };
-        using ManualResetEventSlim concluso = new();
-        Action<bool> gestore = _ => concluso.Set();
-        Trasferimento.AlTuttiTrasferimentiConclusifnz += gestore;
-        try
-        {
-            Trasferimento.AvviaBatchProgressofnz(1, 1, 1, "");
-            Trasferimento.InviaAiDispositivifnz(new List<DispositivoCatalogo> { spento }, rete.Nome, file);
-            Assert.True(concluso.Wait(10000));
-        }
-        finally
-        {
-            Trasferimento.AlTuttiTrasferimentiConclusifnz -= gestore;
-        }
+        Trasferimento.AvviaBatchProgressofnz(1, 1, 1, "");
+        Trasferimento.InviaAiDispositivifnz(new List<DispositivoCatalogo> { spento }, rete.Nome, file);
+        // Al ritorno gli attivi sono gia' aumentati e tornano a zero dopo la messa in coda; l'evento di fine di un caso
+        // precedente, ancora in attesa sul thread della finestra, arriverebbe prima.
+        Assert.True(SpinWait.SpinUntil(() => Trasferimento.ConteggioAttivifnz() == 0, 10000));
         VoceCodaInvio voce = Assert.Single(CodaInviiSospesi.ElencoInAttesafnz(), v => v.IdDestinatario == spento.Id);
         Assert.Equal("c.txt", voce.File.Single().NomeRelativo);
         Assert.Contains(Trasferimento.MotiviErroreUltimoBatchfnz(), m => m.Contains("in coda"));
